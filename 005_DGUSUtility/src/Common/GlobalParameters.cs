@@ -14,6 +14,76 @@ namespace DGUSUtility.Common
         Plc,
         SkipCompression,
         ChromaSubsampling,
+        DPageSwitch,
+        CurrentPageId,
+        DataEncoding,
+        DGUSIIPic,
+        ExtResX,
+        ExtStartY,
+        ShowTouchArea,
+        ICON_MAX_SIZE,
+        BELVATIX_ICL_RATIO,
+
+        // One setting under several names: each name below is the setting it is an alias of.
+        // 1 in the mode flag means the project runs in the simulator, 0 that it is edited.
+        ViewMode = RunMode,
+        Mode = RunMode,
+        WorkMode = RunMode,
+        WorkModer = RunMode,
+        AppMode = RunMode,
+        ApplicationMode = RunMode,
+        GlobalParamType_MODE = RunMode,
+        DesignMode = RunMode,
+        EditMode_Type = RunMode,
+        IsPreviewing = RunMode,
+        GP_PreviewMode = RunMode,
+        PreviewInRealtime = RunMode,
+        ScreenMode = RunMode,
+        DISPLAY_MODE = RunMode,
+        camera_mode = RunMode,
+        IS_ADDRESS_VALUE_PREVIEW = RunMode,
+        BELVATIX_MODE = RunMode,
+
+        ProjectPath = ProjectDir,
+        Current_Project_Path = ProjectDir,
+        WorkspacePath = ProjectDir,
+        WORK_DIR = ProjectDir,
+        WorkDisk = ProjectDir,
+        excuteFileDir = ProjectDir,
+
+        SelectedLanguageResourceKey = Language,
+
+        Screen_Width = ScreenWidth,
+        LCD_Width = ScreenWidth,
+        RenderWidth = ScreenWidth,
+        ScreenDefWidthParam = ScreenWidth,
+        GlobalParamType_HORIZENTAL = ScreenWidth,
+        SCREENSHOT_READY_H_RES = ScreenWidth,
+
+        Screen_Height = ScreenHeight,
+        LCD_Height = ScreenHeight,
+        RenderHeight = ScreenHeight,
+        ScreenDefHeightParam = ScreenHeight,
+        GlobalParamType_VERTICAL = ScreenHeight,
+        SCREENSHOT_READY_V_RES = ScreenHeight,
+
+        JpegQuality = IconQuality,
+        JPEG_QUALITY = IconQuality,
+        JpgQuality = IconQuality,
+        GP_JpegQuality = IconQuality,
+        PicQuality = IconQuality,
+        PhotoCompressionQuality = IconQuality,
+        ICON_JPEG_QUALITY = IconQuality,
+        JpegDefaultQuality = IconQuality,
+        jpg_save_pram = IconQuality,
+        Image = IconQuality,
+
+        CPU_Type = CpuType,
+        PlcEnabled = Plc,
+        Skip_Compression = SkipCompression,
+        ICON_JPEG_AUTO_COMPRESS = SkipCompression,
+        Chroma_Subsampling = ChromaSubsampling,
+        ICON_JPEG_SAMPLING = ChromaSubsampling,
     }
 
     /// <summary>
@@ -22,6 +92,14 @@ namespace DGUSUtility.Common
     /// </summary>
     public class GlobalParameters
     {
+        /// <summary>
+        /// Values of the mode flag (GlobalParamType.RunMode and its aliases).
+        /// </summary>
+        public enum ApplicationMode
+        {
+            Simulator = 1,
+        }
+
         private Dictionary<int, string> ParamMap = new Dictionary<int, string>();
 
         public GlobalParameters()
@@ -37,7 +115,7 @@ namespace DGUSUtility.Common
         /// Returns defaultVal when the setting is unset, empty or not a valid int. For example, a
         /// stored "abc" gives defaultVal and a stored "800" gives 800.
         /// </summary>
-        public static int GetIntParam(GlobalParamType type, int defaultVal)
+        public static int GetIntParam(GlobalParamType type, int defaultVal = 0)
         {
             GlobalParameters inst = GetInstance();
 
@@ -65,7 +143,7 @@ namespace DGUSUtility.Common
         /// <summary>
         /// An empty string counts as unset here, so storing "" cannot override defaultVal.
         /// </summary>
-        public static string GetParam(GlobalParamType type, string defaultVal)
+        public static string GetParam(GlobalParamType type, string defaultVal = null)
         {
             GlobalParameters inst = GetInstance();
 

@@ -1,0 +1,37 @@
+using DGUSUtility.Common;
+using Xunit;
+
+namespace DGUS.Tests.Utility
+{
+    public class GlobalParametersTests
+    {
+        [Fact]
+        public void ValueSetUnderOneNameIsReadUnderItsAlias()
+        {
+            // The simulator's start sets ViewMode; the widgets read the same flag as AppMode.
+            GlobalParameters.SetIntParam(GlobalParamType.ViewMode, 1);
+            Assert.Equal(1, GlobalParameters.GetIntParam(GlobalParamType.AppMode));
+            Assert.Equal((int)GlobalParameters.ApplicationMode.Simulator, GlobalParameters.GetIntParam(GlobalParamType.ApplicationMode));
+
+            // The compile sets jpg_save_pram; the ICL builder reads ICON_JPEG_QUALITY.
+            GlobalParameters.SetIntParam(GlobalParamType.jpg_save_pram, 85);
+            Assert.Equal(85, GlobalParameters.GetIntParam(GlobalParamType.ICON_JPEG_QUALITY, 75));
+
+            GlobalParameters.SetParam(GlobalParamType.ProjectDir, "/proj");
+            Assert.Equal("/proj", GlobalParameters.GetParam(GlobalParamType.WORK_DIR));
+        }
+
+        [Fact]
+        public void UnsetEmptyOrNonNumericSettingGivesTheDefault()
+        {
+            Assert.Equal(7, GlobalParameters.GetIntParam(GlobalParamType.ExtResX, 7));
+            Assert.Null(GlobalParameters.GetParam(GlobalParamType.DGUSIIPic));
+
+            GlobalParameters.SetParam(GlobalParamType.DataEncoding, "abc");
+            Assert.Equal(3, GlobalParameters.GetIntParam(GlobalParamType.DataEncoding, 3));
+
+            GlobalParameters.SetParam(GlobalParamType.CurrentPageId, "");
+            Assert.Equal("x", GlobalParameters.GetParam(GlobalParamType.CurrentPageId, "x"));
+        }
+    }
+}
