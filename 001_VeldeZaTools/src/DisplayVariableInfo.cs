@@ -4,6 +4,11 @@ namespace VeldeZa.Tools
 {
     public class DisplayVariableInfo
     {
+        /// <summary>
+        /// Mode byte of a text display record; display records all use 0x5A.
+        /// </summary>
+        public const byte Mode_Text = 0x5A;
+
         public DisplayVariableInfo()
         {
             PageId = 0;

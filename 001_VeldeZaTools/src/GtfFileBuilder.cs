@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using DGUSUtility.Tools;
 
 namespace VeldeZa.Tools
 {
@@ -148,7 +149,7 @@ namespace VeldeZa.Tools
             writer.Write(GtfFile.TypeFlag);              // 0x07: GTF
             writer.Write((uint)0);                       // 0x0A: 总大小，后续修正
             // The header totals 6 + 1 + 3 + 4 + 2 = 16 bytes.
-            writer.Write((ushort)Fonts.Count);           // 0x0E: 字库数量
+            writer.WriteUInt16((ushort)Fonts.Count);           // 0x0E: 字库数量
             // 固定16字节头部
         }
 
@@ -168,9 +169,9 @@ namespace VeldeZa.Tools
                 {
                     writer.Write((byte)0x5a);
                     uint ptr = baseOffset + (uint)(i * 4096);
-                    writer.Write((byte)(ptr & 0xFF));
-                    writer.Write((byte)((ptr >> 8) & 0xFF));
                     writer.Write((byte)((ptr >> 16) & 0xFF));
+                    writer.Write((byte)((ptr >> 8) & 0xFF));
+                    writer.Write((byte)(ptr & 0xFF));
                 }
                 else
                 {
@@ -198,6 +199,7 @@ namespace VeldeZa.Tools
             uint jpegRegionStart = (uint)(headAlign + Fonts.Count * 4096);
 
             // 写入每个字体的索引块
+            uint jpegPtr = jpegRegionStart;
             for (int i = 0; i < Fonts.Count; i++)
             {
                 var font = Fonts[i];
@@ -209,21 +211,21 @@ namespace VeldeZa.Tools
                 writer.Write(font.EncryptMode);
                 writer.Write(font.BackgroundFilterStrength);
 
-                uint jpegPtr = jpegRegionStart + (uint)(i * AlignTo4(font.JpegData?.Length ?? 0));
-
                 // JPEG指针
-                writer.Write(jpegPtr);
+                writer.WriteUInt32(jpegPtr);
 
                 // JPEG长度 3字节
                 uint len = (uint)(font.JpegData?.Length ?? 0);
                 // Only the low 24 bits of the length are stored, so each JPEG must be under
                 // 16,777,216 bytes.
-                writer.Write((byte)(len & 0xFF));
-                writer.Write((byte)((len >> 8) & 0xFF));
                 writer.Write((byte)((len >> 16) & 0xFF));
+                writer.Write((byte)((len >> 8) & 0xFF));
+                writer.Write((byte)(len & 0xFF));
+                // The JPEGs follow one another in font order, each padded to 4 bytes.
+                jpegPtr += (uint)AlignTo4((int)len);
 
                 // JPEG头长度
-                writer.Write(font.JpegHeaderLength);
+                writer.WriteUInt16(font.JpegHeaderLength);
 
                 // FF FF FF 固定收尾
                 writer.Write((byte)0xFF);
@@ -236,12 +238,12 @@ namespace VeldeZa.Tools
                     var cc = font.Characters[c];
                     if (cc.IsValid)
                     {
-                        writer.Write(cc.LeftTopX);
-                        writer.Write(cc.LeftTopY);
-                        writer.Write(cc.Width);
-                        writer.Write(cc.Height);
-                        writer.Write(cc.CenterX);
-                        writer.Write(cc.CenterY);
+                        writer.WriteUInt16(cc.LeftTopX);
+                        writer.WriteUInt16(cc.LeftTopY);
+                        writer.WriteUInt16(cc.Width);
+                        writer.WriteUInt16(cc.Height);
+                        writer.WriteUInt16(cc.CenterX);
+                        writer.WriteUInt16(cc.CenterY);
                     }
                     else
                     {
@@ -276,7 +278,7 @@ namespace VeldeZa.Tools
             // Offset 10 is the size field that WriteHeader wrote as 0. It receives the file length
             // minus 8, for example 20000 for a 20008-byte file.
             writer.BaseStream.Seek(10, SeekOrigin.Begin);
-            writer.Write((uint)(fileLen - 8));
+            writer.WriteUInt32((uint)(fileLen - 8));
         }
 
         public void ProcessJpegData(ref byte[] data, out ushort headerLength)

@@ -281,6 +281,17 @@ namespace VeldeZa.Tools
 
     public class KeyboardInputEventArgs : EventArgs
     {
+        /// <summary>
+        /// Values of Command: the input was cancelled, the input was confirmed, or the typed text
+        /// changed and displays should redraw.
+        /// </summary>
+        public enum EventType
+        {
+            InputCancelResult = 1,
+            InputSuccessResult = 2,
+            InputRefreshResult = 3
+        }
+
         public int Command { get; private set; }
 
         public KeyboardInputEventArgs(int command)

@@ -44,6 +44,10 @@ namespace GalroBex.Attribute
         /// </summary>
         public UInt16 VP_Dp { get; set; }
         /// <summary>
+        /// Type byte of the widget's ShowFile record (DisplayVariableInfo.Type).
+        /// </summary>
+        public UInt16 CspID { get; set; }
+        /// <summary>
         /// 绑定地址ID
         /// </summary>
         public long Bound_ID { get; set; }

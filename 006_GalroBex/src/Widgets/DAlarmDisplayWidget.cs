@@ -1,4 +1,3 @@
-using VeldeZa.Device;
 using VeldeZa.Tools;
 using DGUSIconLibrary;
 using DGUSUtility.Common;

@@ -395,7 +395,7 @@ namespace GalroBex.Widgets
             UInt16 iconId = (UInt16)fileId;
 
             ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 0, iconId);
-            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 0, mask: 0xFFFF, iconId: iconId));
+            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 0, mask: 0xFFFF, originalId: iconId));
 
             UInt16 iconX = 0;
             UInt16 iconY = 0;

@@ -622,7 +622,7 @@ namespace GalroBex.Widgets
                 ByteArrayHelper.WriteByte(ref varAttr.Description, 7, (byte)buildTools.IconICLBuilder.FileId);
                 // These records mark the offsets of the file and icon IDs inside Description,
                 // together with their masks, so the IDs can be patched later.
-                varAttr.FileIdRecords.Add(new FileIdRecord(FileIdType.ICL, 7, 0xFF, (uint)buildTools.IconICLBuilder.FileId));
+                varAttr.FileIdRecords.Add(new FileIdRecord(FileIdType.ICL, 7, 0xFF, buildTools.IconICLBuilder.FileId));
 
                 ushort icon_id = (ushort)fileId;
                 ByteArrayHelper.WriteUInt16(ref varAttr.Description, 8, icon_id);

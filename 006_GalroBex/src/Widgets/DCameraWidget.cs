@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using VeldeZa.Tools;
-using VeldeZa.EditWidget;
 using GalroBex.Attribute;
 using DGUSUtility.Tools;
 using Newtonsoft.Json;

@@ -34,7 +34,7 @@ namespace GalroBex.Widgets
         }
         public DCharIconWidget(string type, JObject jsonObj):base(type, jsonObj)
         {
-            Classification = Common.DWidgetClassification.Touch;
+            Classification = DWidgetClassification.Touch;
         }
 
         public override int Initial()

@@ -1,5 +1,4 @@
 using GalroBex.Attribute;
-using GalroBex.Graphics;
 
 namespace GalroBex.Widgets
 {
@@ -25,6 +24,9 @@ namespace GalroBex.Widgets
         /// </summary>
         Display,//显示控件
         Touch,//触摸控件
+        PLC,
+        PLC_Shared,
+        Variable,
     }
 
     //控件显示模式

@@ -38,7 +38,7 @@ namespace GalroBex.Widgets
 
         public DDashboardWidget(string type, JObject jsonObj) : base(type, jsonObj)
         {
-            Classification = Common.DWidgetClassification.Display;
+            Classification = DWidgetClassification.Display;
         }
 
         public override int Initial()

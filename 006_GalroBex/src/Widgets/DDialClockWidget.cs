@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Media;
-using VeldeZa.Confg;
 using VeldeZa.Tools;
 using DGUSIconLibrary;
 using DGUSUtility.Common;

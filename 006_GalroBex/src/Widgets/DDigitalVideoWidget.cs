@@ -1,5 +1,4 @@
 using System;
-using VeldeZa.Confg;
 using VeldeZa.Tools;
 using DGUSUtility.Common;
 using DGUSUtility.Tools;
@@ -13,8 +12,6 @@ using System.Windows;
 using System.Windows.Media;
 using VeldeZa;
 using System.IO;
-using R = VeldeZa.Properties.Resources;
-using RUtility = DGUSUtility.Properties.Resources;
 using System.Windows.Threading;
 
 namespace GalroBex.Widgets

@@ -2,13 +2,11 @@ using GalroBex.Attribute;
 using GalroBex.Widgets;
 
 using VeldeZa;
-using VeldeZa.DataBuilders;
 using VeldeZa.Tools;
 
 using DGUSUtility.Common;
 using DGUSUtility.Tools;
 
-using VeldeZa.Project;
 
 using Newtonsoft.Json.Linq;
 
@@ -168,8 +166,8 @@ namespace GalroBex.Widgets
             // Oldest live sample sits count slots behind the write head; adding BUF_SZ keeps the
             // modulo non-negative. Example: head 3, count 10 gives (3-10+2048)%2048 = 2041.
             int tail = (_head[ch] - count + BUF_SZ) % BUF_SZ;
-            int w = Geometry.Width;
-            int h = Geometry.Height;
+            int w = (int)Geometry.Width;
+            int h = (int)Geometry.Height;
             double x0 = Geometry.X;
             double y0 = Geometry.Y;
             double x1 = Geometry.Right;
@@ -288,8 +286,8 @@ namespace GalroBex.Widgets
 
         private void DrawPreviewAxesAndCurve(DrawingContext dc)
         {
-            int width = Geometry.Width;
-            int height = Geometry.Height;
+            int width = (int)Geometry.Width;
+            int height = (int)Geometry.Height;
             Pen axisPen = new Pen(Brushes.Black, 1);
             Pen curvePen = new Pen(Brushes.Red, 1);
 

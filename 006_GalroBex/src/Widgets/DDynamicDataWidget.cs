@@ -882,8 +882,8 @@ namespace GalroBex.Widgets
             // One step is the smallest shown increment. Example: 2 decimals gives 0.01.
             double step = Math.Pow(10, -decimalDigits);
             // 钳位 V_Min,V_Max （最大最小值）值范围
-            double maxVal = Math.Round(Attr.Extends.V_Max, decimalDigits);
-            double minVal = Math.Round(Attr.Extends.V_Min, decimalDigits);
+            double maxVal = Math.Round((double)Attr.Extends.V_Max, decimalDigits);
+            double minVal = Math.Round((double)Attr.Extends.V_Min, decimalDigits);
             // The number of values in the closed range times step, so wrapping goes one past the
             // end. Example: min 0, max 9, step 1 gives 10 values, and 0 minus one step wraps to 9.
             double betweenValue = maxVal - minVal + step;           // 值范围

@@ -1,6 +1,5 @@
 using DGUSIconLibrary;
 using DGUSUtility.Common;
-using VeldeZa.Greis;
 using VeldeZa.Tools;
 using DGUSUtility.Tools;
 using Microsoft.VisualBasic;

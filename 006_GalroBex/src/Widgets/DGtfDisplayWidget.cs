@@ -1,18 +1,14 @@
-using BELVATIXUtility.Tools;
-using BELVATIXUtility.Common;
+using DGUSUtility.Tools;
+using DGUSUtility.Common;
 using GalroBex.Attribute;
-using VeldeZa.Common;
 using VeldeZa.Tools;
-using VeldeZa.Devices;
-using VeldeZa.Devices.Addresses;
-using GalroBex.Interface;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Drawing;
-using BELVATIXIconLibrary;
+using DGUSIconLibrary;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -228,7 +224,7 @@ namespace GalroBex.Widgets
             LogDbg("LoadGtf", $"开始加载 gtfId={gtfId} fontId={fontId}");
 
             // 1. 通过图标库拿路径
-            string gtfPath = BELVATIXIconLibrary.IconLibrary.GetFontFilePathById(gtfId, "GTF");
+            string gtfPath = DGUSIconLibrary.IconLibrary.GetFontFilePathById(gtfId, "GTF");
             LogDbg("LoadGtf", "IconLibrary 返回路径: " + (gtfPath ?? "<null>"));
 
             if (string.IsNullOrEmpty(gtfPath) || !File.Exists(gtfPath))

@@ -1,6 +1,6 @@
 using VeldeZa.Tools;
-using BELVATIXUtility.Common;
-using BELVATIXUtility.Tools;
+using DGUSUtility.Common;
+using DGUSUtility.Tools;
 using GalroBex.Attribute;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -456,7 +456,7 @@ namespace GalroBex.Widgets
             // 确保有字体路径
             if (string.IsNullOrEmpty(fontPath) || !System.IO.File.Exists(fontPath))
             {
-                fontPath = BELVATIXIconLibrary.IconLibrary.GetFontFilePathById(Attr.Extends.Font_ID);
+                fontPath = DGUSIconLibrary.IconLibrary.GetFontFilePathById(Attr.Extends.Font_ID);
             }
 
             // 重新初始化数据矩阵（运行模式下从地址读取数据）

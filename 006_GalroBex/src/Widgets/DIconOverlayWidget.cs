@@ -11,7 +11,6 @@ using GalroBex.Attribute;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OpenCvSharp;
-using VeldeZa.Log;
 using Rect = System.Windows.Rect;
 using Point = System.Windows.Point;
 

@@ -1,10 +1,8 @@
-using VeldeZa.Framework;
 using VeldeZa.Tools;
 using DGUSIconLibrary;
 using DGUSUtility.Common;
 using DGUSUtility.Tools;
 using GalroBex.Attribute;
-using GalroBex.Source;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -119,32 +117,32 @@ namespace GalroBex.Widgets
 		/// </summary>
 		public void OnKeyboardInputEvent(object sender, KeyboardInputEventArgs e)
 		{
-			if (e.Command == (UInt64)KeyboardInputEventArgs.EventType.InputCancelResult)// 取消
+			if (e.Command == (int)KeyboardInputEventArgs.EventType.InputCancelResult)// 取消
 			{
 				KeyboardInputController.GetInstance().Handlers -= OnKeyboardInputEvent;
 
 				if (this.Attr.Extends.KB_Source == 2)
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideBMPKeyboard, this.Attr.Extends.PIC_KB.ToString());
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideBMPKeyboard, this.Attr.Extends.PIC_KB.ToString());
 				}
 				else if (this.Attr.Extends.KB_Source == 1)
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideIconKeyboard, this.Attr.Extends.PIC_KB.ToString());
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideIconKeyboard, this.Attr.Extends.PIC_KB.ToString());
 				}
 				else
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideIconKeyboard, "-1");
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideIconKeyboard, "-1");
 				}
 
 				KeyboardInputController.GetInstance().Reset();
 			}
-			else if (e.Command == (UInt64)KeyboardInputEventArgs.EventType.InputSuccessResult)// 结果
+			else if (e.Command == (int)KeyboardInputEventArgs.EventType.InputSuccessResult)// 结果
 			{
 				KeyboardInputController.GetInstance().Handlers -= OnKeyboardInputEvent;
 
 				if (this.Attr.Extends.KB_Source == 2)
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideBMPKeyboard, this.Attr.Extends.PIC_KB.ToString());
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideBMPKeyboard, this.Attr.Extends.PIC_KB.ToString());
 
 					// 获取键盘输入的值
 					string inputValue = KeyboardInputController.GetInstance().GetString();
@@ -158,7 +156,7 @@ namespace GalroBex.Widgets
 				}
 				else if (this.Attr.Extends.KB_Source == 1)
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideIconKeyboard, this.Attr.Extends.PIC_KB.ToString());
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideIconKeyboard, this.Attr.Extends.PIC_KB.ToString());
 
 					// 获取键盘输入的值
 					string inputValue = KeyboardInputController.GetInstance().GetString();
@@ -167,7 +165,7 @@ namespace GalroBex.Widgets
 				}
 				else
 				{
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_HideIconKeyboard, "-1");
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_HideIconKeyboard, "-1");
 
 					// 获取键盘输入的值
 					string inputValue = KeyboardInputController.GetInstance().GetString();
@@ -177,7 +175,7 @@ namespace GalroBex.Widgets
 
 				KeyboardInputController.GetInstance().Reset();
 			}
-			else if (e.Command == (UInt64)KeyboardInputEventArgs.EventType.InputRefreshResult)// 刷新
+			else if (e.Command == (int)KeyboardInputEventArgs.EventType.InputRefreshResult)// 刷新
 			{
 				this.InvalidateVisual();
 			}
@@ -221,7 +219,7 @@ namespace GalroBex.Widgets
 					ushort X = (ushort)Math.Round(this.Attr.Extends.KB_DisplayX * (double)GlobalParameters.GetIntParam(GlobalParamType.GlobalParamType_HORIZENTAL, 0));
 					ushort Y = (ushort)Math.Round(this.Attr.Extends.KB_DisplayY * (double)GlobalParameters.GetIntParam(GlobalParamType.GlobalParamType_VERTICAL, 0));
 					string parameter = string.Format("{0}:{1}:{2}", this.Attr.Extends.PIC_KB, X, Y);
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_ShowBMPKeyboard, parameter);
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_ShowBMPKeyboard, parameter);
 				}
 			}
 			else if (this.Attr.Extends.KB_Source == 1)// Icon
@@ -244,7 +242,7 @@ namespace GalroBex.Widgets
 					// Icon keyboard parameter string:
 					// "pic:dispX:dispY:areaXS:areaYS:areaXE:areaYE", all in pixels.
 					string parameter = string.Format("{0}:{1}:{2}:{3}:{4}:{5}:{6}", this.Attr.Extends.PIC_KB, X_display, Y_display, X_scan1, Y_scan1, X_scan2, Y_scan2);
-					this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_ShowIconKeyboard, parameter);
+					this.NotifyHandler((int)DWidgetHandlerType.HandlerType_ShowIconKeyboard, parameter);
 				}
 			}
 			else
@@ -264,7 +262,7 @@ namespace GalroBex.Widgets
 				ushort Y_dispaly = 0;
 
 				string parameter = string.Format("{0}:{1}:{2}:{3}:{4}:{5}:{6}", -1, X_display, Y_dispaly, X_scan1, Y_scan1, X_scan2, Y_scan2);
-				this.NotifyHandler((uint)DWidgetHandlerType.HandlerType_ShowIconKeyboard, parameter);
+				this.NotifyHandler((int)DWidgetHandlerType.HandlerType_ShowIconKeyboard, parameter);
 			}
 		}
 

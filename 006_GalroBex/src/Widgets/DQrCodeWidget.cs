@@ -95,8 +95,8 @@ namespace GalroBex.Widgets
 
 
                 // Generate QR code data in BMP format
-                int backColor = Utility.Rgb565To888(Attr.Extends.Color0 & 0xFFFFFF); // Background color, e.g., 0xFFFFFF for white
-                int frontColor = Utility.Rgb565To888(Attr.Extends.Color1 & 0xFFFFFF); // Foreground color, e.g., 0x000000 for black
+                int backColor = Utility.Rgb565To888((int)(Attr.Extends.Color0 & 0xFFFFFF)); // Background color, e.g., 0xFFFFFF for white
+                int frontColor = Utility.Rgb565To888((int)(Attr.Extends.Color1 & 0xFFFFFF)); // Foreground color, e.g., 0x000000 for black
                 // With Display_Mode 0 the configured colours are ignored, giving black on white
                 // both here and in the mode byte written by Generate.
                 if (Attr.Extends.Display_Mode == 0)

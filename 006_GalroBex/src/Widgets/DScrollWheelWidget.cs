@@ -1,8 +1,6 @@
-using VeldeZa.DGUSDevice;
 using VeldeZa.Tools;
 using DGUSUtility.Common;
 using DGUSUtility.Tools;
-using GalroBex.Template;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,5 +1,4 @@
 using VeldeZa.Tools;
-using GalroBex.Template;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System;
@@ -7,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using DGUSUtility.Common;
-using VeldeZa.DGUSDevice;
 using DGUSUtility.Tools;
 
 namespace GalroBex.Widgets

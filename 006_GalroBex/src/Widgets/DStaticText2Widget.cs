@@ -374,7 +374,7 @@ namespace GalroBex.Widgets
             if (Attr.Extends.IsMultilingual == 1)
             {
                 // 调用多语言ICL构建器
-                buildTools.MultiLangIconCache.AddGroupFile(textFrames, stateCount, totalLanguages, ref frameStart);
+                buildTools.MultiLangIconCache.AddGroupFile(textFrames, stateCount, totalLanguages, out frameStart);
             }
             else
             {

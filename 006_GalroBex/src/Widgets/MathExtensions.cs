@@ -8,7 +8,7 @@ namespace GalroBex.Widgets
         /// Steps current toward target by at most maxDelta and lands exactly on target once within
         /// reach, so it never overshoots.
         /// </summary>
-        public static double MoveTowards(double current, double target, double maxDelta)
+        public static double MoveTowards(this double current, double target, double maxDelta)
         {
             if (Math.Abs(target - current) <= maxDelta)
                 return target;

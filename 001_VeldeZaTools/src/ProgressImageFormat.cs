@@ -1,0 +1,14 @@
+namespace VeldeZa.Tools
+{
+    /// <summary>
+    /// Encoding of a generated image.
+    /// </summary>
+    public enum ProgressImageFormat
+    {
+        PNG,
+        JPEG,
+        BMP,
+        GIF,
+        TIFF
+    }
+}
