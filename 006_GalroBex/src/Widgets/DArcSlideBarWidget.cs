@@ -471,12 +471,12 @@ namespace GalroBex.Widgets
 
             UInt16 iconBeginId = (UInt16)beginIconId;
             ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 8, iconBeginId);
-            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 8, mask: 0xFFFF, iconId: iconBeginId));
+            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 8, mask: 0xFFFF, originalId: iconBeginId));
 
             // The last icon id is inclusive; for example 10 frames starting at id 40 end at id 49.
             UInt16 iconEndId = (UInt16)(beginIconId + imageDatas.Count - 1);
             ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 10, iconEndId);
-            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 10, mask: 0xFFFF, iconId: iconEndId));
+            displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 10, mask: 0xFFFF, originalId: iconEndId));
 
             ByteArrayHelper.WriteByte(ref displayVariable.Description, 12, (byte)fileId);
             displayVariable.FileIdRecords.Add(new FileIdRecord(FileIdType.ICL, 12, 0xFF, fileId));
