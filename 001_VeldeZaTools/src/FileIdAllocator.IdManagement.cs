@@ -121,7 +121,7 @@ namespace VeldeZa.Tools
         /// <summary>
         /// 设置 图标ICL文件ID。
         /// 1. 正常情况下，ICL文件ID分配策略的设计是在图标显示文件和其他字体文件，ID分配完成后，一起决定，以便最大限度的优化系统性能。
-        /// 2. 但考略到DWIN_SET下面的ICON文件需要先分配ID，所以IconICL文件ID的固定ID的方式，方便先设置并分配固定的ID。
+        /// 2. 但考略到FENTAVIO_SET下面的ICON文件需要先分配ID，所以IconICL文件ID的固定ID的方式，方便先设置并分配固定的ID。
         /// </summary>
         /// <param name="filePath"></param>
         public void SetIconIclFile(string filePath)
@@ -494,7 +494,7 @@ namespace VeldeZa.Tools
                     FileInfo file = new FileInfo(info.FilePath);
                     // 正则表达式替换
                     string newFileName = Regex.Replace(Path.GetFileName(info.FilePath), @"^\d+", $"{info.AllocatedId}");
-                    string destinationFile = Path.Combine(GlobalParameters.GetParam(GlobalParamType.excuteFileDir) + @"\DWIN_SET\", newFileName);
+                    string destinationFile = Path.Combine(GlobalParameters.GetParam(GlobalParamType.excuteFileDir) + @"\FENTAVIO_SET\", newFileName);
                     info.NewPath = destinationFile;
                     file.CopyTo(destinationFile, true);
 
@@ -653,7 +653,7 @@ namespace VeldeZa.Tools
                 string newFileName = Path.GetFileName(info.FilePath);
                 // 使用分配的ID加原扩展名作为文件名
                 newFileName = $"{info.AllocatedId}{Path.GetExtension(info.FilePath)}";
-                string destinationFile = Path.Combine(GlobalParameters.GetParam(GlobalParamType.excuteFileDir) + @"\DWIN_SET\", newFileName);
+                string destinationFile = Path.Combine(GlobalParameters.GetParam(GlobalParamType.excuteFileDir) + @"\FENTAVIO_SET\", newFileName);
                 info.NewPath = destinationFile;
                 file.CopyTo(destinationFile, true);
 
@@ -678,7 +678,7 @@ namespace VeldeZa.Tools
         /// </summary>
         public void RenameUnusedFile()
         {
-            // 未分配的文件，设计成不拷贝到DWIN_SET文件夹。
+            // 未分配的文件，设计成不拷贝到FENTAVIO_SET文件夹。
             // 只在原始目录重命名
 
             foreach (var pair in UICKeyboardIdMap)

@@ -227,7 +227,8 @@ namespace VeldeZa.Tools
                 // JPEG头长度
                 writer.WriteUInt16(font.JpegHeaderLength);
 
-                // FF FF FF 固定收尾
+                // FF FF FF FF 固定收尾: the glyph boxes start at byte 16 of the block.
+                writer.Write((byte)0xFF);
                 writer.Write((byte)0xFF);
                 writer.Write((byte)0xFF);
                 writer.Write((byte)0xFF);

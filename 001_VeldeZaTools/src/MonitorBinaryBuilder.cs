@@ -13,7 +13,7 @@ namespace VeldeZa.Tools
     /// copies its database blocks into the variable-init image.
     ///
     /// MonitorConfig.bin is eight 2048-byte blocks, database index 0 first. Block i is copied
-    /// unchanged to address 0x18700 + i × 0x800 of the image.
+    /// unchanged to byte offset 0x18700 + i × 0x800 of the image.
     ///
     /// Block layout (big-endian, the unused rest of the block is zero):
     /// [0-1]   number of rules (WORD)
@@ -42,9 +42,10 @@ namespace VeldeZa.Tools
         private const int DatabaseBlockSize = 2048;
 
         /// <summary>
-        /// Address of database 0's block in the configuration area of the image, the first round
-        /// address after the 32-byte PLC mapping block at 0x18680. As with the other blocks of
-        /// that area, the address advances by the size of a block in bytes.
+        /// Byte offset of database 0's block in the configuration area of the image, the first
+        /// round offset after the 32-byte PLC mapping block at 0x18680. As with the other blocks of
+        /// that area, the offset advances by the size of a block in bytes; the image is written by
+        /// word address, half the byte offset.
         /// </summary>
         private const int VariableInitBaseAddress = 0x18700;
 
@@ -140,7 +141,7 @@ namespace VeldeZa.Tools
             byte[] block = new byte[DatabaseBlockSize];
             Array.Copy(Data, databaseId * DatabaseBlockSize, block, 0, DatabaseBlockSize);
 
-            builder.WriteArray(VariableInitBaseAddress + databaseId * DatabaseBlockSize, ref block);
+            builder.WriteArray((VariableInitBaseAddress + databaseId * DatabaseBlockSize) / 2, ref block);
             return 0;
         }
 

@@ -18,9 +18,9 @@ namespace VeldeZa.Tools
         private const int ControllerCount = 4;
 
         /// <summary>
-        /// Address of the first controller's slot, directly after the eight monitor database blocks
-        /// (0x18700 + 8 × 0x800). As with the other blocks of that area, the address advances by
-        /// the size of a slot in bytes.
+        /// Byte offset of the first controller's slot, directly after the eight monitor database
+        /// blocks (0x18700 + 8 × 0x800). As with the other blocks of that area, the offset advances
+        /// by the size of a slot in bytes; the image is written by word address, half the offset.
         /// </summary>
         private const int VariableInitBaseAddress = 0x1C700;
 
@@ -85,7 +85,7 @@ namespace VeldeZa.Tools
                 offset += InstructionSize;
             }
 
-            builder.WriteArray(VariableInitBaseAddress + slotIndex * SlotSize, ref slot);
+            builder.WriteArray((VariableInitBaseAddress + slotIndex * SlotSize) / 2, ref slot);
             Logger.Debug($"Serial port {controllerId} operation settings: {config.Settings.Count} instructions written at 0x{VariableInitBaseAddress + slotIndex * SlotSize:X5}.");
             return 0;
         }

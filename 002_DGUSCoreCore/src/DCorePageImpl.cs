@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using VeldeZa.Misc;
 using VeldeZa.Tools;
 using DGUSUtility.Common;
 using DGUSUtility.Json;

@@ -7,10 +7,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows;
-using VeldeZa.BaseObject.Page;
-using VeldeZa.DataProcessing;
 using VeldeZa.Tools;
-using VeldeZa.Tools.Communication;
 using DGUSUtility.Common;
 using GalroBex.Widgets;
 

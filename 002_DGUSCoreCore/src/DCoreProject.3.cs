@@ -5,12 +5,9 @@ using System.Text.RegularExpressions;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using VeldeZa.DXML;
 using VeldeZa.Tools;
-using VeldeZa.ConstInfo;
 using GalroBex.Widgets;
 using GalroBex.Attribute;
-using DGUSUtility.DataModel;
 using DGUSUtility.Common;
 using DGUSUtility.Json;
 
@@ -86,8 +83,8 @@ namespace DGUSCore.Core
                 }
             }
 
-            // 创建DWIN_SET文件夹
-            string setPath = ProjectDir + @"\DWIN_SET";
+            // 创建FENTAVIO_SET文件夹
+            string setPath = ProjectDir + @"\FENTAVIO_SET";
             if (!Directory.Exists(setPath))
             {
                 Logger.Debug(@"Create FENTAVIO_SET directory.");
@@ -119,7 +116,7 @@ namespace DGUSCore.Core
                 TouchConfigBuilder = new TouchConfigFileBuilder(),
                 DisplayVariableBuilder = new DisplayVariableFileBuilder(),
                 VariableInitBuilder = new VariableInitFileBuilder(),
-                IdAllocator = new FileIdAllocator(stackSize: 512, systemConfig: sysCfg),
+                IdAllocator = new FileIdAllocator(flashSize: 512, config: sysCfg),
                 AddrAllocator = new AddressAllocator(),
                 MultiLangIconCache = new MultiLanguageIconCache(),
                 MultiLanguageConfig = new MultiLanguageConfig()
@@ -375,7 +372,7 @@ namespace DGUSCore.Core
                     }
                 }
                 
-                string mergedIclFile = ProjectDir + @"\DWIN_SET\" + sysCfg.BackgroundIclId.ToString() + @"_" + sysCfg.MergedIclFileName + @".icl";
+                string mergedIclFile = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.BackgroundIclId.ToString() + @"_" + sysCfg.MergedIclFileName + @".icl";
                 mergedIclBuilder.Save(mergedIclFile);
                 
                 // 设置DisplayVariableBuilder的合并模式配置
@@ -401,31 +398,31 @@ namespace DGUSCore.Core
                     MergeIclFiles = false
                 });
                 
-                string fileBkg = ProjectDir + @"\DWIN_SET\" + sysCfg.BackgroundIclId.ToString() + @"_" + sysCfg.BackgroundIclFileName + @".icl";
+                string fileBkg = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.BackgroundIclId.ToString() + @"_" + sysCfg.BackgroundIclFileName + @".icl";
                 buildTools.BkgroundICLBuilder.Save(fileBkg);
                 buildTools.IdAllocator.SetPageIclFile(fileBkg);
 
-                string fileIcon = ProjectDir + @"\DWIN_SET\" + sysCfg.IconIclId.ToString() + @"_" + sysCfg.IconIclFileName + @".icl";
+                string fileIcon = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.IconIclId.ToString() + @"_" + sysCfg.IconIclFileName + @".icl";
                 buildTools.IconICLBuilder.Save(fileIcon);
                 buildTools.IdAllocator.SetIconIclFile(fileIcon);
             }
 
             // 生成特殊配置文件
             // 触控配置文件
-            string fileTPD = ProjectDir + @"\DWIN_SET\" + sysCfg.TouchConfigBinId.ToString() + TOUCH_CONFIG_BIN;
+            string fileTPD = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.TouchConfigBinId.ToString() + TOUCH_CONFIG_BIN;
             // File IDs must be reset from the allocator before saving, so the touch file refers to
             // the final IDs rather than provisional ones.
             buildTools.TouchConfigBuilder.ResetFileId(buildTools.IdAllocator);          // 重置FileID
             buildTools.TouchConfigBuilder.Save(fileTPD);
             
             // 显示变量文件
-            string fileDVA = ProjectDir + @"\DWIN_SET\" + sysCfg.DisplayVariableBinId.ToString() + DISPLAY_VARIABLE_BIN;
+            string fileDVA = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.DisplayVariableBinId.ToString() + DISPLAY_VARIABLE_BIN;
             // The display-variable file must also pick up the final file IDs before it is saved.
             buildTools.DisplayVariableBuilder.ResetFileId(buildTools.IdAllocator);      // 重置FileID
             buildTools.DisplayVariableBuilder.Save(fileDVA);
 
             // 变量设置文件
-            string fileVAR = ProjectDir + @"\DWIN_SET\" + sysCfg.VariableInitBinId.ToString() + VARIABLE_INIT_BIN;
+            string fileVAR = ProjectDir + @"\FENTAVIO_SET\" + sysCfg.VariableInitBinId.ToString() + VARIABLE_INIT_BIN;
             // The variable-init file is saved only after all fixed-offset blocks, special
             // instructions and multi-language data have been written into it. Anything written to
             // VariableInitBuilder after this point is lost.
@@ -738,10 +735,10 @@ namespace DGUSCore.Core
                         byte[] serialPortSettingData = new byte[actualCopySize];
                         Array.Copy(serialPortData, source_offset, serialPortSettingData, 0, actualCopySize);
                         
-                        // The serial-port settings block is placed at a fixed variable offset,
-                        // 0x18000 (98304).
+                        // The serial-port settings block is placed at a fixed byte offset of the
+                        // image, 0x18000 (98304); the image is written by word address, half of it.
                         int targetOffset = 98304; // 0x18000
-                        buildTools.VariableInitBuilder.WriteArray(targetOffset, ref serialPortSettingData);
+                        buildTools.VariableInitBuilder.WriteArray(targetOffset / 2, ref serialPortSettingData);
                     }
                 }
                 catch (Exception ex)
@@ -788,7 +785,7 @@ namespace DGUSCore.Core
                         // 128-byte serial-port block at 0x18000, so the two regions must not
                         // overlap.
                         int targetOffset = 98432; // 0x18080
-                        buildTools.VariableInitBuilder.WriteArray(targetOffset, ref dataSamplingSettingData);
+                        buildTools.VariableInitBuilder.WriteArray(targetOffset / 2, ref dataSamplingSettingData);
                     }
                 }
                 catch (Exception ex)
@@ -955,7 +952,7 @@ namespace DGUSCore.Core
                         // as 98304 + 1536 + 128 = 99968, which is 0x18680. Moving either earlier
                         // block means updating this number.
                         int targetOffset = 99968; // 0x18680 (98304 + 1536 = 99840 + 128 = 99968)
-                        buildTools.VariableInitBuilder.WriteArray(targetOffset, ref plcMappingSettingData);
+                        buildTools.VariableInitBuilder.WriteArray(targetOffset / 2, ref plcMappingSettingData);
                     }
                 }
                 catch (Exception ex)

@@ -180,7 +180,7 @@ namespace DGUSCore.Core
                 }
                 
                 // 保存动画ICL文件
-                string outputPath = Path.Combine(ProjectDir + "\\DWIN_SET", "16_anim.icl");
+                string outputPath = Path.Combine(ProjectDir + "\\FENTAVIO_SET", "16_anim.icl");
                 clFile.Save(outputPath);
                 
                 // 设置动画ICL文件路径到构建工具，以便FileBuildTools能正确处理
@@ -562,7 +562,7 @@ namespace DGUSCore.Core
             catch (Exception e) { Logger.Debug(string.Format("Exception: {0}", e.Message)); return -1; }
             // The full page id names the file, while the allocator is given only id % 1000.
             // Example: page 2003 is saved as 2003.UIC and registered as 3.
-            string savePath = ProjectDir + "\\DWIN_SET\\" + keyboardInfo.Id.ToString() + ".UIC";
+            string savePath = ProjectDir + "\\FENTAVIO_SET\\" + keyboardInfo.Id.ToString() + ".UIC";
             builder.Save(savePath);
             buildTools.IdAllocator.AddUICKeyboardOriginalId(keyboardInfo.Id % 1000, savePath);
             Logger.Debug(string.Format("Compile UIC keyboard{0} end.", (keyboardInfo.Id % 1000).ToString("D3")));
@@ -613,7 +613,7 @@ namespace DGUSCore.Core
             catch (Exception e) { Logger.Debug(string.Format("Exception: {0}", e.Message)); return -1; }
             // Same naming as the keyboard: the full id goes into the file name and id % 1000 goes
             // to the allocator.
-            string savePath = ProjectDir + "\\DWIN_SET\\" + pageInfo.Id.ToString() + ".UIC";
+            string savePath = ProjectDir + "\\FENTAVIO_SET\\" + pageInfo.Id.ToString() + ".UIC";
             builder.Save(savePath);
             buildTools.IdAllocator.AddUICFontOriginalId(pageInfo.Id % 1000, savePath);
             Logger.Debug(string.Format("Compile UIC font{0} end.", (pageInfo.Id % 1000).ToString("D3")));

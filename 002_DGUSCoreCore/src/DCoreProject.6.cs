@@ -1,6 +1,4 @@
 using VeldeZa.Tools;
-using DGUSCore.Components;
-using DGUSCore.DataSampling;
 using DGUSUtility.Common;
 using DGUSUtility.Json;
 using DGUSUtility.Tools;

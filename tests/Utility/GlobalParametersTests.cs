@@ -3,6 +3,7 @@ using Xunit;
 
 namespace DGUS.Tests.Utility
 {
+    [Collection("GlobalParameters")]
     public class GlobalParametersTests
     {
         [Fact]

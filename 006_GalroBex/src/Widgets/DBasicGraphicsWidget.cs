@@ -420,10 +420,10 @@ namespace GalroBex.Widgets {
       string projectPath = GlobalParameters.GetParam(GlobalParamType.Current_Project_Path, "");
       if (string.IsNullOrEmpty(projectPath)) return;
 
-      string dwinSetPath = System.IO.Path.Combine(projectPath, "DWIN_SET");
+      string dwinSetPath = System.IO.Path.Combine(projectPath, "FENTAVIO_SET");
       if (!System.IO.Directory.Exists(dwinSetPath)) return;
 
-      // The library is looked up as "<id>_*.icl" in the project's DWIN_SET folder. Only the first
+      // The library is looked up as "<id>_*.icl" in the project's FENTAVIO_SET folder. Only the first
       // match is used.
       string pattern = $"{picid}_*.icl";
       var iclFiles = System.IO.Directory.GetFiles(dwinSetPath, pattern);

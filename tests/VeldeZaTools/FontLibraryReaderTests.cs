@@ -1,0 +1,38 @@
+using System.IO;
+using VeldeZa.Tools;
+using Xunit;
+
+namespace DGUS.Tests.VeldeZaTools
+{
+    public class FontLibraryReaderTests
+    {
+        [Fact]
+        public void AsciiAndGb2312FontsIndexGlyphsByCharacterCode()
+        {
+            using (var dir = new TempDir())
+            {
+                // ASCII font, 8x16 from its name: glyph 'A' (65) at 65 * 16, first row 1000 0001.
+                byte[] ascii = new byte[256 * 16];
+                ascii[65 * 16] = 0x81;
+                string asciiPath = dir.File("name_1_1_8_16_ASCII.bin");
+                File.WriteAllBytes(asciiPath, ascii);
+
+                var a = FontLibraryReader.ReadGlyphs("AAB", asciiPath)['A'];
+                Assert.Equal(16, a.GetLength(0));
+                Assert.Equal(8, a.GetLength(1));
+                Assert.True(a[0, 0] && a[0, 7] && !a[0, 1] && !a[1, 0]);
+
+                // GB2312 font, 16x16 asked for: '啊' is B0A1, glyph (0xB0 - 0xA1) * 94 = 1410.
+                byte[] hzk = new byte[1411 * 32];
+                hzk[1410 * 32 + 31] = 0x01;
+                string hzkPath = dir.File("1_Song.HZK");
+                File.WriteAllBytes(hzkPath, hzk);
+
+                var glyphs = FontLibraryReader.ReadGlyphs("啊A", hzkPath, 16, 16);
+                Assert.Equal(new[] { '啊' }, glyphs.Keys);
+                Assert.True(glyphs['啊'][15, 15]);
+                Assert.False(glyphs['啊'][15, 14]);
+            }
+        }
+    }
+}
