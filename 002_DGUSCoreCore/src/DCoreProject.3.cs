@@ -162,9 +162,9 @@ namespace DGUSCore.Core
             }
 
             List<DWidget> allDWidgets = new List<DWidget>();
-            // Virtual widgets from the monitor configuration are placed after the sorted page
-            // widgets, so they receive addresses after all real widgets.
-            allDWidgets = GroupAndSortWidgets(PageWidgetInfos).Concat(virtualWidgets).ToList();
+            // AllocateAddresses adds the virtual widgets from the monitor configuration itself,
+            // after the sorted page widgets.
+            allDWidgets = GroupAndSortWidgets(PageWidgetInfos).ToList();
             // Addresses must be assigned before the widgets are saved back and before the address
             // header is generated. Both of those steps read the assigned addresses.
             AllocateAddresses(allDWidgets, buildTools.AddrAllocator);

@@ -393,6 +393,7 @@ namespace DGUSCore.Core
         private int CompilePage(DPageInfo pageInfo, FileBuildTools buildTools, string specifyUrl = null)
         {
             Logger.Debug(string.Format("Compile page{0} start.", pageInfo.Id.ToString("D3")));
+            _compilingPageId = pageInfo.Id;
             string url = GetPageUrlById(pageInfo.Id);
             if (specifyUrl != null)
             {
