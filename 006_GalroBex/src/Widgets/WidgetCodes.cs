@@ -38,20 +38,26 @@ namespace GalroBex.Widgets
     }
 
     /// <summary>
-    /// The cmd of DWidget.NotifyHandler, the codes of DWidgetCommand: an icon (UIC) keyboard is
-    /// opened and closed as a keyboard, a bitmap keyboard as a popup page.
+    /// The cmd of DWidget.NotifyHandler, the codes of DWidgetCommand: a bitmap keyboard
+    /// ("page:x:y") is a compiled UIC keyboard, an icon keyboard ("page:x:y:x1:y1:x2:y2") a popup
+    /// cut from a page.
     /// </summary>
     public enum DWidgetHandlerType
     {
-        HandlerType_ShowIconKeyboard = (int)DWidgetCommand.OpenUICKeyboard,
-        HandlerType_HideIconKeyboard = (int)DWidgetCommand.CloseUICKeyboard,
-        HandlerType_ShowBMPKeyboard = (int)DWidgetCommand.OpenDialog,
-        HandlerType_HideBMPKeyboard = (int)DWidgetCommand.CloseDialog,
+        HandlerType_ShowBMPKeyboard = (int)DWidgetCommand.OpenUICKeyboard,
+        HandlerType_HideBMPKeyboard = (int)DWidgetCommand.CloseUICKeyboard,
+        HandlerType_ShowIconKeyboard = (int)DWidgetCommand.OpenDialog,
+        HandlerType_HideIconKeyboard = (int)DWidgetCommand.CloseDialog,
     }
 
+    /// <summary>
+    /// A keyboard-show command that DWidget.NotifyHandler drops while input runs. It is none of
+    /// the DWidgetCommand codes: the KeyboardEntry widget starts input before it sends its own
+    /// show command, which must still get through.
+    /// </summary>
     public enum EventCommand
     {
-        CMD_KEYBOARD_SHOW = (int)DWidgetCommand.OpenUICKeyboard,
+        CMD_KEYBOARD_SHOW,
     }
 
     /// <summary>
