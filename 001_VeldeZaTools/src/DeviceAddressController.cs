@@ -5,7 +5,7 @@ namespace VeldeZa.Tools
 {
     public class DeviceAddressController
     {
-        private byte[] Data;
+        protected byte[] Data;
 
         public event EventHandler<DeviceAddressEventArgs> Handlers;
         protected void NotifyHandler(int address, int length)
