@@ -77,7 +77,7 @@ namespace VeldeZa.Tools
                         continue;
                     }
 
-                    UpdateIdInDescription(info, record, allocatedId);
+                    UpdateIdInDescription(ref info.Description, record, allocatedId);
                 }
 
                 // 处理合并ICL模式下的IconIdRecord
@@ -122,7 +122,7 @@ namespace VeldeZa.Tools
                 if (record.Type == FileIdType.IconFile && record.OriginalId == _iclMergeConfig.IconIclId)
                 {
                     int newId = _iclMergeConfig.BackgroundIclId;
-                    UpdateIdInDescription(info, record, newId);
+                    UpdateIdInDescription(ref info.Description, record, newId);
                     // OriginalId is overwritten so that a later check against IconIclId no longer
                     // matches this record.
                     record.OriginalId = newId;
@@ -134,7 +134,7 @@ namespace VeldeZa.Tools
         /// The mask picks the field width: 0xFF one byte, 0xFFFF two bytes, 0x7F the low seven bits
         /// of one byte. Other masks leave the description untouched.
         /// </summary>
-        private void UpdateIdInDescription(DisplayVariableInfo info, FileIdRecord record, int newId)
+        internal static void UpdateIdInDescription(ref byte[] description, FileIdRecord record, int newId)
         {
             if (record.Mask == 0xFF)
             {
@@ -142,11 +142,11 @@ namespace VeldeZa.Tools
                 {
                     newId = 255;
                 }
-                ByteArrayHelper.WriteByte(ref info.Description, record.Offset, (byte)newId);
+                ByteArrayHelper.WriteByte(ref description, record.Offset, (byte)newId);
             }
             else if (record.Mask == 0xFFFF)
             {
-                ByteArrayHelper.WriteUInt16(ref info.Description, record.Offset, (ushort)newId);
+                ByteArrayHelper.WriteUInt16(ref description, record.Offset, (ushort)newId);
             }
             else if (record.Mask == 0x7F)
             {
@@ -154,11 +154,11 @@ namespace VeldeZa.Tools
                 {
                     newId = 127;
                 }
-                byte originalByte = ByteArrayHelper.ReadByte(ref info.Description, record.Offset);
+                byte originalByte = ByteArrayHelper.ReadByte(ref description, record.Offset);
                 // Keeps the top bit of the existing byte. For example, 0x85 with a new id of 3
                 // becomes 0x83.
                 byte newByte = (byte)((originalByte & 0x80) | (newId & 0x7F));
-                ByteArrayHelper.WriteByte(ref info.Description, record.Offset, newByte);
+                ByteArrayHelper.WriteByte(ref description, record.Offset, newByte);
             }
         }
 

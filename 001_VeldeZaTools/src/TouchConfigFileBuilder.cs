@@ -40,38 +40,8 @@ namespace VeldeZa.Tools
                         continue;
                     }
 
-                    UpdateIdInFunction(command, record, allocatedId);
+                    DisplayVariableFileBuilder.UpdateIdInDescription(ref command.TPFun, record, allocatedId);
                 }
-            }
-        }
-
-        /// <summary>
-        /// The mask picks the field width, as in DisplayVariableFileBuilder: 0xFF one byte, 0xFFFF
-        /// two bytes, 0x7F the low seven bits of one byte. Other masks leave TPFun untouched.
-        /// </summary>
-        private void UpdateIdInFunction(TouchCommand command, FileIdRecord record, int newId)
-        {
-            if (record.Mask == 0xFF)
-            {
-                if (newId > 255)
-                {
-                    newId = 255;
-                }
-                ByteArrayHelper.WriteByte(ref command.TPFun, record.Offset, (byte)newId);
-            }
-            else if (record.Mask == 0xFFFF)
-            {
-                ByteArrayHelper.WriteUInt16(ref command.TPFun, record.Offset, (ushort)newId);
-            }
-            else if (record.Mask == 0x7F)
-            {
-                if (newId > 127)
-                {
-                    newId = 127;
-                }
-                byte originalByte = ByteArrayHelper.ReadByte(ref command.TPFun, record.Offset);
-                byte newByte = (byte)((originalByte & 0x80) | (newId & 0x7F));
-                ByteArrayHelper.WriteByte(ref command.TPFun, record.Offset, newByte);
             }
         }
 
