@@ -441,10 +441,10 @@ namespace DGUSCore.Core
                 // If the JSON file contains only "null", refs is null.
                 foreach (var item in refs)
                 {
-                    // A non-zero result means the font ID could not be allocated. The compile
+                    // A negative result means the font ID could not be allocated. The compile
                     // stops and the output folder is cleared.
                     res = buildTools.IdAllocator.GetAllocatedId(FileIdType.FONT_FILE, item.Id, item.FilePath);
-                    if (res != 0)
+                    if (res < 0)
                     {
                         ClearFentavioSetDirectory();
                         return res;
