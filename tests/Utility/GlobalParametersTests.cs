@@ -25,11 +25,11 @@ namespace DGUS.Tests.Utility
         [Fact]
         public void UnsetEmptyOrNonNumericSettingGivesTheDefault()
         {
-            Assert.Equal(7, GlobalParameters.GetIntParam(GlobalParamType.ExtResX, 7));
-            Assert.Null(GlobalParameters.GetParam(GlobalParamType.DGUSIIPic));
+            Assert.Equal(7, GlobalParameters.GetIntParam(GlobalParamType.ICON_MAX_SIZE, 7));
+            Assert.Null(GlobalParameters.GetParam(GlobalParamType.ICON_MAX_SIZE));
 
-            GlobalParameters.SetParam(GlobalParamType.DataEncoding, "abc");
-            Assert.Equal(3, GlobalParameters.GetIntParam(GlobalParamType.DataEncoding, 3));
+            GlobalParameters.SetParam(GlobalParamType.DPageSwitch, "abc");
+            Assert.Equal(3, GlobalParameters.GetIntParam(GlobalParamType.DPageSwitch, 3));
 
             GlobalParameters.SetParam(GlobalParamType.CurrentPageId, "");
             Assert.Equal("x", GlobalParameters.GetParam(GlobalParamType.CurrentPageId, "x"));

@@ -16,13 +16,7 @@ namespace DGUSUtility.Common
         ChromaSubsampling,
         DPageSwitch,
         CurrentPageId,
-        DataEncoding,
-        DGUSIIPic,
-        ExtResX,
-        ExtStartY,
-        ShowTouchArea,
         ICON_MAX_SIZE,
-        BELVATIX_ICL_RATIO,
 
         // One setting under several names: each name below is the setting it is an alias of.
         // 1 in the mode flag means the project runs in the simulator, 0 that it is edited.
@@ -43,6 +37,8 @@ namespace DGUSUtility.Common
         camera_mode = RunMode,
         IS_ADDRESS_VALUE_PREVIEW = RunMode,
         BELVATIX_MODE = RunMode,
+        DataEncoding = RunMode,
+        ShowTouchArea = RunMode,
 
         ProjectPath = ProjectDir,
         Current_Project_Path = ProjectDir,
@@ -59,6 +55,7 @@ namespace DGUSUtility.Common
         ScreenDefWidthParam = ScreenWidth,
         GlobalParamType_HORIZENTAL = ScreenWidth,
         SCREENSHOT_READY_H_RES = ScreenWidth,
+        ExtResX = ScreenWidth,
 
         Screen_Height = ScreenHeight,
         LCD_Height = ScreenHeight,
@@ -66,6 +63,7 @@ namespace DGUSUtility.Common
         ScreenDefHeightParam = ScreenHeight,
         GlobalParamType_VERTICAL = ScreenHeight,
         SCREENSHOT_READY_V_RES = ScreenHeight,
+        ExtStartY = ScreenHeight,
 
         JpegQuality = IconQuality,
         JPEG_QUALITY = IconQuality,
@@ -77,6 +75,8 @@ namespace DGUSUtility.Common
         JpegDefaultQuality = IconQuality,
         jpg_save_pram = IconQuality,
         Image = IconQuality,
+        DGUSIIPic = IconQuality,
+        BELVATIX_ICL_RATIO = IconQuality,
 
         CPU_Type = CpuType,
         PlcEnabled = Plc,
