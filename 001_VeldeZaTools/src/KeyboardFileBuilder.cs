@@ -78,18 +78,14 @@ namespace VeldeZa.Tools
             return pos;
         }
 
-        public int Save(string savePath)
+        /// <summary>
+        /// ff, the value passed into the image encoding: the sum of the two bytes of the CRC of
+        /// Encrypt and ec, mod 256, so the image depends on Encrypt and on the key and icon counts.
+        /// </summary>
+        public static int GetImageXor(byte encrypt, UInt16 ec)
         {
-            if (string.IsNullOrEmpty(Image)) return -1;
-            if (TP_Area == null) return -1;
-            if (TP_Active_Positon == null) return -1;
-            if (Scan_Text_Position == null) return -1;
-
             byte[] part0 = new byte[3];
-            ByteArrayHelper.WriteByte(ref part0, 0, Encrypt);
-
-            // For example, 4 keys and 2 icons give 0x160 + 40 + 16 = 0x19E.
-            UInt16 ec = (UInt16)(0x160 + (10 * Keys.Count) + (8 * Icons.Count));
+            ByteArrayHelper.WriteByte(ref part0, 0, encrypt);
             ByteArrayHelper.WriteUInt16(ref part0, 1, ec);
 
             Crc16 crc = new Crc16();
@@ -98,12 +94,43 @@ namespace VeldeZa.Tools
                 crc.Write(part0[i]);
             }
 
-            // ff is the sum of the two CRC bytes mod 256 and is passed into the image encoding, so
-            // the image depends on Encrypt and on the key and icon counts.
             int _tmp = crc.Get();
             int cc = (_tmp >> 8);
             int dd = _tmp - cc * 256;
-            int ff = (cc + dd) % 256;
+            return (cc + dd) % 256;
+        }
+
+        /// <summary>
+        /// The CRC at 44 covers everything from 48 and must be written before the header CRC.
+        /// The header CRC at 46 reads bytes 0 to 44, which include the low byte of the first CRC.
+        /// </summary>
+        public static void WriteCrcs(ref byte[] source)
+        {
+            Crc16 crc3 = new Crc16();
+            for (int i = 48; i < source.Length; i++)
+            {
+                crc3.Write(source[i]);
+            }
+            ByteArrayHelper.WriteUInt16(ref source, 44, crc3.Get());
+
+            Crc16 crc4 = new Crc16();
+            for (int i = 0; i < 45; i++)
+            {
+                crc4.Write(source[i]);
+            }
+            ByteArrayHelper.WriteUInt16(ref source, 46, crc4.Get());
+        }
+
+        public int Save(string savePath)
+        {
+            if (string.IsNullOrEmpty(Image)) return -1;
+            if (TP_Area == null) return -1;
+            if (TP_Active_Positon == null) return -1;
+            if (Scan_Text_Position == null) return -1;
+
+            // For example, 4 keys and 2 icons give 0x160 + 40 + 16 = 0x19E.
+            UInt16 ec = (UInt16)(0x160 + (10 * Keys.Count) + (8 * Icons.Count));
+            int ff = GetImageXor(Encrypt, ec);
 
             int ret = JpegHelper.GetUICJpegInfo(Image, ff, out UInt16 width, out UInt16 height, out UInt16 headerLength, out byte[] data);
             if (ret != 0) return ret;
@@ -253,22 +280,7 @@ namespace VeldeZa.Tools
             ByteArrayHelper.WriteArray(ref source, pos, ref data);
             pos += data.Length;
 
-            // The CRC at 44 covers everything from 48 and must be written before the header CRC.
-            // The header CRC at 46 reads bytes 0 to 44, which include the low byte of the first
-            // CRC.
-            Crc16 crc3 = new Crc16();
-            for (int i = 48; i < source.Length; i++)
-            {
-                crc3.Write(source[i]);
-            }
-            ByteArrayHelper.WriteUInt16(ref source, 44, crc3.Get());
-
-            Crc16 crc4 = new Crc16();
-            for (int i = 0; i < 45; i++)
-            {
-                crc4.Write(source[i]);
-            }
-            ByteArrayHelper.WriteUInt16(ref source, 46, crc4.Get());
+            WriteCrcs(ref source);
 
             using (BinaryWriter bw = new BinaryWriter(File.Open(savePath, FileMode.Create, FileAccess.Write)))
             {

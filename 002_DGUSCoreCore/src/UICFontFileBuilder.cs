@@ -1,4 +1,5 @@
 using DGUSUtility.Tools;
+using VeldeZa.Tools;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -75,19 +76,7 @@ namespace DGUSCore.Core
         /// </summary>
         internal int GetImageXor()
         {
-            byte[] part0 = new byte[3];
-            ByteArrayHelper.WriteByte(ref part0, 0, 0);
-            ByteArrayHelper.WriteUInt16(ref part0, 1, GetImageRecordOffset());
-
-            Crc16 crc = new Crc16();
-            for (int i = 0; i < part0.Length; i++)
-            {
-                crc.Write(part0[i]);
-            }
-            int _tmp = crc.Get();
-            int cc = (_tmp >> 8);
-            int dd = _tmp - cc * 256;
-            return (cc + dd) % 256;
+            return KeyboardFileBuilder.GetImageXor(0, GetImageRecordOffset());
         }
 
         /// <summary>
@@ -141,22 +130,7 @@ namespace DGUSCore.Core
             pos += 4;
             ByteArrayHelper.WriteArray(ref source, pos, ref data);
 
-            // As in the keyboard file, the CRC at 44 is written first, and the CRC at 46 covers
-            // bytes 0 to 44, which include the low byte of the first CRC.
-            Crc16 crc3 = new Crc16();
-            for (int i = 48; i < source.Length; i++)
-            {
-                crc3.Write(source[i]);
-            }
-            ByteArrayHelper.WriteUInt16(ref source, 44, crc3.Get());
-
-            Crc16 crc4 = new Crc16();
-            for (int i = 0; i < 45; i++)
-            {
-                crc4.Write(source[i]);
-            }
-            ByteArrayHelper.WriteUInt16(ref source, 46, crc4.Get());
-
+            KeyboardFileBuilder.WriteCrcs(ref source);
             return source;
         }
     }
