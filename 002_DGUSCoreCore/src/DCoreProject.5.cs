@@ -155,6 +155,8 @@ namespace DGUSCore.Core
 
             this.ProjectInfo.Width = width;
             this.ProjectInfo.Height = height;
+            GlobalParameters.SetIntParam(GlobalParamType.ScreenWidth, ScreenWidth);
+            GlobalParameters.SetIntParam(GlobalParamType.ScreenHeight, ScreenHeight);
 
             this.SaveProject();
 

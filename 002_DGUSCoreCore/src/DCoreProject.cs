@@ -245,8 +245,8 @@ namespace DGUSCore.Core {
 
         /// <summary>
         /// Returns -100 when no project is open. Pages and Images copy failures abort with that
-        /// code, while Fonts, Configs and Language failures are ignored. When openNew is set, only
-        /// the paths switch to the copy; ProjectInfo is not reloaded.
+        /// code, while Fonts, Configs and Language failures are ignored. When openNew is set, the
+        /// paths and the project folder settings switch to the copy; ProjectInfo is not reloaded.
         /// </summary>
         public int SaveAsProject(string tarPath, bool openNew){
             int ret=-1;
@@ -287,6 +287,8 @@ namespace DGUSCore.Core {
                 // ProjectFile still holds the old path on the right-hand side, so only its file
                 // name is reused.
                 this.ProjectFile = Path.Combine(tarPath, Path.GetFileName(ProjectFile));
+                DWidgetFactory.ProjectDir = ProjectDir;
+                GlobalParameters.SetParam(GlobalParamType.ProjectDir, ProjectDir);
             }
 
             return 0;

@@ -317,18 +317,20 @@ namespace DGUSCore.Core
                 return -1;
             }
 
+            var rect = display.OpenPageByUrl(pageId, url);
+
             // 加载启动动画
             if (isFirstPage && GlobalParameters.GetIntParam(GlobalParamType.DPageSwitch, (int)DPageSwitch.Normal) == (int)DPageSwitch.WithSplashScreen)
             {
                 PlayBootAnimation(display);
             }
 
-            var rect = display.OpenPageByUrl(pageId, url);
             if (rect == (int)DCoreError.E_CORE_SUCCESSD)
             {
                 // Page ID and the clean flag change only on a successful open; a failed open keeps
                 // the previous page current.
                 Project.CurrPageId = pageId;
+                GlobalParameters.SetIntParam(GlobalParamType.CurrentPageId, pageId);
                 PageChanged = false;
                 // 启动定时器
                 if (!timer.IsEnabled && GlobalParameters.GetIntParam(GlobalParamType.DPageSwitch, (int)DPageSwitch.Normal) == (int)DPageSwitch.Normal)

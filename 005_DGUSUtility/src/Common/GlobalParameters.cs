@@ -14,7 +14,6 @@ namespace DGUSUtility.Common
         Plc,
         SkipCompression,
         ChromaSubsampling,
-        DPageSwitch,
         CurrentPageId,
         ICON_MAX_SIZE,
 
@@ -39,6 +38,7 @@ namespace DGUSUtility.Common
         BELVATIX_MODE = RunMode,
         DataEncoding = RunMode,
         ShowTouchArea = RunMode,
+        DPageSwitch = RunMode,
 
         ProjectPath = ProjectDir,
         Current_Project_Path = ProjectDir,
