@@ -72,11 +72,11 @@ namespace DGUSCore.Core
 
             // --- PLC Mode ---
 
-            // 1. Separate widgets
-            var plcWidgets = widgets.Where(w => w.Classification == DWidgetClassification.PLC).ToList();
-            // In PLC mode, widgets classified as neither PLC nor PLC_Shared receive no address
-            // here.
-            var sharedWidgets = widgets.Where(w => w.Classification == DWidgetClassification.PLC_Shared).ToList();
+            // 1. Separate widgets: those at an HMI address (VP_Located 1) get their own address;
+            // those at a PLC address (VP_Located 0), the virtual monitor widgets among them,
+            // share the PLC slots.
+            var plcWidgets = allWidgetsForAllocation.Where(w => w.VP_Located != 0).ToList();
+            var sharedWidgets = allWidgetsForAllocation.Where(w => w.VP_Located == 0).ToList();
 
             // 2. Handle PLC Widgets (exclusively assigned addresses)
             foreach (var plc in plcWidgets)
@@ -145,9 +145,9 @@ namespace DGUSCore.Core
                             ushort sp = GetWidgetSP(widget, allocator);
 
                             // 变量组件使用读VP
-                            if (widget.Classification == DWidgetClassification.Variable)
+                            if (widget.Classification == DWidgetClassification.Display)
                             {
-                                // Variable widgets display PLC data and so point at the read half.
+                                // Display widgets show PLC data and so point at the read half.
                                 // All other shared widgets point at the write half.
                                 widget.SetAddresses(currentReadVP, sp, null);
                             }

@@ -139,8 +139,6 @@ namespace DGUSCore.Core
                 return collectResult;
             }
 
-            // Monitor需要的虚拟控件合并进来
-            List<DWidget> virtualWidgets = CreateVirtualWidgetsFromMonitorConfig();
             GetPlcAddressLen();
 
             // 收集所有下拉菜单控件 - 移到地址分配之前
@@ -449,6 +447,18 @@ namespace DGUSCore.Core
                         ClearFentavioSetDirectory();
                         return res;
                     }
+                }
+            }
+
+            // UIC字体文件FileID分配: no widget record names an icon font, so each compiled UIC font
+            // is allocated here and lands as <id*8>_IconFont.UIC.
+            foreach (DPageInfo uicFont in ProjectInfo.UICFonts)
+            {
+                res = buildTools.IdAllocator.GetAllocatedId(FileIdType.UICFont, uicFont.Id % 1000, null);
+                if (res < 0)
+                {
+                    ClearFentavioSetDirectory();
+                    return res;
                 }
             }
 

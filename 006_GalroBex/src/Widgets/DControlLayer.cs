@@ -24,9 +24,6 @@ namespace GalroBex.Widgets
         /// </summary>
         Display,//显示控件
         Touch,//触摸控件
-        PLC,
-        PLC_Shared,
-        Variable,
     }
 
     //控件显示模式
