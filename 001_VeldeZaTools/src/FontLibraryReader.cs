@@ -24,9 +24,13 @@ namespace VeldeZa.Tools
     /// (hi - 0xA1) * 94 + (lo - 0xA1); single-byte characters have no glyph there.
     /// </para>
     /// <para>
-    /// Glyph size: a file name of five or more '_' parts carries the glyph width and height in
-    /// its third- and second-last parts (name_id_newId_width_height_encoding), and that size
-    /// wins. Otherwise the size asked for is used, a height of 0 meaning twice the width.
+    /// Stored glyph size: a file name of five or more '_' parts carries the glyph width and height
+    /// in its third- and second-last parts (name_id_newId_width_height_encoding). Otherwise the
+    /// file's length gives it: an ASCII font holds 256 glyphs half as wide as high, an HZK font
+    /// whole rows of 94 square glyphs, at most 94 rows (the smallest size that fits). A glyph is
+    /// scaled to the size asked for; a height of 0 keeps the stored proportions, and nothing
+    /// asked gives the stored size. When neither the name nor the length gives a size, the size
+    /// asked for is the stored one, a height of 0 meaning twice the width.
     /// </para>
     /// </summary>
     public static class FontLibraryReader
@@ -65,7 +69,7 @@ namespace VeldeZa.Tools
         /// <summary>
         /// Glyph pixels of the distinct characters of the text, indexed [row, column]; true is ink.
         /// Characters the font has no glyph for are left out, and so is every character when the
-        /// glyph size is unknown (no size in the file name and none asked for).
+        /// glyph size is unknown (none from the file name or length, and none asked for).
         /// </summary>
         public static Dictionary<char, bool[,]> ReadGlyphs(string text, string fontPath, ushort fontWidth = 0, ushort fontHeight = 0)
         {
@@ -75,15 +79,17 @@ namespace VeldeZa.Tools
                 return glyphs;
             }
 
-            GetGlyphSize(fontPath, fontWidth, fontHeight, out int width, out int height);
-            if (width <= 0 || height <= 0)
+            bool isAscii = IsAsciiFont(fontPath);
+            GetGlyphSize(fontPath, isAscii, fontWidth, fontHeight, out int storedWidth, out int storedHeight);
+            if (storedWidth <= 0 || storedHeight <= 0)
             {
                 return glyphs;
             }
 
-            bool isAscii = IsAsciiFont(fontPath);
-            int rowBytes = (width + 7) / 8;
-            int glyphBytes = rowBytes * height;
+            int width = fontWidth > 0 ? fontWidth : storedWidth;
+            int height = fontHeight > 0 ? fontHeight : width * storedHeight / storedWidth;
+            int rowBytes = (storedWidth + 7) / 8;
+            int glyphBytes = rowBytes * storedHeight;
             byte[] data = new byte[glyphBytes];
 
             using (FileStream stream = File.OpenRead(fontPath))
@@ -115,7 +121,9 @@ namespace VeldeZa.Tools
                     {
                         for (int x = 0; x < width; x++)
                         {
-                            pixels[y, x] = (data[y * rowBytes + x / 8] & (0x80 >> (x % 8))) != 0;
+                            // Nearest stored pixel, so a glyph asked at another size is scaled.
+                            int sy = y * storedHeight / height, sx = x * storedWidth / width;
+                            pixels[y, x] = (data[sy * rowBytes + sx / 8] & (0x80 >> (sx % 8))) != 0;
                         }
                     }
                     glyphs[c] = pixels;
@@ -126,10 +134,11 @@ namespace VeldeZa.Tools
         }
 
         /// <summary>
-        /// The size in the file name when it has one, else the size asked for (height 0 = twice
-        /// the width).
+        /// The size in the file name when it has one, else the size whose layout fills the file,
+        /// else the size asked for (height 0 = twice the width). For example, the 4096-byte
+        /// 0_FENTAVIO_ASC.HZK holds 256 glyphs of 8x16.
         /// </summary>
-        private static void GetGlyphSize(string fontPath, int fontWidth, int fontHeight, out int width, out int height)
+        private static void GetGlyphSize(string fontPath, bool isAscii, int fontWidth, int fontHeight, out int width, out int height)
         {
             string[] parts = Path.GetFileNameWithoutExtension(fontPath).Split('_');
             if (parts.Length >= 5
@@ -138,6 +147,18 @@ namespace VeldeZa.Tools
                 && width > 0 && height > 0)
             {
                 return;
+            }
+
+            long length = new FileInfo(fontPath).Length;
+            for (width = 1; width <= 256; width++)
+            {
+                height = isAscii ? width * 2 : width;
+                long glyphBytes = (width + 7) / 8 * height;
+                if (isAscii ? length == 256 * glyphBytes
+                            : length > 0 && length % (94 * glyphBytes) == 0 && length / (94 * glyphBytes) <= 94)
+                {
+                    return;
+                }
             }
 
             width = fontWidth;

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
 
 namespace VeldeZa.Tools
 {
@@ -26,6 +29,8 @@ namespace VeldeZa.Tools
         /// Candidates are shown and clicked in pages of this many words.
         /// </summary>
         private const int CandidatePageSize = 8;
+
+        private static readonly string[][] PinyinTable = LoadPinyinTable();
 
         private static readonly KeyboardInputController Instance = new KeyboardInputController();
 
@@ -384,17 +389,40 @@ namespace VeldeZa.Tools
         }
 
         /// <summary>
-        /// No pinyin dictionary ships with the project, so the only candidate is the letters
-        /// themselves.
+        /// The characters of the syllables that begin with the letters, each once, in table order:
+        /// the exact syllable begins every other match, so its characters come first.
         /// </summary>
         private static List<string> LookupCandidates(string letters)
         {
             List<string> result = new List<string>();
             if (letters.Length > 0)
             {
-                result.Add(letters);
+                HashSet<char> seen = new HashSet<char>();
+                foreach (string[] entry in PinyinTable.Where(e => e[0].StartsWith(letters, StringComparison.Ordinal)))
+                {
+                    foreach (char c in entry[1])
+                    {
+                        if (seen.Add(c))
+                        {
+                            result.Add(c.ToString());
+                        }
+                    }
+                }
             }
             return result;
+        }
+
+        /// <summary>
+        /// The embedded table Resources/Pinyin.txt, one line per syllable in syllable order: the
+        /// syllable, a space, then its GB2312 characters, most common first.
+        /// </summary>
+        private static string[][] LoadPinyinTable()
+        {
+            using (Stream stream = typeof(KeyboardInputController).Assembly.GetManifestResourceStream("VeldeZa.Tools.Resources.Pinyin.txt"))
+            using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
+            {
+                return reader.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => line.Split(' ')).ToArray();
+            }
         }
 
         private void ClearPinyin()

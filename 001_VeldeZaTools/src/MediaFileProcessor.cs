@@ -56,8 +56,9 @@ namespace VeldeZa.Tools
 
                 var quality = new ImageEncodingParam(ImwriteFlags.JpegQuality, accuracy);
                 int frameId = 0;
-                // Icon ids are 16-bit, so frames past 65536 are dropped.
-                while (frameId <= ushort.MaxValue && capture.Read(frame) && !frame.Empty())
+                // Icon ids are 16-bit and the .icl is written for ids 0 to its largest id, a loop
+                // that never ends at 65535; so ids stop at 65534 and later frames are dropped.
+                while (frameId < ushort.MaxValue && capture.Read(frame) && !frame.Empty())
                 {
                     Mat picture = frame;
                     if (!size.IsEmpty && (frame.Width != size.Width || frame.Height != size.Height))
@@ -88,7 +89,8 @@ namespace VeldeZa.Tools
         {
             TimeSpan duration = GetDuration(srcPath);
             long frames = Math.Max(1L, (long)Math.Ceiling(duration.TotalSeconds * fps));
-            frames = Math.Min(frames, ushort.MaxValue + 1L);
+            // Ids stop at 65534, as in ProcessVideoFile: the .icl loop never ends at 65535.
+            frames = Math.Min(frames, (long)ushort.MaxValue);
 
             int quality = GlobalParameters.GetIntParam(GlobalParamType.ICON_JPEG_QUALITY, 75);
             byte[] jpeg = JpegHelper.ConvertToJpeg444(image, quality);

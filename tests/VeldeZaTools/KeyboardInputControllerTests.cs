@@ -60,6 +60,24 @@ namespace DGUS.Tests.VeldeZaTools
         }
 
         [Fact]
+        public void PinyinLettersOfferTheCharactersOfTheSyllablesTheyBegin()
+        {
+            var controller = KeyboardInputController.GetInstance();
+
+            // A partial syllable: "zho" begins zhong and zhou.
+            Type(2, 0, "", 'z', 'h', 'o');
+            Assert.Equal("zho", controller.GetPinyinString());
+            Assert.Equal("中", controller.GetCandidates()[0]);
+
+            // The exact syllable's characters come first: "de" gives 的 before those of deng, dei.
+            Type(2, 0, "", 'd', 'e', 0xF8);
+            Assert.Equal(1, controller.GetCandidatePage());
+            controller.SelectCandidateAt(1);
+            Assert.Equal("的", controller.GetString());
+            Assert.False(controller.IsPinyinMode());
+        }
+
+        [Fact]
         public void NumericInputRefusesLettersASecondPointAndTextPastTheLimit()
         {
             Type(0, 5, "", '1', 'a', '.', '2', '.', '-', '3', '4', '5');
