@@ -517,6 +517,7 @@ namespace DGUSCore.Core
             var jsonRoot = new
             {
                 Background = bkGround,
+                Filter_Set = 0,
                 Widgets = new object[] { }
             };
             
@@ -811,6 +812,7 @@ namespace DGUSCore.Core
             var jsonRoot = new
             {
                 Background = bkGround,
+                Filter_Set = 0,
                 Widgets = new object[] { }
             };
 

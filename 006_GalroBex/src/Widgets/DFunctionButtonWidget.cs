@@ -308,6 +308,10 @@ namespace GalroBex.Widgets
                     // 启动1s计时
                     timer!.Start();
                     break;
+                case 4:
+                    // 按下触发
+                    OnBitButtonAction(MouseButtonState.Pressed);
+                    break;
             }
         }
 
@@ -787,7 +791,7 @@ namespace GalroBex.Widgets
                 AddressController.WriteBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos, (Byte)(bitValue == 0 ? 1 : 0));
             }
             // 按下取反
-            else if (Attr.Extends.Adj_Mode == 3)
+            else if (Attr.Extends.Adj_Mode == 3 && state == MouseButtonState.Pressed)
             {
                 Byte bitValue = AddressController.ReadBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos);
                 AddressController.WriteBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos, (Byte)(bitValue == 0 ? 1 : 0));

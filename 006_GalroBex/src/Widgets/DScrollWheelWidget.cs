@@ -112,8 +112,8 @@ namespace GalroBex.Widgets
 
         private void InitializeWheel()
         {
-            // Glyphs are keyed as "fontId_value", and the same key is built when each font table
-            // is filled.
+            // Glyphs are keyed as "fontId_value", and each font table reads the value back from
+            // that key.
             _fontKeyIconMap = PageSnapshot.CaptureWheelIconsOnly(Attr.Extends.Font_ID);
             _fontValueIcons = new Dictionary<int, Dictionary<int, BitmapSource>>();
 
@@ -124,14 +124,14 @@ namespace GalroBex.Widgets
                 var values = new Dictionary<int, BitmapSource>();
                 _fontValueIcons[fontId] = values;
 
-                // Only codes in V_Min..V_Max are looked up, so a character glyph is found only if
-                // its code lies in that range.
-                for (int value = Attr.Extends.V_Min; value <= Attr.Extends.V_Max; value++)
+                // Every glyph of this font goes in under its code, so the text modes find their
+                // characters and the value modes their values.
+                string prefix = $"{fontId}_";
+                foreach (var pair in _fontKeyIconMap)
                 {
-                    string key = $"{fontId}_{value}";
-                    if (_fontKeyIconMap.TryGetValue(key, out var image))
+                    if (pair.Key.StartsWith(prefix) && int.TryParse(pair.Key.Substring(prefix.Length), out int value))
                     {
-                        values[value] = image;
+                        values[value] = pair.Value;
                     }
                 }
             }

@@ -410,6 +410,13 @@ namespace GalroBex.Widgets
             // This is the last frame of one state run. For example, frameStart 10 and 4 states
             // give frames 10 to 13.
             ByteArrayHelper.WriteUInt16(ref item2.Description, 10, (ushort)(frameStart + stateCount - 1));
+            // Non-multilingual frames sit in the icon ICL, so their ids are recorded for the merged
+            // ICL. Multilingual ids are recorded later by ResetMultiLangIconId.
+            if (Attr.Extends.IsMultilingual != 1)
+            {
+                item2.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, (ushort)frameStart));
+                item2.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, (ushort)(frameStart + stateCount - 1)));
+            }
             ByteArrayHelper.WriteByte(ref item2.Description, 12, (byte)fileId);
             // This records that byte 12 holds the icon file id, so that byte can be rewritten when
             // file ids are assigned.
