@@ -286,7 +286,7 @@ namespace VeldeZa.Tools
             // Keys are the accumulated loop values. With fractional steps such as 0.1, they carry
             // floating-point drift, for example 0.30000000000000004. The break stops once a value
             // lands within 0.001 of max.
-            for (double value = _minValue; value <= _maxValue; value += step)
+            for (double value = _minValue; value - step < _maxValue; value += step)
             {
                 if (value > _maxValue) value = _maxValue;
                 images[value] = CreateProgressBitmap(value);
@@ -301,7 +301,7 @@ namespace VeldeZa.Tools
         {
             var images = new Dictionary<double, byte[]>();
 
-            for (double value = _minValue; value <= _maxValue; value += step)
+            for (double value = _minValue; value - step < _maxValue; value += step)
             {
                 if (value > _maxValue) value = _maxValue;
                 var bitmap = CreateProgressBitmap(value);
@@ -317,7 +317,7 @@ namespace VeldeZa.Tools
         {
             var images = new Dictionary<double, MemoryStream>();
 
-            for (double value = _minValue; value <= _maxValue; value += step)
+            for (double value = _minValue; value - step < _maxValue; value += step)
             {
                 if (value > _maxValue) value = _maxValue;
                 var bitmap = CreateProgressBitmap(value);
@@ -337,7 +337,7 @@ namespace VeldeZa.Tools
 
             // Same walk as GetAllProgressImageSources. Each file name is the prefix plus the value
             // as formatted by the current culture, with no extension.
-            for (double value = _minValue; value <= _maxValue; value += step)
+            for (double value = _minValue; value - step < _maxValue; value += step)
             {
                 if (value > _maxValue) value = _maxValue;
 
@@ -958,8 +958,8 @@ namespace VeldeZa.Tools
             }
             double firstStripeStart = startAngle - offset;
 
-            // 确保第一个虚线不会超出开始角度
-            if (firstStripeStart < startAngle)
+            // 跳过完全位于开始角度之前的虚线（部分重叠的虚线在下方裁剪）
+            if (firstStripeStart + _stripeWidth <= startAngle)
             {
                 firstStripeStart += periodAngle * Math.Ceiling((startAngle - firstStripeStart) / periodAngle);
             }
