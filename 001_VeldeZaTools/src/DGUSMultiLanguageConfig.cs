@@ -303,8 +303,7 @@ namespace VeldeZa.Tools
         }
 
         /// <summary>
-        /// Stored columns are sorted, but a gap in column numbers shifts later languages down a
-        /// column.
+        /// Stored columns are sorted, and a gap in column numbers is filled with a default column.
         /// </summary>
         private LanguageItem ConvertToLanguageItem(DWidgetTextInfo widget, 
                                                    DTextStateInfo state, 
@@ -340,6 +339,10 @@ namespace VeldeZa.Tools
             // 添加其他語言屬性
             foreach (var langBox in langBoxes)
             {
+                while (props.Count < langBox.ColumnNumber + 2)
+                {
+                    props.Add(CreateDefaultProperty(chineseProp));
+                }
                 props.Add(new TextProperty
                 {
                     Text = langBox.Text,

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using DGUSUtility.Common;
 using VeldeZa.Tools;
 using Xunit;
@@ -36,6 +37,11 @@ namespace DGUS.Tests.VeldeZaTools
 
                 TextProperty missing = config.GetTextProperty(5, 1, 0, () => widget);
                 Assert.Equal(("你好", "0", 16, 0xF800), (missing.Text, missing.Font, missing.Size, missing.Color));
+
+                // The grid keeps the stored entry in its own language column (grid column 3),
+                // with an empty column for the first extra language.
+                LanguageItem item = Assert.Single(config.LoadData(new[] { widget }).LanguageData);
+                Assert.Equal(new[] { "5-1", "你好", "", "Hello" }, item.TextProperties.Select(p => p.Text));
             }
         }
     }
