@@ -177,9 +177,9 @@ namespace VeldeZa.Tools
         //read array from high bit to low bit
         public byte[] ReadArray(int addr, int length)
         {
-            // Address 0 is treated as invalid here, so every multi-word read at address 0 returns
-            // null and the typed readers return 0.
-            if (addr <= 0 || length <= 0)
+            // Negative addresses are treated as invalid here, so such reads return null and the
+            // typed readers return 0.
+            if (addr < 0 || length <= 0)
             {
                 return null;
             }
@@ -287,7 +287,7 @@ namespace VeldeZa.Tools
 
         public Int16 ReadInt16(int addr)
         {
-            // Goes through ReadWORD, so unlike ReadInt32 it does work at address 0.
+            // Goes through ReadWORD rather than ReadArray.
             return (Int16)ReadWORD(addr);
         }
         public UInt16 ReadUInt16(int addr)

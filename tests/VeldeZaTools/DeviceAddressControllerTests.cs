@@ -24,6 +24,8 @@ namespace DGUS.Tests.VeldeZaTools
             Assert.Equal(2, events.Last().Length);
             Assert.Equal(0xCAFEBABE, memory.ReadUInt32(0x1002));
             Assert.Equal(0xCAFE, memory.ReadWORD(0x1002));
+            memory.WriteUInt32(0, 0x12345678);
+            Assert.Equal(0x12345678u, memory.ReadUInt32(0));
 
             // Only the lowest bit of the value counts: 2 clears, 3 sets.
             memory.WriteBit(0x1000, 4, 2);
