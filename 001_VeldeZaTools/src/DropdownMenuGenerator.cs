@@ -576,13 +576,13 @@ namespace VeldeZa.Tools
 
                 // 首先计算总宽度
                 int totalWidth = 0;
-                // The dictionary holds one entry per distinct character, so a character that
-                // repeats in the text adds its width only once to this sum.
-                foreach (var kvp in charBitmaps)
+                // The dictionary holds one entry per distinct character, so the sum walks the
+                // text and adds a repeated character's width each time it appears.
+                foreach (char ch in text)
                 {
-                    if (kvp.Value != null)
+                    if (charBitmaps.ContainsKey(ch) && charBitmaps[ch] != null)
                     {
-                        totalWidth += kvp.Value.PixelWidth;
+                        totalWidth += charBitmaps[ch].PixelWidth;
                     }
                 }
 
