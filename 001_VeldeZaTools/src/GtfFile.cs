@@ -59,7 +59,7 @@ namespace VeldeZa.Tools
                     var info = ParseFontIndexBlock(data, dataPtr);
                     if (info == null) continue;
 
-                    if (!string.IsNullOrEmpty(dirName))
+                    if (!string.IsNullOrEmpty(dirName) && info.JpegData != null)
                     {
                         File.WriteAllBytes(Path.Combine(dirName, $"font_{i}.jpg"), info.JpegData);
                         // 提取字符并导出单个字符图片

@@ -39,5 +39,20 @@ namespace DGUS.Tests.VeldeZaTools
                 Assert.False(read.Characters['B'].IsValid);
             }
         }
+
+        [Fact]
+        public void AFontWithoutJpegStillParsesWhileExporting()
+        {
+            using (var dir = new TempDir())
+            {
+                var builder = new GtfFileBuilder();
+                Assert.Equal(0, builder.AddFont(new GtfFontInfo { IsValid = true }));
+                Assert.Equal(0, builder.Save(dir.File("f.GTF")));
+
+                var gtf = new GtfFile { FileName = dir.File("f.GTF") };
+                Assert.Equal(0, gtf.Parse(dir.File("out")));
+                Assert.Null(Assert.Single(gtf.Fonts).JpegData);
+            }
+        }
     }
 }
