@@ -210,13 +210,13 @@ namespace VeldeZa.Tools
 
             // Every slot is reserved as zero first; slots of missing or failed icons stay zero,
             // and that zero is how the parser skips them.
-            for (UInt16 id = 0; id <= maxId; id++)
+            for (int id = 0; id <= maxId; id++)
             {
                 bw.WriteUInt32(0);
                 dataPos += 4;
             }
 
-            for (UInt16 id = 0; id <= maxId; id++)
+            for (int id = 0; id <= maxId; id++)
             {
                 IclIconInfo info = GetIconById(id);
                 if (info == null) continue;
