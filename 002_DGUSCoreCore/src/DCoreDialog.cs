@@ -87,11 +87,16 @@ namespace DGUSCore.Core
             {
                 drawingContext.DrawRectangle(new SolidColorBrush(Color.FromArgb(0, 255, 255, 255)), null, new Rect(0, 0, image.Width, image.Height));
             }
-            // Size is truncated to whole pixels; a zero-sized canvas before layout would give a
-            // zero-sized bitmap.
-            RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap((int)image.Width, (int)image.Height, 96, 96, PixelFormats.Pbgra32);
-            renderTargetBitmap.Render(drawingVisual);
-            image.Source = renderTargetBitmap;
+            // Size is truncated to whole pixels; a zero-sized canvas before layout gives a
+            // zero-sized mask with no bitmap.
+            int pixelWidth = (int)image.Width;
+            int pixelHeight = (int)image.Height;
+            if (pixelWidth > 0 && pixelHeight > 0)
+            {
+                RenderTargetBitmap renderTargetBitmap = new RenderTargetBitmap(pixelWidth, pixelHeight, 96, 96, PixelFormats.Pbgra32);
+                renderTargetBitmap.Render(drawingVisual);
+                image.Source = renderTargetBitmap;
+            }
             Display.Canvas.Children.Add(image);
             Canvas.SetLeft(image, 0);
             Canvas.SetTop(image, 0);
