@@ -568,9 +568,9 @@ namespace DGUSCore.Core
             var widgets = (JArray) _jsonHelper.Root["Widgets"];
 
 
-            // Removal is by index, which relies on the JSON array having the same order as the
-            // node list.
-            widgets.RemoveAt(index);
+            // Removal is by object, so it does not rely on the JSON array having the same order as
+            // the node list.
+            widgets.Remove(jsonObject);
       
             widgets.Insert(bottomIndex, jsonObject);
 
@@ -607,7 +607,7 @@ namespace DGUSCore.Core
             var widgets = (JArray) _jsonHelper.Root["Widgets"];
          
 
-            widgets.RemoveAt(index);
+            widgets.Remove(jsonObject);
         
             widgets.Add(jsonObject);
 
