@@ -437,7 +437,7 @@ namespace DGUSCore.Core
                 var json = File.ReadAllText(fontsRefSettingPath);
                 var refs = JsonConvert.DeserializeObject<List<FontReferenceItem>>(json);
                 // If the JSON file contains only "null", refs is null.
-                foreach (var item in refs)
+                foreach (var item in refs ?? new List<FontReferenceItem>())
                 {
                     // A negative result means the font ID could not be allocated. The compile
                     // stops and the output folder is cleared.
