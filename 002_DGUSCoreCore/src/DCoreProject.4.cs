@@ -430,7 +430,7 @@ namespace DGUSCore.Core
                 try
                 {
                     // Any exception here stops the drawing of the remaining widgets and dropdown
-                    // items, but the page image is still rendered and saved with what was drawn.
+                    // items, and the page compile fails without saving an image.
                     foreach (var widgetToken in (JArray)json.Root["Widgets"])
                     {
                         DWidget widget = DWidgetFactory.CreateWidget((JObject)widgetToken);
@@ -460,7 +460,11 @@ namespace DGUSCore.Core
                         }
                     }
                 }
-                catch (Exception e) { Logger.Debug(string.Format("Exception: {0}", e.Message)); }
+                catch (Exception e)
+                {
+                    Logger.Error(string.Format("Draw page{0} failed. Exception: {1}", pageInfo.Id.ToString("D3"), e.Message));
+                    return -1;
+                }
             }
             //绘制页面内容
             RenderTargetBitmap bitmap = new RenderTargetBitmap(ScreenWidth, ScreenHeight, 96, 96, PixelFormats.Pbgra32);
@@ -480,11 +484,15 @@ namespace DGUSCore.Core
                 foreach (var widget in widgets)
                 {
                     // An exception in one widget skips the Generate calls for all the widgets
-                    // after it. The page still returns 0.
+                    // after it, and the page compile fails.
                     widget.Generate(pageInfo.Id, buildTools);
                 }
             }
-            catch (Exception e) { Logger.Debug(string.Format("Exception: {0}", e.Message)); }
+            catch (Exception e)
+            {
+                Logger.Error(string.Format("Generate page{0} failed. Exception: {1}", pageInfo.Id.ToString("D3"), e.Message));
+                return -1;
+            }
             Logger.Debug(string.Format("Compile page{0} end.", pageInfo.Id.ToString("D3")));
             return 0;
         }
