@@ -27,7 +27,7 @@ namespace DGUSCore.Core
         /// Renders a slide-icon page (the background plus every widget's background) into one JPEG.
         /// It registers the JPEG in the background ICL and then lets each widget generate its own
         /// output against that image. Returns 0 on success and -1 when the page file is missing,
-        /// unparsable or has no size.
+        /// unparsable or has no size, or when a widget fails to generate.
         /// </summary>
         private int CompileSlideIconPage(DPageInfo pageInfo, FileBuildTools buildTools)
         {
@@ -119,7 +119,8 @@ namespace DGUSCore.Core
             }
             catch (Exception e)
             {
-                Logger.Debug(string.Format("Exception: {0}", e.Message));
+                Logger.Error(string.Format("Generate widget failed. page id: {0}, Exception: {1}", pageInfo.Id.ToString("D3"), e.Message));
+                return -1;
             }
             Logger.Debug(string.Format("Compile slide icon page{0} end.", pageInfo.Id.ToString("D3")));
             return 0;
@@ -306,6 +307,10 @@ namespace DGUSCore.Core
                 return -1;
             }
             int outId = pageId;
+            if (pageId != -1 && PageExists(pageId))
+            {
+                return -1;
+            }
             // A page id of -1 asks for the first free id. A negative result means no id is free.
             if (outId == -1)
             {
@@ -525,7 +530,7 @@ namespace DGUSCore.Core
                 ModifyPageResolutionFromJson(helper.Root, originalWidth, originalHeight, ScreenWidth, ScreenHeight);
 
                 bkGround = helper.Root.Value<string>("Background");
-                if (!string.IsNullOrEmpty(bkGround) && !bkGround.StartsWith("#"))
+                if (!string.IsNullOrEmpty(bkGround) && !bkGround.StartsWith("#") && !bkGround.StartsWith("$Sys:"))
                 {
                     // The imported picture is always saved as Images\<name>.jpg, and the page is
                     // pointed at that name. Any file of the same name is overwritten.
