@@ -61,17 +61,23 @@ namespace DGUSCore.Core {
         }
 
         /// <summary>
-        /// ProjectFile is set before validation, so a failed open leaves it pointing at the
-        /// rejected file while Opened stays false. Returns 0 on success and -1 on a missing
-        /// directory or unreadable file.
+        /// ProjectFile is set before validation; a failed open restores the previous paths and
+        /// project data. Returns 0 on success and -1 on a missing directory or unreadable file.
         /// </summary>
         public int OpenProject(string projFile) {            
+            string oldFile = this.ProjectFile;
+            string oldDir = this.ProjectDir;
+            DProjectInfo oldInfo = this.ProjectInfo;
             this.ProjectFile = projFile;
             DirectoryInfo dir = Directory.GetParent(projFile);
-            if(!dir.Exists) return -1;
+            if(!dir.Exists) { this.ProjectFile = oldFile; return -1; }
             this.ProjectDir = dir.FullName;
-            if(this.LoadProject() != 0)
+            if(this.LoadProject() != 0) {
+                this.ProjectFile = oldFile;
+                this.ProjectDir = oldDir;
+                this.ProjectInfo = oldInfo;
                 return -1;
+            }
 
             // Opened must be true before the lines that follow, because ScreenWidth and
             // ScreenHeight return 0 while closed.
@@ -663,8 +669,10 @@ namespace DGUSCore.Core {
                         foreach (var jo in jw)
                         {
                             DWidget widget = DWidgetFactory.CreateWidget((JObject)jo);
-                            // Unlike the main pages, slide-icon pages do not check the factory
-                            // result before use.
+                            // As with the main pages, a widget the factory cannot build aborts
+                            // the collection with -1.
+                            if (widget == null)
+                                return -1;
                             widget.CalculateAddrLen();
                             wInfo.Widgets.Add(widget);
                         }
