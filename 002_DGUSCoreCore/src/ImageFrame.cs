@@ -27,6 +27,7 @@ namespace DGUSCore.Core
             {
                 dc.DrawImage(bitmap, new Rect(0, 0, _width, _height));
             }
+            AddVisualChild(_visual);
         }
 
         protected override int VisualChildrenCount => 1;
