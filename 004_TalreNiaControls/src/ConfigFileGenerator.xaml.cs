@@ -309,6 +309,7 @@ namespace TalreNia.Controls
             SizeSet.IsChecked = (_configHelper.EnableResolutionSetting == 0) ? false : true;
 
             // SizeMode (resolution setting)
+            Array.Copy(_configHelper.ResolutionSetting, _lastResolutionSetting, 16);
             SetSizeModeFromResolutionSetting(_configHelper.ResolutionSetting);
             // ClockAdj toggle
             ClockAdj.IsChecked = (_configHelper.EnableSystemClockSetting == 0) ? false : true;
