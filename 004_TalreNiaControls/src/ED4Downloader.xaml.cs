@@ -737,7 +737,7 @@ public partial class ED4Downloader : UserControl
         }
 
         // Analyze packet length
-        int length = 5 + receivedData[4]; // 5 [5A A5 00 00 LEN] -> +LEN
+        int length = 5 + ((receivedData[3] << 8) | receivedData[4]); // 5 [5A A5 00 LENH LENL] -> +LEN
 
         // If the data is insufficient to form a complete packet wait for more data to accumulate.
         if (dataLength < length)
@@ -794,7 +794,7 @@ public partial class ED4Downloader : UserControl
                 string text2 = TryFindResource("L_Success") as string ?? "成功";
                 MessageBoxWidget.Show(Application.Current.MainWindow, text, text2, MessageBoxButton.OK);
             }
-            else if (length >= 7)
+            else if (length >= 7 && !isDownloadCancelled)
             {
                 // Successfully wrote
                 if (receivedData[6] == 0xFF)
@@ -1486,6 +1486,8 @@ public partial class ED4Downloader : UserControl
         }
         if (serialPort != null && serialPort.IsOpen)
         {
+            isSerialPortOpen = true;
+            OpenSerialBtn.Content = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
             // Reset status variables to prepare for new downloads
             ResetDownloadState();
 
@@ -1518,6 +1520,7 @@ public partial class ED4Downloader : UserControl
         string text = TryFindResource("L_DownloadCancelledByUser") as string ?? "下载已被用户取消";
         AddLog("-", $"*** {text} ***");
         ResetDownloadState();
+        isDownloadCancelled = true;
 
         UILock(enabled: true);
         string stopText = TryFindResource("L_DownloadStopped") as string ?? "下载已停止";
