@@ -332,8 +332,12 @@ namespace TalreNia.Controls
                 // 避免自身更新时触发循环
                 if (ctrl.isUpdatingFromValue) return;
 
-                // 核心条件：如果有焦点，不执行自动格式化
-                if (ctrl.textBox.IsFocused) return;
+                // 核心条件：如果有焦点且文本已表示该值（用户输入），不执行自动格式化，只通知值变化
+                if (ctrl.textBox.IsFocused && ctrl.TryParseHex(ctrl.textBox.Text, out int typed) && typed == ctrl.Value)
+                {
+                    ctrl.RaiseValueChangedEvent();
+                    return;
+                }
 
                 ctrl.isUpdatingFromValue = true;
                 try
@@ -352,8 +356,8 @@ namespace TalreNia.Controls
                     else
                         ctrl.ErrorBorderBrush = Brushes.Red;
                     ctrl.RaiseBorderColorChanged();
-                    // This is the only place ValueChanged is raised. Changes made by typing while
-                    // focused do not raise it.
+                    // ValueChanged is raised here for changes that reformat the text. Changes made
+                    // by typing while focused raise it above without reformatting.
                     ctrl.RaiseValueChangedEvent();
                 }
                 finally
