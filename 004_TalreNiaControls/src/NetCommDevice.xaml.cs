@@ -32,6 +32,10 @@ namespace TalreNia.Controls
         /// Written as a single byte to mark an enabled flag inside a packed byte group.
         /// </summary>
         private readonly byte EnableCode1 = 0x5A;
+        /// <summary>
+        /// True when the last GetDeviceData call could not read every field from the form.
+        /// </summary>
+        private bool dataParseFailed;
 
         /// <summary>
         /// 初始化网络通讯设备管理页面
@@ -53,6 +57,7 @@ namespace TalreNia.Controls
             // Returned even when parsing fails. Fields after the failing box keep their default
             // values, and the user has already seen an error box.
             NetCommDeviceData data = new NetCommDeviceData();
+            dataParseFailed = true;
 
             try
             {
@@ -104,6 +109,7 @@ namespace TalreNia.Controls
                 data.SignalQualityIndex = SignalQualityComboBox.SelectedIndex;
                 data.CommunicationDeviceMACAddress = CommunicationDeviceMACAddressTextBox.Text;
                 data.CommunicationDescriptionText = CommunicationDescriptionTextTextBox.Text;
+                dataParseFailed = false;
             }
             catch (FormatException ex)
             {
@@ -499,7 +505,7 @@ namespace TalreNia.Controls
             WriteWORD((int)CHNR_SettingsScreen.RMASpaceWordLength,
                 Data.RMASpaceWordLength);
 
-            byte[] Value = new byte[] { (byte)(Data.DeviceEffective ? EnableCode1 : 0x0), (byte)(Data.EncodingMethodIndex == 0 ? 1 : 0 | Data.TextLength) };
+            byte[] Value = new byte[] { (byte)(Data.DeviceEffective ? EnableCode1 : 0x0), (byte)((Data.EncodingMethodIndex == 0 ? 1 : 0) | Data.TextLength) };
             WriteArray((int)CHNR_SettingsScreen.ThisDeviceData, ref Value);
 
             // "1-1-0" parses to {1, 1, 0}. The first two values keep their low 16 bits and the
@@ -565,9 +571,9 @@ namespace TalreNia.Controls
 
             byte[] CommunicationDevice = new byte[]
                 { Data.CommunicationDeviceEffective ? EnableCode1 : (byte)0,
-                (byte)(Data.CommunicationEncodingMethodIndex == 0 ? 1 : 0 | Data.CommunicationTextLength),
+                (byte)((Data.CommunicationEncodingMethodIndex == 0 ? 1 : 0) | Data.CommunicationTextLength),
                 (byte)(Data.DeviceCategoryIndex == 0 ? 1 : 0),
-                (byte)(Data.WorkingStatus ? 1 : 0 | Data.SignalQualityIndex)};
+                (byte)((Data.WorkingStatus ? 1 : 0) | Data.SignalQualityIndex)};
             WriteArray((int)CHNR_SettingsScreen.CommunicationDeviceData, ref CommunicationDevice);
 
             // Each dash-separated piece is read as decimal, and only its low byte is kept. Six
@@ -623,6 +629,29 @@ namespace TalreNia.Controls
 
                     // 保存到项目目录的Configs文件夹中
                     string projectConfigPath = Path.Combine(projectConfigDir, DCoreProject.CONFIG_FILE_BIN);
+                    try
+                    {
+                        ProcessData();
+                    }
+                    catch (FormatException)
+                    {
+                        return;
+                    }
+                    catch (IndexOutOfRangeException ex)
+                    {
+                        if (!dataParseFailed)
+                        {
+                            MessageBoxWidget.Show(Application.Current.MainWindow,
+                                $"数据格式错误: {ex.Message}",
+                                TryFindResource("L_Error") as string,
+                                MessageBoxButton.OK);
+                        }
+                        return;
+                    }
+                    if (dataParseFailed)
+                    {
+                        return;
+                    }
                     if (File.Exists(projectConfigPath))
                     {
                         File.Delete(projectConfigPath);
