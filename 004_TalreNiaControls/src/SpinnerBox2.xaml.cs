@@ -58,7 +58,7 @@ namespace TalreNia.Controls {
 		/// </summary>
 		private void IncreaseValue_Click(Object sender, RoutedEventArgs e) {
 			if (IsCyclic) {
-				if ((ValueTextBox.Value % StepSize) != 0) {
+				if ((ValueTextBox.Value % StepSize) != 0 && ValueTextBox.Value < ValueTextBox.MaxValue) {
 					// A value off the step grid first snaps up to the next multiple, capped at
 					// MaxValue, and stops there. For example, 7 with step 4 becomes 8, and the
 					// next click adds the step.
@@ -83,7 +83,7 @@ namespace TalreNia.Controls {
 
 		private void DecreaseValue_Click(Object sender, RoutedEventArgs e) {
 			if (IsCyclic) {
-				if ((ValueTextBox.Value % StepSize) != 0) {
+				if ((ValueTextBox.Value % StepSize) != 0 && ValueTextBox.Value > ValueTextBox.MinValue) {
 					// Snaps down to the multiple below, floored at MinValue. For example, 7 with
 					// step 4 becomes 4.
 					ValueTextBox.Value = Math.Max((Math.Min(ValueTextBox.Value, ValueTextBox.MaxValue) / StepSize) * StepSize, ValueTextBox.MinValue);
