@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -175,9 +176,10 @@ namespace TalreNia.Controls
         }
         public void CheckValueAndUpdateBorder()
         {
-            // Only decimal integer text is accepted here. Hex text, or text with a fraction, fails
-            // to parse and gets the red border.
-            if (int.TryParse(ValueTextBox.Text, out int value))
+            // Decimal integer text is accepted here, and hex text too while hex input is enabled.
+            // Other text, or text with a fraction, fails to parse and gets the red border.
+            if (int.TryParse(ValueTextBox.Text, out int value)
+                || (IsHexInputEnabled && int.TryParse(ValueTextBox.Text, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out value)))
             {
                 // The bounds are cast to int, which truncates toward zero. A MinValue of 0.5
                 // becomes 0, so the value 0 counts as in range.
