@@ -503,11 +503,11 @@ namespace TalreNia.Controls
                                         break;
 
                                     case FileCategory.Library:
-                                        // For file number 3, d0 = 3 * 2 * 1024 = 6144. d1 is the
-                                        // padded file size in words, and only its low 16 bits are
-                                        // sent.
-                                        uint d0 = (uint)(file.FileNumber * 2 * 1024);
-                                        uint d1 = _currentFileSize / 2;
+                                        // For file number 3, the first block gives d0 = 3 * 2 *
+                                        // 1024 = 6144. d1 is the current block size in words, and
+                                        // only its low 16 bits are sent.
+                                        uint d0 = (uint)(file.FileNumber * 2 * 1024 + (_currentPackIndex - 1) * 16 * 1024);
+                                        uint d1 = (uint)_listOf32KPacks[_currentPackIndex - 1].Length / 2;
                                         SendCommand(new byte[] {
                                             0x5A, 0xA5, 0x0B, 0x82, 0x00, 0x08, 0xA5,
                                             (byte)(d0 >> 16), (byte)(d0 >> 8), (byte)d0,
@@ -1040,7 +1040,17 @@ namespace TalreNia.Controls
         {
             try
             {
-                _serialPort.Write(command, 0, command.Length);
+                byte[] toSend = command;
+                if (L_CRCCheck.IsChecked == true)
+                {
+                    ushort crc = CalculateCrcQt(command, 3, command.Length - 3);
+                    toSend = new byte[command.Length + 2];
+                    Array.Copy(command, toSend, command.Length);
+                    toSend[command.Length] = (byte)(crc & 0xFF);
+                    toSend[command.Length + 1] = (byte)(crc >> 8);
+                    toSend[2] = (byte)(toSend[2] + 2);
+                }
+                _serialPort.Write(toSend, 0, toSend.Length);
             }
             catch (Exception ex)
             {
