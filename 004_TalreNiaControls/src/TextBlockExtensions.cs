@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -34,8 +35,16 @@ namespace TalreNia.Controls
             if (d is TextBlock textBlock)
             {
                 // Width is only known after layout, so the check runs once on load and again on
-                // every resize.
-                textBlock.Loaded += (s, args) => UpdateToolTip(textBlock);
+                // every resize or text change while loaded.
+                EventHandler onTextChanged = (s, args) => UpdateToolTip(textBlock);
+                var textDescriptor = DependencyPropertyDescriptor.FromProperty(TextBlock.TextProperty, typeof(TextBlock));
+                textBlock.Loaded += (s, args) =>
+                {
+                    textDescriptor.RemoveValueChanged(textBlock, onTextChanged);
+                    textDescriptor.AddValueChanged(textBlock, onTextChanged);
+                    UpdateToolTip(textBlock);
+                };
+                textBlock.Unloaded += (s, args) => textDescriptor.RemoveValueChanged(textBlock, onTextChanged);
                 textBlock.SizeChanged += (s, args) => UpdateToolTip(textBlock);
             }
         }
