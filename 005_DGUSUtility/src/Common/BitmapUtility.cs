@@ -17,11 +17,12 @@ namespace DGUSUtility.Common
             if (source == null) { return null; }
             int width = source.PixelWidth;
             int height = source.PixelHeight;
-            // Assumes four bytes per pixel in B, G, R, A order, so byte 3 of each pixel is read as
+            // Pixels are read as Bgra32, other formats converted first, so byte 3 of each pixel is
             // alpha.
             int stride = width * 4;
             byte[] pixelDatas = new byte[height * stride];
-            source.CopyPixels(pixelDatas, stride, 0);
+            BitmapSource bgraSource = source.Format == PixelFormats.Bgra32 ? source : new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
+            bgraSource.CopyPixels(pixelDatas, stride, 0);
 
             //已有透明颜色就直接返回，跳过运算
             for (int row = 0; row < height; row++)
