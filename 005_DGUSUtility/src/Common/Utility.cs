@@ -112,7 +112,7 @@ namespace DGUSUtility.Common
 
             // Every file is checked before any copying starts, so a name clash at this level
             // leaves the target untouched. A clash inside a subfolder is found only during
-            // recursion, and its result is not checked.
+            // recursion, and its error code is returned.
             foreach(FileInfo fi in files)
             {
                 if (File.Exists(Path.Combine(tarDir, fi.Name)))
@@ -131,7 +131,11 @@ namespace DGUSUtility.Common
             {
                 // Despite the name, this is the destination path for the subfolder.
                 string srcSubDir = Path.Combine(tarDir, di.Name);
-                CopyDirectory(di.FullName, srcSubDir);
+                int subRet = CopyDirectory(di.FullName, srcSubDir);
+                if (subRet != (int)Errors.OK)
+                {
+                    return subRet;
+                }
             }
 
             return (int)Errors.OK;
