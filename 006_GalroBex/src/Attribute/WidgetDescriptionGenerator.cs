@@ -57,7 +57,7 @@ namespace GalroBex.Attribute
             {
                 // Names in the XML documentation use the "P:" prefix with the full type name, for
                 // example "P:Ns.Type.Prop".
-                string memberName = "P:" + classType.FullName + "." + prop.Name;
+                string memberName = "P:" + (prop.DeclaringType ?? classType).FullName + "." + prop.Name;
                 var member = xmlDoc.Descendants("member")
                     .FirstOrDefault(m => (string)m.Attribute("name") == memberName);
                 var summary = member?.Element("summary")?.Value.Trim();
