@@ -209,13 +209,13 @@ namespace GalroBex.Extra
                 // 计算光标位置
                 if (KC.EncodeMode == 0x00)
                 {
-                    // EncodeMode 0 means Pos counts characters one to one. Other modes go through
-                    // the variant that halves Pos.
+                    // EncodeMode 0 means Pos counts characters one to one. Other modes halve Pos
+                    // first and measure the same way.
                     CalculateAsciiCursorPositionWithBounds(drawString, cursorPos, ref cursorX, ref cursorY, modifiedXs, modifiedYs, areaWidth, areaHeight, (ushort)KC.Font_ID, out isCursorInFirstLine);
                 }
                 else
                 {
-                    CalculateCursorPositionWithBounds(drawString, cursorPos, KC.EncodeMode, ref cursorX, ref cursorY, modifiedXs, modifiedYs, areaWidth, areaHeight, (ushort)KC.Font_ID, out isCursorInFirstLine);
+                    CalculateAsciiCursorPositionWithBounds(drawString, cursorPos / 2, ref cursorX, ref cursorY, modifiedXs, modifiedYs, areaWidth, areaHeight, (ushort)KC.Font_ID, out isCursorInFirstLine);
                 }
 
                 if (!isCursorInFirstLine)
