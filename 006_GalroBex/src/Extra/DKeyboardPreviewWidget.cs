@@ -100,7 +100,7 @@ namespace GalroBex.Extra
                 }
                 // The image path is built from the project directory plus the Images folder; any
                 // load failure is caught below and reported as -1.
-                BitmapImage image = new BitmapImage(new Uri(DWidgetFactory.ProjectDir + $"\\Images\\{backgound}", UriKind.Relative));
+                BitmapImage image = new BitmapImage(new Uri(DWidgetFactory.ProjectDir + $"\\Images\\{backgound}", UriKind.RelativeOrAbsolute));
                 if (image.Width <= 0 || image.Height <= 0)
                 {
                     BackImage = null;

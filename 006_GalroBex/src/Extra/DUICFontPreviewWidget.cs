@@ -43,7 +43,7 @@ namespace GalroBex.Extra
                     return -1;
                 }
                 string path = DWidgetFactory.ProjectDir + $"\\Images\\{backgound}";
-                BackImage = new BitmapImage(new Uri(path, UriKind.Relative));
+                BackImage = new BitmapImage(new Uri(path, UriKind.RelativeOrAbsolute));
 
                 if (BackImage.Width <= 0 || BackImage.Height <= 0)
                 {
