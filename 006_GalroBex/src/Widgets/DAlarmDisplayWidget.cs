@@ -171,14 +171,14 @@ namespace GalroBex.Widgets
                 return info;
             }
 
-            // 第4个部分是宽度
-            if (int.TryParse(parts[3], out int width))
+            // 倒数第3个部分是宽度
+            if (int.TryParse(parts[parts.Length - 3], out int width))
             {
                 info.CharWidth = width;
             }
 
-            // 第5个部分是高度
-            if (int.TryParse(parts[4], out int height))
+            // 倒数第2个部分是高度
+            if (int.TryParse(parts[parts.Length - 2], out int height))
             {
                 info.CharHeight = height;
             }
@@ -2400,7 +2400,7 @@ namespace GalroBex.Widgets
             //   [7]      1：自动换行 
 
             // 构建Byte21值
-            byte byte21 = 0x91; // 基础值：10010001
+            byte byte21 = 0x90; // 基础值：10010000
 
             // 添加水平对齐设置
             byte[] colAligns = ParseColumnAligns();
