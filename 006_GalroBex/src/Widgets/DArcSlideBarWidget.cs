@@ -89,6 +89,7 @@ namespace GalroBex.Widgets
             Focus();
             SetValueFromPoint(e.GetPosition(this));
             Capture = true;
+            CaptureMouse();
         }
 
         protected override void OnMouseMove(MouseEventArgs e)
@@ -107,6 +108,7 @@ namespace GalroBex.Widgets
             if (Capture)
             {
                 Capture = false;
+                ReleaseMouseCapture();
                 // The release point is applied once more so the final value matches where the drag
                 // ended.
                 SetValueFromPoint(e.GetPosition(this));
