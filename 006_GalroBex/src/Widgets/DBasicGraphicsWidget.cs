@@ -366,14 +366,14 @@ namespace GalroBex.Widgets {
         ushort sy1 = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
         ushort sx2 = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
         ushort sy2 = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
-        ushort dx = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
-        ushort dy = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
+        double dx = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
+        double dy = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
 
         ushort width = (ushort)Math.Abs(sx2 - sx1);
         ushort height = (ushort)Math.Abs(sy2 - sy1);
 
-        dx = (ushort)(dx - Geometry.X);
-        dy = (ushort)(dy - Geometry.Y);
+        dx = dx - Geometry.X;
+        dy = dy - Geometry.Y;
 
         BitmapSource? image = null;
         try {
@@ -449,8 +449,8 @@ namespace GalroBex.Widgets {
         short y = (short)((fullData[offset++] << 8) | fullData[offset++]);
         ushort iconId = (ushort)((fullData[offset++] << 8) | fullData[offset++]);
 
-        double drawX = (ushort)(x - Geometry.X);
-        double drawY = (ushort)(y - Geometry.Y);
+        double drawX = x - Geometry.X;
+        double drawY = y - Geometry.Y;
 
         var iconInfo = iclParser.Icons.FirstOrDefault(icon => icon.IconId == iconId);
         if (iconInfo != null) {
@@ -468,8 +468,8 @@ namespace GalroBex.Widgets {
             dc.DrawImage(filted, new Rect(drawX, drawY, filted.PixelWidth, filted.PixelHeight));
           }
           catch (Exception ex) {
-            // A failed icon shows a message box and the loop continues with the next icon.
-            MessageBox.Show("加载图标失败: " + ex.Message);
+            // A failed icon is logged and the loop continues with the next icon.
+            System.Diagnostics.Debug.WriteLine("加载图标失败: " + ex.Message);
           }
         }
       }
@@ -907,7 +907,7 @@ namespace GalroBex.Widgets {
 
       offset += 2;
       for (int i = 0; i < count; i++) {
-        if (offset + 4 > fullData.Length) break;
+        if (offset + 12 > fullData.Length) break;
 
         ushort x = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
         ushort y = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
@@ -932,6 +932,8 @@ namespace GalroBex.Widgets {
 
         double displayX = x - Geometry.X;
         double displayY = y - Geometry.Y;
+
+        if (width == 0 || height == 0) continue;
 
         Color backColorTemp = backColor;
         var dv = new DrawingVisual();
@@ -976,7 +978,7 @@ namespace GalroBex.Widgets {
 
       offset += 2;
       for (int i = 0; i < count; i++) {
-        if (offset + 4 > fullData.Length) break;
+        if (offset + 16 > fullData.Length) break;
 
         ushort x = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
         ushort y = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
@@ -1006,6 +1008,8 @@ namespace GalroBex.Widgets {
 
         double displayX = x - Geometry.X;
         double displayY = y - Geometry.Y;
+
+        if (width == 0 || height == 0) continue;
 
         var dv = new DrawingVisual();
         using (DrawingContext drawingContext = dv.RenderOpen()) {
