@@ -285,7 +285,7 @@ namespace GalroBex.Widgets
 
                 // Only even lengths of at least 2 are forwarded, so a LEN left at 0 for a state
                 // makes that touch stage do nothing. Camera types 1–3 never set LEN3, so their
-                // release stage (state 3) and their 1-second hold stage (state 2) are skipped.
+                // release stage (state 3) is skipped.
                 if (len <= 0 || len % 2 != 0)
                 {
                     return;
@@ -293,8 +293,8 @@ namespace GalroBex.Widgets
 
                 byte[] data = Array.Empty<byte>();
 
-                // Only the press stage (state 1) uses the VP1 pair. States 2 and 3 both use the
-                // VP3 pair, because every non-1 state takes this else branch.
+                // The press stage (state 1) uses the VP1 pair, the hold stage (state 2) the VP2
+                // pair, and the release stage (state 3) the VP3 pair.
                 if (state == 1)
                 {
                     // A zero word at the source means it was never initialised, so a default
@@ -322,6 +322,11 @@ namespace GalroBex.Widgets
                     data = AddressController.ReadArray(VP1S, LEN1);
                     var dataString = BitConverter.ToString(data).Replace("-", "");
                     AddressController.WriteArray(VP1T, ref data);
+                }
+                else if (state == 2)
+                {
+                    data = AddressController.ReadArray(VP2S, LEN2);
+                    AddressController.WriteArray(VP2T, ref data);
                 }
                 else
                 {
