@@ -428,9 +428,9 @@ namespace GalroBex.Widgets
             // 计算MD5值
             using (MD5 md5 = MD5.Create())
             {
-                // ASCII encoding turns non-ASCII path characters into '?', so two different paths
-                // can end up with the same hash and the same output file.
-                byte[] inputBytes = Encoding.ASCII.GetBytes(mergedValue);
+                // UTF-8 encoding keeps non-ASCII path characters, so different paths give
+                // different hashes and output files.
+                byte[] inputBytes = Encoding.UTF8.GetBytes(mergedValue);
                 mergedHashStr = BitConverter.ToString(md5.ComputeHash(inputBytes)).Replace("-", "").ToLower();
             }
 
@@ -449,7 +449,7 @@ namespace GalroBex.Widgets
             string stillHashStr = null;
             using (MD5 md5 = MD5.Create())
             {
-                byte[] inputBytes = Encoding.ASCII.GetBytes(stillValue);
+                byte[] inputBytes = Encoding.UTF8.GetBytes(stillValue);
                 stillHashStr = BitConverter.ToString(md5.ComputeHash(inputBytes)).Replace("-", "").ToLower();
             }
 
