@@ -141,8 +141,7 @@ namespace GalroBex.Widgets
                         // Each sample is two bytes, high byte first; off advances twice in this
                         // expression, so the loop guard checks off + 1.
                         ushort v = (ushort)((fix[off++] << 8) | fix[off++]); // 高字节在前
-                        if (Attr.Extends.Color_Mode == 1)          // COLOR_NUM
-                            v &= 0x0FFF;                                // 低 12 位
+                        // COLOR_NUM：高 4 位颜色索引随数据保存，渲染时再取低 12 位
                         buf[head] = v;
                         // Head wraps at BUF_SZ, so after 2048 samples the oldest value is
                         // overwritten; _cnt saturates at BUF_SZ to match.
@@ -304,7 +303,7 @@ namespace GalroBex.Widgets
 
             // 示例曲线
             List<Point> points = new List<Point>();
-            // For a width below 20 the loop adds no points, and points[0] then throws.
+            // For a width below 20 the loop adds no points, and no curve is drawn.
             for (double x = 10; x <= width - 10; x += 1)
             {
                 // t runs from 0 to 1 across the axis span, drawing one full sine period with
@@ -313,6 +312,9 @@ namespace GalroBex.Widgets
                 double y = centerY - Math.Sin(t * Math.PI * 2) * (height - 20) / 4;
                 points.Add(new Point(x, y));
             }
+
+            if (points.Count == 0)
+                return;
 
             PathGeometry curveGeometry = new PathGeometry();
             PathFigure figure = new PathFigure { StartPoint = points[0] };
