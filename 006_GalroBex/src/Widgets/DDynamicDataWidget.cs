@@ -794,7 +794,7 @@ namespace GalroBex.Widgets
 
             int intDigits = Math.Min((byte)Attr.Extends.NUM_I, (byte)5);
             // 计算SV值
-            double svValue = Convert.ToDouble(Attr.Extends.SV);
+            double svValue = string.IsNullOrEmpty(Attr.Extends.SV) ? 0 : Convert.ToDouble(Attr.Extends.SV);
             if (AddressController != null && Attr.Extends.VP != 0)
             {
                 try
@@ -823,10 +823,10 @@ namespace GalroBex.Widgets
                     if (AddressController != null && Attr.Extends.VP != 0)
                     {
                         // The written value is the adjusted value times 10^decimals, so it matches
-                        // the scaled read above. Convert.ToInt16 rounds before scaling, so a limit
-                        // such as 1.5 is stored as 2 * 10^decimals.
+                        // the scaled read above. The product is rounded, so a limit such as 1.5
+                        // with 2 decimals is stored as 150.
                         AddressController.WriteInt16(Attr.Extends.VP,
-                            (short)(Convert.ToInt16(svValue) * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
+                            (short)Math.Round(svValue * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
                     }
                 }
                 // 如果有小于则最大值
@@ -837,7 +837,7 @@ namespace GalroBex.Widgets
                     if (AddressController != null && Attr.Extends.VP != 0)
                     {
                         AddressController.WriteInt16(Attr.Extends.VP,
-                            (short)(Convert.ToInt16(svValue) * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
+                            (short)Math.Round(svValue * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
                     }
                 }
             }
@@ -851,7 +851,7 @@ namespace GalroBex.Widgets
                     if (AddressController != null && Attr.Extends.VP != 0)
                     {
                         AddressController.WriteInt16(Attr.Extends.VP,
-                            (short)(Convert.ToInt16(svValue) * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
+                            (short)Math.Round(svValue * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
                     }
                 }
                 // 如果有小于则等于最小值
@@ -862,7 +862,7 @@ namespace GalroBex.Widgets
                     if (AddressController != null && Attr.Extends.VP != 0)
                     {
                         AddressController.WriteInt16(Attr.Extends.VP,
-                            (short)(Convert.ToInt16(svValue) * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
+                            (short)Math.Round(svValue * Math.Pow(10, (Math.Min((byte)Attr.Extends.NUM_F, (byte)5)))));
                     }
                 }
             }
@@ -1334,16 +1334,20 @@ namespace GalroBex.Widgets
             // 设置单位
             string unitStr = Attr.Extends.Display_Unit;
             if (unitStr == null) unitStr = "";
-            // The unit is cut to 11 characters, but the length byte counts characters while the
-            // field holds bytes. A multi-byte character can take more than one of the 11 bytes,
-            // and Array.Resize then cuts the encoded bytes.
+            // The unit is cut to 11 characters, then shortened further until its encoded form
+            // fits the 11-byte field. The length byte counts encoded bytes.
             if (unitStr.Length > 11) unitStr = unitStr.Substring(0, 11);
 
-            ByteArrayHelper.WriteByte(ref dv.Description, 12, (byte)unitStr.Length);
             // The code-page provider must be registered before Encoding.Default is used, so the
             // unit encodes the same way as the rest of the build. Registering again is allowed.
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             byte[] unitBytes = System.Text.Encoding.Default.GetBytes(unitStr);
+            while (unitBytes.Length > 11)
+            {
+                unitStr = unitStr.Substring(0, unitStr.Length - 1);
+                unitBytes = System.Text.Encoding.Default.GetBytes(unitStr);
+            }
+            ByteArrayHelper.WriteByte(ref dv.Description, 12, (byte)unitBytes.Length);
 
             int originalLength = unitBytes.Length;
             Array.Resize(ref unitBytes, 11);
@@ -1581,9 +1585,9 @@ namespace GalroBex.Widgets
 
             double multiplier = Math.Pow(10, Math.Min((byte)Attr.Extends.NUM_F, (byte)5));
             ByteArrayHelper.WriteInt16(ref dv.Description, 0,
-                (short)(Attr.Extends.V_Min * multiplier));
+                (short)Math.Round(Attr.Extends.V_Min * multiplier));
             ByteArrayHelper.WriteInt16(ref dv.Description, 2,
-                (short)(Attr.Extends.V_Max * multiplier));
+                (short)Math.Round(Attr.Extends.V_Max * multiplier));
             ByteArrayHelper.WriteByte(ref dv.Description, 4,
                 Math.Min((byte)Attr.Extends.NUM_I, (byte)5));
             ByteArrayHelper.WriteByte(ref dv.Description, 5,
@@ -1670,10 +1674,12 @@ namespace GalroBex.Widgets
             else if (Attr.Extends.Data_Type == 4) // 数据窗体
             {
                 // The picker's start value is scaled like its limits, for example SV 3 with 2
-                // decimals stores 300. Convert.ToInt16 needs SV to be an integer string, and here
-                // a failure is not caught.
-                iniBuilder.WriteInt16(Attr.Extends.VP,
-                    (short)(Convert.ToInt16(Attr.Extends.SV) * Math.Pow(10, Math.Min((byte)Attr.Extends.NUM_F, (byte)5))));
+                // decimals stores 300. SV may hold decimals, and a value that does not convert is
+                // dropped like in the other modes.
+                double pickerSv;
+                if (double.TryParse(Attr.Extends.SV, out pickerSv))
+                    iniBuilder.WriteInt16(Attr.Extends.VP,
+                        (short)Math.Round(pickerSv * Math.Pow(10, Math.Min((byte)Attr.Extends.NUM_F, (byte)5))));
             }
             return 0;
         }
