@@ -238,13 +238,13 @@ namespace GalroBex.Widgets
             // 字库文件名由下划线“_”进行分割，各部分为：字库名_对应ID_转换后ID_字符宽度_字符高度_编码格式
             if (parts.Length >= 6)
             {
-                // 设置字符宽高 (第4和第5部分)
-                if (int.TryParse(parts[3], out int width))
+                // 设置字符宽高 (倒数第3和倒数第2部分)
+                if (int.TryParse(parts[parts.Length - 3], out int width))
                 {
                     info.CharWidth = width;
                 }
 
-                if (int.TryParse(parts[4], out int height))
+                if (int.TryParse(parts[parts.Length - 2], out int height))
                 {
                     info.CharHeight = height;
                 }
@@ -1588,7 +1588,7 @@ namespace GalroBex.Widgets
                             dc,
                             _currentData[row, col],
                             CalculateCellX(col, columnWidths),
-                            row * rowHeight,
+                            CalculateCellY(row, CalculateTotalRows()),
                             columnWidths[col],
                             rowHeight,
                             (row == 0 && Attr.Extends.Set_Title == 1) ? Attr.Extends.Title_Color : Attr.Extends.Text_Color,
@@ -1605,7 +1605,7 @@ namespace GalroBex.Widgets
                             row,
                             col,
                             CalculateCellX(col, columnWidths),
-                            row * rowHeight,
+                            CalculateCellY(row, CalculateTotalRows()),
                             columnWidths[col],
                             rowHeight,
                             Attr.Extends.Text_Color
@@ -2586,7 +2586,7 @@ namespace GalroBex.Widgets
 
             // 扩展参数
             // 位域含义：Bit5-6=对齐模式，Bit4=透明控制，Bit0-3=编码格式
-            byte extendParam = 0b10010001; // 基础值
+            byte extendParam = 0b10010000; // 基础值
 
             // 对齐模式 (Bit5-6)
             byte[] colAligns = ParseColumnAligns();
