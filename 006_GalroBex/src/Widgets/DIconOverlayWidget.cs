@@ -371,8 +371,8 @@ namespace GalroBex.Widgets
                 {
                     Directory.CreateDirectory(_captureFolderPath);
                 }
-                // The snapshot is only flagged here and a repaint requested; the flag is not reset
-                // in the code shown.
+                // The snapshot is only flagged here and a repaint requested; the camera worker
+                // thread saves the next frame and resets the flag.
                 _shouldCaptureFrame = true;
                 this.InvalidateVisual();
 
@@ -678,6 +678,12 @@ namespace GalroBex.Widgets
                                 _currentFrame?.Dispose();
                                 _currentFrame = frame.Clone();
                             }                       
+
+                            if (_shouldCaptureFrame)
+                            {
+                                _shouldCaptureFrame = false;
+                                CaptureCurrentFrame();
+                            }
 
                             // 异步渲染请求
                             Dispatcher.BeginInvoke(new Action(() =>
