@@ -368,7 +368,7 @@ namespace GalroBex.Widgets
 					case 5: // 32位浮点
 						float valFloat = AddressController.ReadFloat(vp);
 						// 根据小数位数格式化显示
-						return valFloat.ToString("F" + this.Attr.Extends.NUM_F);
+						return valFloat.ToString("F" + this.Attr.Extends.NUM_F, CultureInfo.InvariantCulture);
 
 					default:
 						return "0";
