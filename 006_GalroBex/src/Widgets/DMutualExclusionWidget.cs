@@ -123,8 +123,9 @@ namespace GalroBex.Widgets
         {
             foreach (var item in IconInfos)
             {
-                // Entries that never loaded an image are left as they are.
-                if (item.ImageData == null)
+                // Entries that never loaded an image, and images taken from a zip, are left as
+                // they are.
+                if (item.ImageData == null || Path.GetExtension(item.Icon).Equals(".zip", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
