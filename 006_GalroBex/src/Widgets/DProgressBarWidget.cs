@@ -107,7 +107,7 @@ namespace GalroBex.Widgets
             }
 
             // 1. 绘制背景框和外部边框
-            var outerBorderRect = new Rect(borderLeft + 0.5, borderTop + 0.5, borderWidth - 1, borderHeight - 1);
+            var outerBorderRect = new Rect(borderLeft + 0.5, borderTop + 0.5, Math.Max(0, borderWidth - 1), Math.Max(0, borderHeight - 1));
             // The outer rectangle is offset by 0.5 and shrunk by 1 so the 1-pixel pen falls on
             // whole pixels inside the widget bounds.
             var borderPen = new Pen(new SolidColorBrush(Utility.Rgb565ToColor(Attr.Extends.Color0 & 0xFFFFFF)), 1);
@@ -119,7 +119,7 @@ namespace GalroBex.Widgets
                 dc.DrawRectangle(null, borderPen, outerBorderRect);
 
             // 2. 计算内条矩形和颜色
-            var innerRect = new Rect(borderLeft + 1.5, borderTop + 1.5, borderWidth - 3, borderHeight - 3);
+            var innerRect = new Rect(borderLeft + 1.5, borderTop + 1.5, Math.Max(0, borderWidth - 3), Math.Max(0, borderHeight - 3));
             // The fill is inset 1.5 on each side so it sits inside the border line.
             var innerColor = new SolidColorBrush(Utility.Rgb565ToColor(Attr.Extends.Color1 & 0xFFFFFF));
 
@@ -663,14 +663,14 @@ namespace GalroBex.Widgets
                 // Placement mirrors DrawProgressText but in panel coordinates, offset by
                 // Geometry.X/Y.
                 py = (ushort)(Math.Max(0, Geometry.Y + (Geometry.Height - Height) / 2));
-                if (align == 0) px = (ushort)(Geometry.X - totalLen); // 左
+                if (align == 0) px = (ushort)(Math.Max(0, Geometry.X - totalLen)); // 左
                 else if (align == 2) px = (ushort)(Geometry.Right); // 右
                 else px = (ushort)(Geometry.X + (Geometry.Width - totalLen) / 2); // 中
             }
             else
             {
                 px = (ushort)(Math.Max(0, Geometry.X + (Geometry.Width - totalLen) / 2));
-                if (align == 0) py = (ushort)(Geometry.Y - Height); // 上
+                if (align == 0) py = (ushort)(Math.Max(0, Geometry.Y - Height)); // 上
                 else if (align == 2) py = (ushort)(Geometry.Bottom); // 下
                 else py = (ushort)(Geometry.Y + (Geometry.Height - Height) / 2); // 中
             }
