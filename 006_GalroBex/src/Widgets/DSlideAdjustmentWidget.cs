@@ -62,6 +62,7 @@ namespace GalroBex.Widgets
         {
             _capture = true;
             _lastPoint = e.GetPosition(this);
+            CaptureMouse();
             base.OnMouseLeftButtonDown(e);
         }
 
@@ -92,9 +93,15 @@ namespace GalroBex.Widgets
 
         protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
         {
-            // Mouse capture is never taken, so a release outside the widget leaves dragging
-            // active.
+            // Mouse capture is taken on press, so a release outside the widget still ends dragging.
             _capture = false;
+            ReleaseMouseCapture();
+        }
+
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            _capture = false;
+            base.OnLostMouseCapture(e);
         }
 
         private void UpdateValue(int change)
