@@ -45,6 +45,8 @@ namespace GalroBex.Widgets
         private double _inertiaVelocityX;
         private double _inertiaVelocityY;
         private bool _isInertiaScrolling;
+        private double _lastMoveDeltaX;
+        private double _lastMoveDeltaY;
 
         // 可见的大画布容器，用于显示长页面内容
         private Canvas _hiddenCanvas;
@@ -274,6 +276,8 @@ namespace GalroBex.Widgets
             }
 
             _dragStartPoint = e.GetPosition(this);
+            _lastMoveDeltaX = 0;
+            _lastMoveDeltaY = 0;
             _isDragging = true;
             _isClickMode = true;
 
@@ -370,6 +374,8 @@ namespace GalroBex.Widgets
 
                 // The anchor moves to the current point, so each move applies only the increment
                 // since the last one rather than the total from the press.
+                _lastMoveDeltaX = dx;
+                _lastMoveDeltaY = dy;
                 _dragStartPoint = currentPoint;
                 InvalidateVisual();
                 e.Handled = true;
@@ -455,13 +461,12 @@ namespace GalroBex.Widgets
                 else
                 {
                     // 拖动惯性
-                    Point currentPoint = e.GetPosition(this);
                     if (Attr.Extends.Mode_Move == 0)
                     {
-                        double dx = currentPoint.X - _dragStartPoint.X;
-                        // Velocity is half the last move step and is read against the anchor
-                        // updated on the final move, so it reflects only the final motion; for
-                        // example a last step of 10 px left gives +5 px per tick.
+                        double dx = _lastMoveDeltaX;
+                        // Velocity is half the last move step recorded on the final move, so it
+                        // reflects only the final motion; for example a last step of 10 px left
+                        // gives +5 px per tick.
                         _inertiaVelocityX = -dx * 0.5;
                         // Releases slower than 2 px per tick end without a flick.
                         if (Math.Abs(_inertiaVelocityX) > 2)
@@ -469,7 +474,7 @@ namespace GalroBex.Widgets
                     }
                     else
                     {
-                        double dy = currentPoint.Y - _dragStartPoint.Y;
+                        double dy = _lastMoveDeltaY;
                         _inertiaVelocityY = -dy * 0.5;
                         if (Math.Abs(_inertiaVelocityY) > 2)
                             StartInertiaScroll();
@@ -657,30 +662,37 @@ namespace GalroBex.Widgets
             if (GlobalParameters.GetIntParam(GlobalParamType.ScreenMode, 0) == 1)
             {
                 // 初始化惯性滚动计时器
-                _inertiaTimer = new DispatcherTimer();
-                _inertiaTimer.Interval = TimeSpan.FromMilliseconds(16);
-                _inertiaTimer.Tick += OnInertiaTick;
+                if (_inertiaTimer == null)
+                {
+                    _inertiaTimer = new DispatcherTimer();
+                    _inertiaTimer.Interval = TimeSpan.FromMilliseconds(16);
+                    _inertiaTimer.Tick += OnInertiaTick;
+                }
 
                 // 创建大画布容器（长页面尺寸）
-                _hiddenCanvas = new Canvas();
-                _hiddenCanvas.IsHitTestVisible = true;
-                _hiddenCanvas.Opacity = 0d;
-                AddVisualChild(_hiddenCanvas);
-                AddLogicalChild(_hiddenCanvas);
+                if (_hiddenCanvas == null)
+                {
+                    _hiddenCanvas = new Canvas();
+                    _hiddenCanvas.IsHitTestVisible = true;
+                    _hiddenCanvas.Opacity = 0d;
+                    AddVisualChild(_hiddenCanvas);
+                    AddLogicalChild(_hiddenCanvas);
 
-                // 加载控件
-                LoadLongPageControls();
+                    // 加载控件
+                    LoadLongPageControls();
+                }
 
                 // 如果还没有加载位图，则加载
                 if (!_hasLoadedBitmap)
                 {
-                    // The bitmap loads at idle priority and then forces another render, so the
-                    // first frame shows only the mask and the page appears on a later pass.
+                    // The bitmap loads at idle priority and, once loaded, forces another render,
+                    // so the first frame shows only the mask and the page appears on a later pass.
                     System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
                         new Action(() =>
                         {
                             LoadLongPageBitmap();
-                            InvalidateVisual();
+                            if (_hasLoadedBitmap)
+                                InvalidateVisual();
                         }),
                         DispatcherPriority.ApplicationIdle);
                 }
