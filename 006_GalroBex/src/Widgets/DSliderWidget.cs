@@ -209,6 +209,7 @@ namespace GalroBex.Widgets
 
             Focus();
             Capture = true;
+            CaptureMouse();
             SetValueFromMouse((int)e.GetPosition(this).X, (int)e.GetPosition(this).Y);
         }
 
@@ -229,6 +230,7 @@ namespace GalroBex.Widgets
         {
             base.OnMouseUp(e);
             Capture = false;
+            ReleaseMouseCapture();
             SetValueFromMouse((int)e.GetPosition(this).X, (int)e.GetPosition(this).Y);
         }
 
