@@ -480,7 +480,7 @@ namespace GalroBex.Widgets
                         dc.DrawImage(finalCrop, new Rect(0, 0, Geometry.Width, Geometry.Height));
 
                         // 获取当前状态的文本（i代表当前状态索引）
-                        var currentState = widgetInfos[0].States[i];
+                        var currentState = widgetInfos[0].States[Math.Min(i, widgetInfos[0].States.Count - 1)];
                         
                         // 获取当前语言的文本属性
                         var textProperty = buildTools.MultiLanguageConfig.GetTextProperty(
