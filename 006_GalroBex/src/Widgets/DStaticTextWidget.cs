@@ -446,6 +446,7 @@ namespace GalroBex.Widgets
                     _isScrollInitialized = true;
                     
                     // 计算文本大小
+                    UpdateTextFromAddress();
                     CalculateTextSize(_currentText, out _totalTextWidth, out _totalTextHeight);
                     
                     // 计算滚动偏移量范围 - 根据不同滚动方向设置
@@ -2206,10 +2207,10 @@ namespace GalroBex.Widgets
                 encodedText = null;
             }
 
-            // Unlike EncodeText, the data here is not padded or cut to Len_Text, so its length
-            // follows SV.
+            // As in EncodeText, the data here is padded or cut to Len_Text characters.
             if (encodedText != null)
             {
+                Array.Resize(ref encodedText, Attr.Extends.Len_Text * (encodeMode == 0 ? 1 : 2));
                 // 滚动文本(Type 20)的字符串位于滚动偏移量之后
                 if (Attr.Extends.Text_Type == 0 && Attr.Extends.Scroll_EN != 0)
                 {
