@@ -170,11 +170,13 @@ namespace GalroBex.Widgets
         /// </summary>
         private void ReinitImage()
         {
-            // Reloads only those frames that already have an image, and only when the widget size
-            // changes the resolved URL. This avoids decoding every frame on each render.
+            // Reloads only those frames that already have an image and do not come from a zip,
+            // and only when the widget size changes the resolved URL. This avoids decoding every
+            // frame on each render.
             foreach (var iconInfo in IconInfos)
             {
-                if (iconInfo.ImageData != null)
+                if (iconInfo.ImageData != null &&
+                    !string.Equals(Path.GetExtension(iconInfo.Icon), ".zip", StringComparison.OrdinalIgnoreCase))
                 {
                     string url = IconLibrary.GetIconUrl(iconInfo.Icon, (int)Geometry.Width, (int)Geometry.Height);
                     if (url != iconInfo.RealUrl)
@@ -481,7 +483,10 @@ namespace GalroBex.Widgets
                             {
                                 stopIndex = 0; // 显示第一帧
                             }
-                            DrawImage(dc, IconInfos[stopIndex].ImageData);
+                            if (stopIndex < IconInfos.Count)
+                            {
+                                DrawImage(dc, IconInfos[stopIndex].ImageData);
+                            }
                         }
                     }
                     else
