@@ -2,7 +2,7 @@ namespace TalreNia.Controls
 {
     /// <summary>
     /// Word addresses of the network device settings that NetCommDevice writes into its register
-    /// image. NetworkConfigFileBuilder (001) writes the same fields to the same addresses as
+    /// image. NetworkConfigFileBuilder (VeldeZaTools) writes the same fields to the same addresses as
     /// literals.
     /// </summary>
     public enum CHNR_SettingsScreen
