@@ -134,11 +134,11 @@ namespace VeldeZa.Tools
             ushort v = ReadWORD(addr);
             if ((value & 1) == 0)
             {
-                v &= (ushort)~((ushort)1 << bitSet);
+                v &= (ushort)~(1 << bitSet);
             }
             else
             {
-                v |= (ushort)((ushort)1 << bitSet);
+                v |= (ushort)(1 << bitSet);
             }
 
             WriteWORD(addr, v);
@@ -154,7 +154,7 @@ namespace VeldeZa.Tools
             {
                 return 0;
             }
-            return ((ReadWORD(addr) & ((ushort)1 << bitSet)) != 0) ? (byte)1 : (byte)0;
+            return ((ReadWORD(addr) & (1 << bitSet)) != 0) ? (byte)1 : (byte)0;
         }
 
         //write array from high bit to low bit
@@ -292,7 +292,7 @@ namespace VeldeZa.Tools
         }
         public UInt16 ReadUInt16(int addr)
         {
-            return (UInt16)ReadWORD(addr);
+            return ReadWORD(addr);
         }
         public Int32 ReadInt32(int addr)
         {
@@ -301,7 +301,7 @@ namespace VeldeZa.Tools
             {
                 return 0;
             }
-            return (Int32)(result[0] << 24 | result[1] << 16 | result[2] << 8 | result[3]);
+            return result[0] << 24 | result[1] << 16 | result[2] << 8 | result[3];
         }
 
         public UInt32 ReadUInt32(int addr)
@@ -323,7 +323,7 @@ namespace VeldeZa.Tools
             }
             // Each byte is widened to Int64 before shifting; shifting an int by 32 or more would
             // wrap the shift count.
-            return (Int64)((Int64)result[0] << 56 | (Int64)result[1] << 48 | (Int64)result[2] << 40 | (Int64)result[3] << 32 | (Int64)result[4] << 24 | (Int64)result[5] << 16 | (Int64)result[6] << 8 | result[7]);
+            return (Int64)result[0] << 56 | (Int64)result[1] << 48 | (Int64)result[2] << 40 | (Int64)result[3] << 32 | (Int64)result[4] << 24 | (Int64)result[5] << 16 | (Int64)result[6] << 8 | result[7];
         }
 
         public float ReadFloat(int addr)

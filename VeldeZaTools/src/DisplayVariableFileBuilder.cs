@@ -167,7 +167,7 @@ namespace VeldeZa.Tools
             foreach (DisplayVariableInfo info in Variables)
             {
                 // For multilang icon files
-                if (info.Type == 0x00 && info.Description[18] == 0xA5)
+                if (info.Type == (byte)DGUSDisplayVariableOption.Type.Icon && info.Description[18] == 0xA5)
                 {
                     ushort newId = (ushort)(ByteArrayHelper.ReadUInt16(ref info.Description, 8) + multiIconStartId);
                     ByteArrayHelper.WriteUInt16(ref info.Description, 8, newId);

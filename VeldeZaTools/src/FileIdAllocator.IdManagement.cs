@@ -690,9 +690,9 @@ namespace VeldeZa.Tools
                 {
                     try
                     {
-                        FileInfo info = new FileInfo(file.FilePath);
+                        FileInfo fileInfo = new FileInfo(file.FilePath);
                         string newFileName = "Unused_" + Path.GetFileName(file.FilePath);
-                        string destinationFile = Path.Combine(info.DirectoryName, newFileName);
+                        string destinationFile = Path.Combine(fileInfo.DirectoryName, newFileName);
                         Utility.RenameFile(file.FilePath, destinationFile);
                         Logger.Info($"Rename success. {Path.GetFileName(file.FilePath)} ==> {newFileName}");
 
@@ -712,9 +712,9 @@ namespace VeldeZa.Tools
                 {
                     try
                     {
-                        FileInfo info = new FileInfo(file.FilePath);
+                        FileInfo fileInfo = new FileInfo(file.FilePath);
                         string newFileName = "Unused_" + Path.GetFileName(file.FilePath);
-                        string destinationFile = Path.Combine(info.DirectoryName, newFileName);
+                        string destinationFile = Path.Combine(fileInfo.DirectoryName, newFileName);
                         Utility.RenameFile(file.FilePath, destinationFile);
                         Logger.Info($"Rename success. {Path.GetFileName(file.FilePath)} ==> {newFileName}");
 

@@ -136,22 +136,22 @@ namespace VeldeZa.Tools
                 int charBase = (int)blockPtr + 16;
                 for (int j = 0; j < 256; j++)
                 {
-                    int co = charBase + j * 12;
-                    if (co + 12 > data.Length) break;
+                    int charOffset = charBase + j * 12;
+                    if (charOffset + 12 > data.Length) break;
 
                     // Each glyph takes 12 bytes: X, Y, width, height, centre X and centre Y, each
                     // 16-bit.
                     var c = info.Characters[j];
-                    c.LeftTopX = ByteArrayHelper.ReadUInt16(ref data, co);
-                    c.LeftTopY = ByteArrayHelper.ReadUInt16(ref data, co + 2);
-                    c.Width = ByteArrayHelper.ReadUInt16(ref data, co + 4);
-                    c.Height = ByteArrayHelper.ReadUInt16(ref data, co + 6);
-                    c.CenterX = ByteArrayHelper.ReadUInt16(ref data, co + 8);
-                    c.CenterY = ByteArrayHelper.ReadUInt16(ref data, co + 10);
+                    c.LeftTopX = ByteArrayHelper.ReadUInt16(ref data, charOffset);
+                    c.LeftTopY = ByteArrayHelper.ReadUInt16(ref data, charOffset + 2);
+                    c.Width = ByteArrayHelper.ReadUInt16(ref data, charOffset + 4);
+                    c.Height = ByteArrayHelper.ReadUInt16(ref data, charOffset + 6);
+                    c.CenterX = ByteArrayHelper.ReadUInt16(ref data, charOffset + 8);
+                    c.CenterY = ByteArrayHelper.ReadUInt16(ref data, charOffset + 10);
                     // A glyph counts as empty when the second byte of its X field is 0xFF. The
                     // builder writes empty glyphs with X = 0xFFFF, so that byte is 0xFF in either
                     // byte order.
-                    c.IsValid = data[co + 1] != 0xFF;
+                    c.IsValid = data[charOffset + 1] != 0xFF;
                 }
                 return info;
             }
@@ -307,12 +307,12 @@ namespace VeldeZa.Tools
         {
             try
             {
-                string log = Path.Combine(
+                string logDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
                     "GTF_Export"
                 );
-                Directory.CreateDirectory(log);
-                File.AppendAllText(Path.Combine(log, "log.txt"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{tag}] {ex.Message}\r\n");
+                Directory.CreateDirectory(logDir);
+                File.AppendAllText(Path.Combine(logDir, "log.txt"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} [{tag}] {ex.Message}\r\n");
             }
             catch { }
         }

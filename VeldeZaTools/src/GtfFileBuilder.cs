@@ -236,15 +236,15 @@ namespace VeldeZa.Tools
                 // 写入256字符索引
                 for (int c = 0; c < 256; c++)
                 {
-                    var cc = font.Characters[c];
-                    if (cc.IsValid)
+                    var charInfo = font.Characters[c];
+                    if (charInfo.IsValid)
                     {
-                        writer.WriteUInt16(cc.LeftTopX);
-                        writer.WriteUInt16(cc.LeftTopY);
-                        writer.WriteUInt16(cc.Width);
-                        writer.WriteUInt16(cc.Height);
-                        writer.WriteUInt16(cc.CenterX);
-                        writer.WriteUInt16(cc.CenterY);
+                        writer.WriteUInt16(charInfo.LeftTopX);
+                        writer.WriteUInt16(charInfo.LeftTopY);
+                        writer.WriteUInt16(charInfo.Width);
+                        writer.WriteUInt16(charInfo.Height);
+                        writer.WriteUInt16(charInfo.CenterX);
+                        writer.WriteUInt16(charInfo.CenterY);
                     }
                     else
                     {

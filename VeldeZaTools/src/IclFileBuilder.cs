@@ -242,8 +242,7 @@ namespace VeldeZa.Tools
             {
                 for (int i = 0; i < dataPos - 8; i++)
                 {
-                    byte data = br.ReadByte();
-                    crc.Write(data);
+                    crc.Write(br.ReadByte());
                 }
             }
             catch (System.IO.EndOfStreamException) { }
@@ -482,8 +481,8 @@ namespace VeldeZa.Tools
             headerLength = 0;
             isSizeOverflow = false;
 
-            byte[] sof0Header = new byte[2] { 0xFF, 0xC0 };
-            int pos = ByteArrayHelper.IndexOf(ref data, sof0Header);
+            byte[] marker = new byte[2] { 0xFF, 0xC0 };
+            int pos = ByteArrayHelper.IndexOf(ref data, marker);
             if (pos < 0 || pos + 9 >= data.Length)
             {
                 return -1;
@@ -493,8 +492,8 @@ namespace VeldeZa.Tools
             height = (UInt16)((data[pos + 5] << 8) | data[pos + 6]);
             width = (UInt16)((data[pos + 7] << 8) | data[pos + 8]);
 
-            sof0Header = new byte[2] { 0xFF, 0xFE };
-            pos = ByteArrayHelper.IndexOf(ref data, sof0Header);
+            marker = new byte[2] { 0xFF, 0xFE };
+            pos = ByteArrayHelper.IndexOf(ref data, marker);
             if (pos > -1)
             {
                 int len = (data[pos + 2] << 8) + data[pos + 3];
@@ -509,29 +508,29 @@ namespace VeldeZa.Tools
                 return -1;
             }
 
-            sof0Header = new byte[2] { 0xFF, 0xDA };
-            pos = ByteArrayHelper.IndexOf(ref data, sof0Header);
+            marker = new byte[2] { 0xFF, 0xDA };
+            pos = ByteArrayHelper.IndexOf(ref data, marker);
             if (pos < 0)
             {
                 return -1;
             }
 
-            int l0 = (data[pos + 2] << 8) + data[pos + 3];
+            int sosLength = (data[pos + 2] << 8) + data[pos + 3];
 
             // The 10 added bytes are the record fields written before the data. Zero bytes grow
             // the SOS length field until that sum is a multiple of 4: mod 3 inserts 1 byte, mod 1
             // inserts 3.
-            int mod = (pos + 1 + 1 + l0 + 10) % 4;
+            int mod = (pos + 1 + 1 + sosLength + 10) % 4;
             if (mod > 0)
             {
                 for (int i = mod; i < 4; i++)
                 {
-                    ByteArrayHelper.Insert(ref data, pos + 2 + l0, (byte)0);
-                    l0++;
+                    ByteArrayHelper.Insert(ref data, pos + 2 + sosLength, (byte)0);
+                    sosLength++;
                 }
 
-                data[pos + 2] = (byte)((l0 >> 8) & 0xFF);
-                data[pos + 3] = (byte)(l0 & 0xFF);
+                data[pos + 2] = (byte)((sosLength >> 8) & 0xFF);
+                data[pos + 3] = (byte)(sosLength & 0xFF);
             }
 
             // Pads the end of the record to a multiple of 4, then adds 8 more zero bytes.
@@ -549,7 +548,7 @@ namespace VeldeZa.Tools
                 ByteArrayHelper.Append(ref data, (byte)0);
             }
 
-            headerLength = (UInt16)(pos + 2 + l0);
+            headerLength = (UInt16)(pos + 2 + sosLength);
 
             return 0;
         }

@@ -56,18 +56,18 @@ namespace VeldeZa.Tools
                     iconInfoOffset += 4;
                     if (offset == 0) continue;
 
-                    string format = dirName + "\\" + k.ToString() + ".jpg";
-                    UInt16 dataOffsetFake = ByteArrayHelper.ReadUInt16(ref data, (int)offset + 4);
+                    string iconPath = dirName + "\\" + k.ToString() + ".jpg";
+                    UInt16 headerLength = ByteArrayHelper.ReadUInt16(ref data, (int)offset + 4);
                     UInt32 dataLen = ByteArrayHelper.ReadUInt32(ref data, (int)offset + 6);
                     // The header length and data length come from the record at offset + 4 and
                     // offset + 6; the JPEG starts at offset + 10.
-                    UInt32 dataLenAll = dataOffsetFake + dataLen;
-                    byte[] part1 = new byte[dataOffsetFake];
-                    Array.Copy(data, offset + 10, part1, 0, dataOffsetFake);
+                    UInt32 dataLenAll = headerLength + dataLen;
+                    byte[] part1 = new byte[headerLength];
+                    Array.Copy(data, offset + 10, part1, 0, headerLength);
                     byte[] part2 = new byte[dataLen];
-                    Array.Copy(data, offset + 10 + dataOffsetFake, part2, 0, dataLen);
+                    Array.Copy(data, offset + 10 + headerLength, part2, 0, dataLen);
                     int sosPos = -1;
-                    for (int i = dataOffsetFake - 1; i > 0; i--)
+                    for (int i = headerLength - 1; i > 0; i--)
                     {
                         if (part1[i] == 0xDA && part1[i - 1] == 0xFF)
                         {
@@ -78,18 +78,18 @@ namespace VeldeZa.Tools
                     // Removes the zero padding the builder placed in the SOS header by restoring
                     // its length to 12. Only the low length byte is read, so this assumes padding
                     // kept the length under 256.
-                    int oldBL = part1[sosPos + 3] - 12;
+                    int paddingLength = part1[sosPos + 3] - 12;
                     part1[sosPos + 3] = 12;
-                    byte[] byts = new byte[dataLenAll - oldBL];
-                    Array.Copy(part1, 0, byts, 0, dataOffsetFake - oldBL);
-                    Array.Copy(part2, 0, byts, dataOffsetFake - oldBL, dataLen);
+                    byte[] jpegBytes = new byte[dataLenAll - paddingLength];
+                    Array.Copy(part1, 0, jpegBytes, 0, headerLength - paddingLength);
+                    Array.Copy(part2, 0, jpegBytes, headerLength - paddingLength, dataLen);
 
-                    using (BinaryWriter bw = new BinaryWriter(File.Open(format, FileMode.Create, FileAccess.Write)))
+                    using (BinaryWriter bw = new BinaryWriter(File.Open(iconPath, FileMode.Create, FileAccess.Write)))
                     {
-                        bw.Write(byts);
+                        bw.Write(jpegBytes);
                     }
 
-                    IclIconInfo info = new IclIconInfo((ushort)k, format);
+                    IclIconInfo info = new IclIconInfo((ushort)k, iconPath);
                     Icons.Add(info);
                 }
             }

@@ -94,10 +94,10 @@ namespace VeldeZa.Tools
                 crc.Write(part0[i]);
             }
 
-            int _tmp = crc.Get();
-            int cc = (_tmp >> 8);
-            int dd = _tmp - cc * 256;
-            return (cc + dd) % 256;
+            int crcValue = crc.Get();
+            int highByte = (crcValue >> 8);
+            int lowByte = crcValue - highByte * 256;
+            return (highByte + lowByte) % 256;
         }
 
         /// <summary>
@@ -106,19 +106,19 @@ namespace VeldeZa.Tools
         /// </summary>
         public static void WriteCrcs(ref byte[] source)
         {
-            Crc16 crc3 = new Crc16();
+            Crc16 dataCrc = new Crc16();
             for (int i = 48; i < source.Length; i++)
             {
-                crc3.Write(source[i]);
+                dataCrc.Write(source[i]);
             }
-            ByteArrayHelper.WriteUInt16(ref source, 44, crc3.Get());
+            ByteArrayHelper.WriteUInt16(ref source, 44, dataCrc.Get());
 
-            Crc16 crc4 = new Crc16();
+            Crc16 headerCrc = new Crc16();
             for (int i = 0; i < 45; i++)
             {
-                crc4.Write(source[i]);
+                headerCrc.Write(source[i]);
             }
-            ByteArrayHelper.WriteUInt16(ref source, 46, crc4.Get());
+            ByteArrayHelper.WriteUInt16(ref source, 46, headerCrc.Get());
         }
 
         public int Save(string savePath)
@@ -182,16 +182,16 @@ namespace VeldeZa.Tools
             // Counts above 255 are truncated here, while ec and capacity use the full counts.
             ByteArrayHelper.WriteByte(ref source, pos, (byte)Keys.Count);
             pos++;
-            ByteArrayHelper.WriteByte(ref source, pos, (byte)BgFilter);
+            ByteArrayHelper.WriteByte(ref source, pos, BgFilter);
             pos++;
-            ByteArrayHelper.WriteByte(ref source, pos, (byte)ActiveBgFilter);
+            ByteArrayHelper.WriteByte(ref source, pos, ActiveBgFilter);
             pos++;
-            ByteArrayHelper.WriteByte(ref source, pos, (byte)IconBgFilter);
+            ByteArrayHelper.WriteByte(ref source, pos, IconBgFilter);
             pos++;
             // The icon table starts right after the key table.
             ByteArrayHelper.WriteUInt16(ref source, pos, (UInt16)(0x160 + (10 * Keys.Count)));
             pos += 2;
-            ByteArrayHelper.WriteByte(ref source, pos, (byte)InputAlign);
+            ByteArrayHelper.WriteByte(ref source, pos, InputAlign);
             pos++;
             for (int i = 0; i < 5; i++)
             {
@@ -249,9 +249,9 @@ namespace VeldeZa.Tools
                 pos += 2;
                 ByteArrayHelper.WriteUInt16(ref source, pos, (UInt16)key.Rect.Ye);
                 pos += 2;
-                ByteArrayHelper.WriteByte(ref source, pos, (byte)key.Key1);
+                ByteArrayHelper.WriteByte(ref source, pos, key.Key1);
                 pos++;
-                ByteArrayHelper.WriteByte(ref source, pos, (byte)key.Key2);
+                ByteArrayHelper.WriteByte(ref source, pos, key.Key2);
                 pos++;
             }
 

@@ -25,8 +25,7 @@ namespace VeldeZa.Tools
             Images = new List<List<byte[]>>();
             for (int i = 0; i < languageCount; i++)
             {
-                var arry = new List<byte[]>();
-                Images.Add(arry);
+                Images.Add(new List<byte[]>());
             }
 
             return 0;

@@ -95,7 +95,7 @@ namespace VeldeZa.Tools
             TextLength = 12;            // 文本长度
 
             // In units of 0.1 s, so 0x012C = 300 gives 30 s.
-            TimeInterval = 0x012C;      // 数据交换间隔 300*0.1 s / 3s
+            TimeInterval = 0x012C;      // 数据交换间隔 300*0.1 s = 30 s
 
             ReadSpaceStartAddress = 0x1000;  // 读空间起始地址
             ReadSpaceSize = 0x0004;        // 词数 4
@@ -257,20 +257,20 @@ namespace VeldeZa.Tools
             WriteWORD(0x0403, deviceData.RMASpaceWordLength);
 
             // 设备有效标志 
-            var combined0412 = new byte[2];
-            combined0412[0] = deviceData.DeviceEffective ? EnableCode1 : (byte)0x0;
+            var combined1042 = new byte[2];
+            combined1042[0] = deviceData.DeviceEffective ? EnableCode1 : (byte)0x0;
             // The conditional binds last, so a non-zero index writes the text length and index 0
             // writes 0x01.
-            combined0412[1] = (byte)(deviceData.EncodingMethodIndex == 0 ? 0x01 : 0x00 | deviceData.TextLength);
-            WriteArray(0x0410, ref combined0412);
+            combined1042[1] = (byte)(deviceData.EncodingMethodIndex == 0 ? 0x01 : 0x00 | deviceData.TextLength);
+            WriteArray(0x0410, ref combined1042);
 
             // 产品型号：高16位，低16位逐一放为 两个字节， 第一个字节存0x00为8位文本编码（ASCII）
-            var deviceId = ParseStringToUInt32Array(deviceData.ProductModel);
+            var productModelParts = ParseStringToUInt32Array(deviceData.ProductModel);
             byte[] productModel = new byte[10] {
                 0x00,0x00,
-                (byte)(deviceId[0] >> 8), (byte)(deviceId[0]), // 高16位-->高8 低8
-                (byte)(deviceId[1] >> 8), (byte)(deviceId[1]),// 低16位-->高8 低8
-                (byte)(deviceId[2] >> 24),(byte)(deviceId[2] >> 16),(byte)(deviceId[2] >> 8),(byte)(deviceId[2]), // 第二个32位
+                (byte)(productModelParts[0] >> 8), (byte)(productModelParts[0]), // 高16位-->高8 低8
+                (byte)(productModelParts[1] >> 8), (byte)(productModelParts[1]),// 低16位-->高8 低8
+                (byte)(productModelParts[2] >> 24),(byte)(productModelParts[2] >> 16),(byte)(productModelParts[2] >> 8),(byte)(productModelParts[2]), // 第二个32位
             };
             WriteArray(0x0411, ref productModel);
 
@@ -344,14 +344,14 @@ namespace VeldeZa.Tools
 
             // (1082)
             // 通讯设备1 - focus设备MAC地址（六字节）：根据说明每个字存一字节，共六字节 00:00:00:00:00:00
-            var deviceMac = ParseStringToUInt32Array(deviceData.CommunicationDeviceMACAddress);
+            var macParts = ParseStringToUInt32Array(deviceData.CommunicationDeviceMACAddress);
             byte[] deviceMAC = new byte[8] {
-                (byte)(deviceMac[0]),
-                (byte)(deviceMac[1]),
-                (byte)(deviceMac[2]),
-                (byte)(deviceMac[3]),
-                (byte)(deviceMac[4]),
-                (byte)(deviceMac[5]),
+                (byte)(macParts[0]),
+                (byte)(macParts[1]),
+                (byte)(macParts[2]),
+                (byte)(macParts[3]),
+                (byte)(macParts[4]),
+                (byte)(macParts[5]),
                 0,0,
             };
             WriteArray(0x0482, ref deviceMAC);
