@@ -594,8 +594,8 @@ namespace DGUSCore.Core
             }
 
             var index = _nodes.IndexOf(node);
-            var superiorIndex = (_nodes.Count - 1);
-            if (index == superiorIndex)
+            var topIndex = (_nodes.Count - 1);
+            if (index == topIndex)
             {
                 return 0;
             }

@@ -450,10 +450,10 @@ namespace DGUSCore.Core
                     foreach (var kvp in _virtualWidgetAddresses.OrderBy(x => x.Key).ToList())
                     {
                         uint addressAndType = kvp.Key;
-                        var (vpAddress, spAddress) = kvp.Value;
+                        var (readVp, writeVp) = kvp.Value;
 
-                        // 解析地址和数据类型mask
-                        int mask = (int)(addressAndType >> 24) & 0xFF;
+                        // 解析设备号、数据类型和地址
+                        int deviceId = (int)(addressAndType >> 24) & 0xFF;
                         int iType = (int)(addressAndType >> 16) & 0xFF;
                         int addr = (int)(addressAndType & 0xFFFF);
 
@@ -468,7 +468,7 @@ namespace DGUSCore.Core
                         };
 
                         // 输出格式: PLC_Dev{设备}_{类型}_Addr{地址} Read_VP Write_VP
-                        writer.WriteLine($"#define PLC_Dev{mask}_{dataType}_Addr{addr:X4} Read_VP: 0x{vpAddress:X4} Write_VP: 0x{spAddress:X4}");
+                        writer.WriteLine($"#define PLC_Dev{deviceId}_{dataType}_Addr{addr:X4} Read_VP: 0x{readVp:X4} Write_VP: 0x{writeVp:X4}");
                         writer.WriteLine();
                     }
                 }

@@ -70,10 +70,10 @@ namespace DGUSCore.Core
                 try 
                 {
                     // Clear all jpg files from outPath directory
-                    string[] iclFiles = Directory.GetFiles(outPath, "*.jpg", SearchOption.AllDirectories);
-                    foreach (string iclFile in iclFiles)
+                    string[] jpgFiles = Directory.GetFiles(outPath, "*.jpg", SearchOption.AllDirectories);
+                    foreach (string jpgFile in jpgFiles)
                     {
-                        File.Delete(iclFile);
+                        File.Delete(jpgFile);
                     }
                     Logger.Error(@"Clear OutDir directory.");
                 }
@@ -549,7 +549,7 @@ namespace DGUSCore.Core
                 {
                     // Only entries with cmdID 6 are loaded. All other entries in the file are
                     // ignored.
-                    if (config.cmdID == 6) // BatchModbus指令
+                    if (config.cmdID == (int)SpecialInstructionType.BatchModbus) // BatchModbus指令
                     {
                         var batchModbusConfig = new BatchModbusInstructionConfig
                         {
@@ -770,7 +770,7 @@ namespace DGUSCore.Core
                     byte[] dataSamplingData = File.ReadAllBytes(dataSamplingPath);
                     
                     // 固定起始地址256, 长度1280字节
-                    const int sourceStartAddr = 256;
+                    const int sourceStartAddr = DataSamplingHeaderSize;
                     const int totalSize = 1280;
                     
                     int source_offset = sourceStartAddr;
@@ -819,10 +819,10 @@ namespace DGUSCore.Core
                     Logger.Info("Starting to generate monitoring configuration file...");
                 }
                 var monitorBuilder = new MonitorBinaryBuilder();
-                var dbes = new List<int>() { 1, 2, 3, 4, 5, 6, 7, 8 };
+                var databaseIds = new List<int>() { 1, 2, 3, 4, 5, 6, 7, 8 };
                 // The monitor binary is first regenerated from the JSON files, and then the
                 // resulting file is loaded below. A failure here is only a warning.
-                int result = monitorBuilder.GenerateBinaryFromJsonFiles(monitorConfigPath, dbes);
+                int result = monitorBuilder.GenerateBinaryFromJsonFiles(monitorConfigPath, databaseIds);
                 if (result != 0 && IsPlcEnabled)
                 {
                     Logger.Warn("Failed to generate MonitorConfig.bin file or JSON file not found");
@@ -850,7 +850,7 @@ namespace DGUSCore.Core
                     if (monitorBuilder.LoadFromFile(monitorConfigPath) == 0)
                     {
                         // 生成8个数据库的监控配置到配置文件22
-                        for (int databaseId = 0; databaseId < 8; databaseId++)
+                        for (int databaseId = 0; databaseId < MonitorDatabaseCount; databaseId++)
                         {
                             // Databases 0–7 are written one by one. A failing database is only
                             // warned about and does not stop the others.

@@ -71,8 +71,8 @@ namespace DGUSCore.Core
                     Logger.Error("Get Zip icon fail. path: " + animationPath + ".");
                     continue;
                 }
-                int qualityMib = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-                byte[] datum = JpegHelper.ConvertToJpeg444(source, qualityMib);
+                int jpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
+                byte[] datum = JpegHelper.ConvertToJpeg444(source, jpegQuality);
                 datums.Add(datum);
                 totalDataSize += datum.Length;
             }
@@ -100,8 +100,8 @@ namespace DGUSCore.Core
                 RenderTargetBitmap dummyBitmap = new RenderTargetBitmap(dummyWidth, dummyHeight, 96, 96, PixelFormats.Pbgra32);
                 dummyBitmap.Render(dummyDrawingVisual);
                 
-                int qualityMib = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-                byte[] dummyDatum = JpegHelper.ConvertToJpeg444(dummyBitmap, qualityMib);
+                int jpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
+                byte[] dummyDatum = JpegHelper.ConvertToJpeg444(dummyBitmap, jpegQuality);
                 datums.Add(dummyDatum);
                 totalDataSize += dummyDatum.Length;
             }
@@ -196,8 +196,8 @@ namespace DGUSCore.Core
                 }
                 RenderTargetBitmap pageBitmap = new RenderTargetBitmap(pageWidth, pageHeight, 96, 96, PixelFormats.Pbgra32);
                 pageBitmap.Render(pageDrawingVisual);
-                int pageQualityMib = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-                byte[] pageDatum = JpegHelper.ConvertToJpeg444(pageBitmap, pageQualityMib);
+                int pageJpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
+                byte[] pageDatum = JpegHelper.ConvertToJpeg444(pageBitmap, pageJpegQuality);
 
                 // 添加背景图片0
                 buildTools.BkgroundICLBuilder.AddFile(0, pageDatum);
@@ -359,8 +359,8 @@ namespace DGUSCore.Core
             }
             RenderTargetBitmap bitmap = new RenderTargetBitmap(dummyWidth, dummyHeight, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(drawingVisual);
-            int qualityMib = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-            byte[] datum = JpegHelper.ConvertToJpeg444(bitmap, qualityMib);
+            int jpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
+            byte[] datum = JpegHelper.ConvertToJpeg444(bitmap, jpegQuality);
 
             // 添加虚拟图片作为页面0背景
             buildTools.BkgroundICLBuilder.AddFile(0, datum);
@@ -447,7 +447,7 @@ namespace DGUSCore.Core
                         widgets.Add(widget);
                     }
                     //生成下拉菜单所有项
-                    foreach (var dropdownMenu in dropdownMenus.OfType<DDropdownMenuWidget>().Where(w => WidgetPageAndId(w)))
+                    foreach (var dropdownMenu in dropdownMenus.OfType<DDropdownMenuWidget>().Where(w => IsItemPageBeingCompiled(w)))
                     {
                         List<BitmapSource> items = dropdownMenu.GetItemsImage();
                         for (int i = 0; i < items.Count; i++)
@@ -469,8 +469,8 @@ namespace DGUSCore.Core
             //绘制页面内容
             RenderTargetBitmap bitmap = new RenderTargetBitmap(ScreenWidth, ScreenHeight, 96, 96, PixelFormats.Pbgra32);
             bitmap.Render(drawingVisual);
-            int qualityMib = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-            byte[] datum = JpegHelper.ConvertToJpeg444(bitmap, qualityMib);
+            int jpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
+            byte[] datum = JpegHelper.ConvertToJpeg444(bitmap, jpegQuality);
             string path = ProjectDir + "\\Out" + "\\" + pageInfo.Id.ToString("D3") + ".jpg";
             // The ICL entry is added by path, so the JPEG must be written before AddFile.
             File.WriteAllBytes(path, datum);
@@ -548,15 +548,15 @@ namespace DGUSCore.Core
                     else if (attribute.Extends.Type == 3)
                     {
                         builder.Scan_Text_Position = new DRect((int)attribute.Base.X, (int)attribute.Base.Y, (int)(attribute.Base.X + attribute.Base.W), (int)(attribute.Base.Y + attribute.Base.H));
-                        builder.InputAlign = (byte)attribute.Extends.Key;
+                        builder.InputAlign = attribute.Extends.Key;
                     }
                     else if (attribute.Extends.Type == 4)
                     {
                         KeyboardKeyInfo key = new KeyboardKeyInfo();
                         key.Rect = new DRect((int)attribute.Base.X, (int)attribute.Base.Y, (int)(attribute.Base.X + attribute.Base.W), (int)(attribute.Base.Y + attribute.Base.H));
                         // Both key codes get the same value, so there is no second code on a key.
-                        key.Key1 = (byte)attribute.Extends.Key;
-                        key.Key2 = (byte)attribute.Extends.Key;
+                        key.Key1 = attribute.Extends.Key;
+                        key.Key2 = attribute.Extends.Key;
                         builder.AddKey(key);
                     }
                     else if (attribute.Extends.Type == 5)

@@ -52,7 +52,7 @@ namespace DGUSCore.Core
 
             public override byte[] GenerateConfigData()
             {
-                var begin = new CMD_0005_ST
+                var command = new CMD_0005_ST
                 {
                     file_id = Attr.Extends.Database_ID,
                     line_num = Attr.Extends.Line,
@@ -64,7 +64,7 @@ namespace DGUSCore.Core
                     now_page = 0
                 };
 
-                return begin.ToBytes();
+                return command.ToBytes();
             }
         }
 
@@ -79,7 +79,7 @@ namespace DGUSCore.Core
 
             public override byte[] GenerateConfigData()
             {
-                var begin = new CMD_0005_ST
+                var command = new CMD_0005_ST
                 {
                     file_id = Attr.Extends.Database_ID,
                     line_num = Attr.Extends.Line,
@@ -91,7 +91,7 @@ namespace DGUSCore.Core
                     now_page = 0
                 };
 
-                return begin.ToBytes();
+                return command.ToBytes();
             }
         }
 

@@ -49,7 +49,7 @@ namespace DGUSCore.Core
             DPageInfo pageInfo;
             string pageUrl;
             JToken widgetItem;
-            uint addr;
+            uint widgetId;
             bool bChanged;
 
             foreach (DPageInfo info in ProjectInfo.Pages.Concat(ProjectInfo.SlideIconPages))
@@ -71,8 +71,8 @@ namespace DGUSCore.Core
                             widgetItem = item["Base"];
                             // A missing or null "ID" counts the same as 0 and gets a fresh ID from
                             // GetNextControlID.
-                            addr = widgetItem["ID"]?.ToObject<uint>() ?? 0;
-                            if (addr == 0)
+                            widgetId = widgetItem["ID"]?.ToObject<uint>() ?? 0;
+                            if (widgetId == 0)
                             {
                                 widgetItem["ID"] = GetNextControlID();
                                 bChanged = true;
@@ -720,8 +720,7 @@ namespace DGUSCore.Core
                 // The imported page is pointed at the image name actually written, which may have
                 // a numbered suffix.
                 jsonHelper.Root["Background"] = iconFileName;
-                string str = jsonHelper.Root.ToString();
-                File.WriteAllText(GetPageUrlById(id), str);
+                File.WriteAllText(GetPageUrlById(id), jsonHelper.Root.ToString());
             }
             catch (Exception e)
             {
@@ -1010,8 +1009,7 @@ namespace DGUSCore.Core
                     return -1;
                 }
                 jsonHelper.Root["Background"] = iconFileName;
-                string str = jsonHelper.Root.ToString();
-                File.WriteAllText(GetPageUrlById(id2), str);
+                File.WriteAllText(GetPageUrlById(id2), jsonHelper.Root.ToString());
             }
             catch (Exception e)
             {

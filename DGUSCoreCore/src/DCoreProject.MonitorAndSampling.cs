@@ -259,7 +259,7 @@ namespace DGUSCore.Core
         /// shows its list by switching to its item page (Pic_Item), so the list images are drawn
         /// into that page's background.
         /// </summary>
-        private bool WidgetPageAndId(DDropdownMenuWidget w)
+        private bool IsItemPageBeingCompiled(DDropdownMenuWidget w)
         {
             return w.GetItemPageId() == _compilingPageId;
         }

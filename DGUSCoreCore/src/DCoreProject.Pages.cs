@@ -56,7 +56,7 @@ namespace DGUSCore.Core
             int bImgID = pageInfo.Id % 1000 + buildTools.MaxID;
             using (DrawingContext ctx = visual.RenderOpen())
             {
-                string bkGround = (string)jsonHelper.Root.Value<string>("Background");
+                string bkGround = jsonHelper.Root.Value<string>("Background");
                 DCoreBackground background = new DCoreBackground(new Rect(0, 0, 0, 0), bkGround, ProjectDir);
                 background.DrawBackground(ctx);
                 // The canvas size comes from the decoded background, not from the project
@@ -414,8 +414,8 @@ namespace DGUSCore.Core
             }
             // The export records the current screen size, so an import can rescale the widgets to
             // the target project's resolution.
-            json.Root["OriginalWidth"] = (int)ScreenWidth;
-            json.Root["OriginalHeight"] = (int)ScreenHeight;
+            json.Root["OriginalWidth"] = ScreenWidth;
+            json.Root["OriginalHeight"] = ScreenHeight;
             byte[]? picRawData = null;
             string bkGround = json.Root.Value<string>("Background");
             // Only image backgrounds are exported with picture data. Backgrounds starting with
@@ -1024,10 +1024,10 @@ namespace DGUSCore.Core
                             continue;
 
                         List<DTextStateInfo> states = new List<DTextStateInfo>();
-                        var dynamicIdText = extendstoken?["TextStates"] as JArray;
-                        if (dynamicIdText != null)
+                        var textStates = extendstoken?["TextStates"] as JArray;
+                        if (textStates != null)
                         {
-                            foreach (var item in dynamicIdText)
+                            foreach (var item in textStates)
                             {
                                 states.Add(new DTextStateInfo()
                                 {
@@ -1039,7 +1039,7 @@ namespace DGUSCore.Core
 
                         var textstr = extendstoken?["Text"]?.ToString();
                         // 没有状态文本时，使用"Text"作为唯一状态
-                        if (dynamicIdText == null || dynamicIdText.Count == 0)
+                        if (textStates == null || textStates.Count == 0)
                         {
                             if (!string.IsNullOrEmpty(textstr))
                             {
@@ -1052,11 +1052,11 @@ namespace DGUSCore.Core
                         }
                         else
                         {
-                            if (dynamicIdText != null)
+                            if (textStates != null)
                             {
                                 // When states exist they are deserialized again as a whole. This
                                 // replaces the list built above, including its null defaults.
-                                states = dynamicIdText.ToObject<List<DTextStateInfo>>();
+                                states = textStates.ToObject<List<DTextStateInfo>>();
                             }
                         }
 

@@ -402,10 +402,10 @@ namespace DGUSCore.Core {
             List<Dictionary<string, string>> result = new List<Dictionary<string, string>>();
             if (!Opened) return result;
 
-            foreach (DPageInfo keyboardPage in ProjectInfo.UICFonts)
+            foreach (DPageInfo uicFontPage in ProjectInfo.UICFonts)
             {
                 // Construct the path to the UIC font page's JSON file
-                string pageJsonPath = Path.Combine(ProjectDir, "Pages", string.Format("{0}.json", keyboardPage.Id));
+                string pageJsonPath = Path.Combine(ProjectDir, "Pages", string.Format("{0}.json", uicFontPage.Id));
 
                 if (File.Exists(pageJsonPath))
                 {
@@ -422,7 +422,7 @@ namespace DGUSCore.Core {
                             // Create a dictionary to hold the PageId and BackgroundImagePath
                             Dictionary<string, string> imageInfo = new Dictionary<string, string>
                             {
-                                { "PageId", keyboardPage.Id.ToString() },
+                                { "PageId", uicFontPage.Id.ToString() },
                                 { "BackgroundPath", backgroundImagePath }
                             };
                             result.Add(imageInfo);
@@ -431,7 +431,7 @@ namespace DGUSCore.Core {
                     catch (Exception ex)
                     {
                         // The message says "keyboard" although this list holds UIC font pages.
-                        MessageBox.Show(string.Format("Error reading keyboard page {0}: {1}", keyboardPage.Id, ex.Message));
+                        MessageBox.Show(string.Format("Error reading keyboard page {0}: {1}", uicFontPage.Id, ex.Message));
                     }
                 }
             }
@@ -540,15 +540,15 @@ namespace DGUSCore.Core {
                 // The walk starts at the repeated widget and follows BoundID until it returns to
                 // it, leaves the map, meets a system variable or meets a self-bound widget.
                 var cycleIds = new List<long>();
-                var temp = widget;
+                var current = widget;
                 // Build cycle until we return to start or hit non-positive bound
                 while (true)
                 {
-                    cycleIds.Add(temp.ID);
-                    if (!idToWidget.TryGetValue(temp.BoundID, out DWidget next))
+                    cycleIds.Add(current.ID);
+                    if (!idToWidget.TryGetValue(current.BoundID, out DWidget next))
                         break;
                     // Next is system-variable or self → stop
-                    if (next.BoundID < 0 || next.ID == temp.ID)
+                    if (next.BoundID < 0 || next.ID == current.ID)
                         break;
                     // Closed back to start
                     if (next.ID == wId)
@@ -556,7 +556,7 @@ namespace DGUSCore.Core {
                         cycleIds.Add(next.ID);
                         break;
                     }
-                    temp = next;
+                    current = next;
                 }
                 // Collapse entire cycle into the smallest ID
                 long cycleRoot = cycleIds.Min();
@@ -730,7 +730,7 @@ namespace DGUSCore.Core {
         List<DWidget> dropdownMenus = new List<DWidget>();
 
         // Dictionary to map widget IDs to their VP addresses
-        private Dictionary<uint, (ushort AddressStart, ushort AddressEnd)> _virtualWidgetAddresses = new Dictionary<uint, (ushort, ushort)>();
+        private Dictionary<uint, (ushort ReadVP, ushort WriteVP)> _virtualWidgetAddresses = new Dictionary<uint, (ushort, ushort)>();
         private List<DataSamplingAllocationInfo> _dataSamplingAllocations = new List<DataSamplingAllocationInfo>();
     }
 }

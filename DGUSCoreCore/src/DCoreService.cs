@@ -317,7 +317,7 @@ namespace DGUSCore.Core
                 return -1;
             }
 
-            var rect = display.OpenPageByUrl(pageId, url);
+            var result = display.OpenPageByUrl(pageId, url);
 
             // 加载启动动画
             if (isFirstPage && GlobalParameters.GetIntParam(GlobalParamType.DPageSwitch, (int)DPageSwitch.Normal) == (int)DPageSwitch.WithSplashScreen)
@@ -325,7 +325,7 @@ namespace DGUSCore.Core
                 PlayBootAnimation(display);
             }
 
-            if (rect == (int)DCoreError.E_CORE_SUCCESSD)
+            if (result == (int)DCoreError.E_CORE_SUCCESSD)
             {
                 // Page ID and the clean flag change only on a successful open; a failed open keeps
                 // the previous page current.
@@ -339,7 +339,7 @@ namespace DGUSCore.Core
                 }
             }
 
-            return rect;
+            return result;
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace DGUSCore.Core
 
             // Page content is read through the backup helper; a failed load returns -1 before
             // anything is added to the canvas.
-            var b = PageFileBackupHelper.TryLoadWithBackup(url, out var pageContent);
-            if (!b)
+            if (!PageFileBackupHelper.TryLoadWithBackup(url, out var pageContent))
             {
                 return -1;
             }
