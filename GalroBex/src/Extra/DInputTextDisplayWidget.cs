@@ -498,7 +498,7 @@ namespace GalroBex.Extra
                 // ASCII glyphs are requested at half of Font_Hor and Font_Ver. Other characters
                 // use the full size.
                 ushort charWidth = isAsciiChar ? (ushort)(KC.Font_Hor / 2) : (ushort)KC.Font_Hor;
-                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : (ushort)KC.Font_Ver;
+                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : KC.Font_Ver;
 
                 var bitmaps = FontLibraryReader.GetCharacterBitmaps(c.ToString(), fontPath, charWidth, charHeight);
                 double actualCharWidth;
@@ -598,7 +598,7 @@ namespace GalroBex.Extra
                 // 选择字体路径和尺寸
                 string fontPath = isAsciiChar ? asciiFontPath : gbkFontPath;
                 ushort charWidth = isAsciiChar ? (ushort)(KC.Font_Hor / 2) : (ushort)KC.Font_Hor;
-                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : (ushort)KC.Font_Ver;
+                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : KC.Font_Ver;
 
                 // 加载字符位图
                 var bitmaps = FontLibraryReader.GetCharacterBitmaps(c.ToString(), fontPath, charWidth, charHeight);
@@ -844,7 +844,7 @@ namespace GalroBex.Extra
                 // 选择字体路径和尺寸
                 string fontPath = isAsciiChar ? asciiFontPath : gbkFontPath;
                 ushort charWidth = isAsciiChar ? (ushort)(KC.Font_Hor / 2) : (ushort)KC.Font_Hor;
-                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : (ushort)KC.Font_Ver;
+                ushort charHeight = isAsciiChar ? (ushort)(KC.Font_Ver / 2) : KC.Font_Ver;
 
                 // 加载字符位图
                 var bitmaps = FontLibraryReader.GetCharacterBitmaps(c.ToString(), fontPath, charWidth, charHeight);
@@ -898,7 +898,7 @@ namespace GalroBex.Extra
             ExtractStandardSizeFromFontPath(gbkFontPath, out standardWidth, out standardHeight);
 
             // 先尝试获取字符位图
-            var gbkBitmaps = FontLibraryReader.GetCharacterBitmaps(text, gbkFontPath, (ushort)KC.Font_Hor, (ushort)KC.Font_Ver);
+            var gbkBitmaps = FontLibraryReader.GetCharacterBitmaps(text, gbkFontPath, (ushort)KC.Font_Hor, KC.Font_Ver);
 
             if (gbkBitmaps != null)
             {
@@ -1160,7 +1160,7 @@ namespace GalroBex.Extra
             }
 
             // Unlike the bounded draw, this requests the full Font_Hor and Font_Ver cell size.
-            var bitmaps = FontLibraryReader.GetCharacterBitmaps(text, fontPath, (ushort)KeyboardInputController.GetInstance().Font_Hor, (ushort)KeyboardInputController.GetInstance().Font_Ver);
+            var bitmaps = FontLibraryReader.GetCharacterBitmaps(text, fontPath, (ushort)KeyboardInputController.GetInstance().Font_Hor, KeyboardInputController.GetInstance().Font_Ver);
             if (bitmaps == null || bitmaps.Count == 0)
             {
                 return 0;

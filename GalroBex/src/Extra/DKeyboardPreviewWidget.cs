@@ -189,8 +189,8 @@ namespace GalroBex.Extra
                     continue;
                 }
                 IconInfo info = new IconInfo() { Key = attr.Extends.Key };
-                Int32Rect act_rect = new Int32Rect((int)attr.Base.X, (int)attr.Base.Y, (int)attr.Base.W, (int)attr.Base.H);
-                info.Bitmap = new CroppedBitmap(BackImage, act_rect);
+                Int32Rect icon_rect = new Int32Rect((int)attr.Base.X, (int)attr.Base.Y, (int)attr.Base.W, (int)attr.Base.H);
+                info.Bitmap = new CroppedBitmap(BackImage, icon_rect);
                 IconMap.Add(info.Key, info);
             }
             return 0;
@@ -295,9 +295,9 @@ namespace GalroBex.Extra
                 curkeys.Insert(cur_pos, 0xFF);
                 // Masking applies only when Input_Type is 0 and Display_Mode is 1; each masked key
                 // then advances by the first icon's width, or by 20 when there are no icons.
-                bool show_password = (InputKeys.Input_Type == 0 && InputKeys.Display_Mode == 1);
+                bool mask_input = (InputKeys.Input_Type == 0 && InputKeys.Display_Mode == 1);
                 double mask_character_width = 20f;
-                if (show_password && IconMap.Count > 0)
+                if (mask_input && IconMap.Count > 0)
                 {
                     IconInfo icon = IconMap.Values.FirstOrDefault();
                     if (icon != null)
@@ -319,7 +319,7 @@ namespace GalroBex.Extra
                             dc.DrawRectangle(Brushes.Black, null, cur_rect);
                             x += 2f;
                         }
-                        else if (show_password)
+                        else if (mask_input)
                         {
                             // 使用星号代替显示
                             FormattedText ft = new FormattedText(
@@ -357,7 +357,7 @@ namespace GalroBex.Extra
                         {
                             total_width += 2f;
                         }
-                        else if(show_password)
+                        else if(mask_input)
                         {
                             total_width += mask_character_width;
                         }
@@ -376,7 +376,7 @@ namespace GalroBex.Extra
                             dc.DrawRectangle(Brushes.Black, null, cur_rect);
                             x += 2f;
                         }
-                        else if(show_password)
+                        else if(mask_input)
                         {
                             // 使用星号代替显示
                             FormattedText ft = new FormattedText(

@@ -423,9 +423,8 @@ namespace GalroBex.Widgets
                 ushort pageControlsAddress = this.CalculatePageInfoStartAddress();
                 if (pageControlsAddress > 0)
                 {
-                    ushort adr = (ushort)(pageControlsAddress + 2);
                     // 从页码控制地址的第三个字读取 iRow
-                    int iRow = this.AddressController.ReadWORD(adr); // 页码控制地址 + 2
+                    int iRow = this.AddressController.ReadWORD((ushort)(pageControlsAddress + 2)); // 页码控制地址 + 2
 
                     // The stored value is an index that starts at 0, so one is added to make it a
                     // count of rows to draw.
@@ -592,11 +591,11 @@ namespace GalroBex.Widgets
 
             // 计算总页数宽度
             int fontSize = CalculateAdjustedFontSize();
-            double charWidth = fontSize;
-            // The height handed on as width is five times the font size, so the text is placed
-            // within a box five characters wide. The positions match the descriptors Generate
-            // builds for the page cells.
-            double charHeight = fontSize * 5;
+            double boxHeight = fontSize;
+            // Each page number is placed in a box five font sizes wide (boxWidth) and one font
+            // size high (boxHeight). The positions match the descriptors Generate builds for the
+            // page cells.
+            double boxWidth = fontSize * 5;
 
             // 计算右上角位置
             double currentPageX = Geometry.Width - (fontSize * 11);
@@ -612,19 +611,19 @@ namespace GalroBex.Widgets
                 {
                     // 绘制当前页码（左侧，不覆盖斜线）
                     DrawPageInfoControlWithFont(dc, currentPage,
-                         currentPageX, currentPageY, charHeight, charWidth, 0, fontPath);
+                         currentPageX, currentPageY, boxWidth, boxHeight, 0, fontPath);
 
                     // 绘制总页数（右侧）
                     DrawPageInfoControlWithFont(dc, totalPageValue,
-                        totalPageX, totalPageY, charHeight, charWidth, 1, fontPath);
+                        totalPageX, totalPageY, boxWidth, boxHeight, 1, fontPath);
                     return;
                 }
             }
 
             // 备选方案：使用WPF文本元素
-            DrawPageInfoControlFallback(dc, currentPage, currentPageX, currentPageY, charHeight, charWidth, 0);
+            DrawPageInfoControlFallback(dc, currentPage, currentPageX, currentPageY, boxWidth, boxHeight, 0);
             DrawPageInfoControlFallback(dc, totalPageValue,
-                totalPageX, totalPageY, charHeight, charWidth, 1);
+                totalPageX, totalPageY, boxWidth, boxHeight, 1);
         }
 
         /// <summary>
@@ -2245,7 +2244,7 @@ namespace GalroBex.Widgets
             int startIconId;
             buildTools.IconICLBuilder.AddGroupFile(rowBackgroundIcons, out startIconId);
 
-            ushort rowBackgroundStartAddress = 0;
+            ushort pageInfoStartAddress = 0;
             // 生成表格单元格
             for (int row = 0; row < totalRows; row++)
             {
@@ -2277,19 +2276,19 @@ namespace GalroBex.Widgets
                     // The three words after row 0 start here. Word +0 holds the current page, +1
                     // the total pages, +2 the row background icon variable. GetVisibleRowRange
                     // reads that same +2 word as the start row index.
-                    rowBackgroundStartAddress = currentAddress;
+                    pageInfoStartAddress = currentAddress;
                     // Reserves the three words before the first data row. For example, Len_Title =
                     // 8 puts the page words at VP+40..VP+42 and the first data cell at VP+43.
                     currentAddress += 3;
-                    this.GenerateBasicVariableCell(pageId, buildTools, -1, -1, rowBackgroundStartAddress,
+                    this.GenerateBasicVariableCell(pageId, buildTools, -1, -1, pageInfoStartAddress,
                         0, true, 0); // 当前页码地址
-                    this.GenerateBasicVariableCell(pageId, buildTools, -1, -1, (ushort)(rowBackgroundStartAddress + 1),
+                    this.GenerateBasicVariableCell(pageId, buildTools, -1, -1, (ushort)(pageInfoStartAddress + 1),
                         0, true, 1); // 总页数地址
                 }
             }
 
             // 生成行背景图标变量（使用专用地址）
-            this.GenerateRowBackgroundIconVariable(pageId, buildTools, (ushort)(rowBackgroundStartAddress + 2), startIconId);
+            this.GenerateRowBackgroundIconVariable(pageId, buildTools, (ushort)(pageInfoStartAddress + 2), startIconId);
 
             // 生成变量初始化文件（表头初始化数据）
             GenerateVariableInitFile(pageId, buildTools.VariableInitBuilder);
@@ -2355,8 +2354,8 @@ namespace GalroBex.Widgets
             // 创建单元格描述对象
             var cellDesc = new DisplayVariableInfo();
             cellDesc.PageId = (ushort)(pageId);
-            cellDesc.Mode = 0x5A; // 按触摸释放
-            cellDesc.Type = 17; // 静态文本类型
+            cellDesc.Mode = (byte)VPMode.RW_REGISTER; // 按触摸释放
+            cellDesc.Type = (byte)VPType.StringDisplay; // 静态文本类型
             cellDesc.SP = 0xFFFF; // TP=1，无预跳转
             cellDesc.LenDsc = 13;
             cellDesc.VP = cellAddress;
@@ -2668,8 +2667,8 @@ namespace GalroBex.Widgets
             // 创建数据变量描述符
             var cellDesc = new DisplayVariableInfo();
             cellDesc.PageId = (ushort)(pageId);
-            cellDesc.Mode = 0x5A; // 按触摸释放
-            cellDesc.Type = 16; // 数据变量显示类型
+            cellDesc.Mode = (byte)VPMode.RW_REGISTER; // 按触摸释放
+            cellDesc.Type = (byte)VPType.LiveBasicVariableDisplay; // 数据变量显示类型
             cellDesc.SP = 0xFFFF; // TP=1，无预跳转
             cellDesc.LenDsc = 13;
             cellDesc.VP = cellAddress;
@@ -3085,8 +3084,8 @@ namespace GalroBex.Widgets
                 // 创建图标描述对象
                 var iconDesc = new DisplayVariableInfo();
                 iconDesc.PageId = (ushort)pageId;
-                iconDesc.Mode = 0x5A;          // 按触摸释放
-                iconDesc.Type = 0x00;          // BMP图标显示类型
+                iconDesc.Mode = (byte)VPMode.RW_REGISTER;          // 按触摸释放
+                iconDesc.Type = (byte)VPType.VariableIconDisplay;          // BMP图标显示类型
                 // 0x0A is the descriptor length this type uses; it differs from the 13 used by the
                 // text cells.
                 iconDesc.SP = 0xFFFF;          // TP=1，无预跳转

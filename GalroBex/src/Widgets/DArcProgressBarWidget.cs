@@ -359,10 +359,10 @@ namespace GalroBex.Widgets
             // Each icon id is recorded with its offset in the description so the builder can patch
             // it later; 0xFFFF is the placeholder written with it.
             info.IconIdRecords.Add(new IconIdRecord(8, (ushort)0xFFFF, iconId));
-            ushort iVPType = (ushort)(iconBeginId + (imageDatas.Count - 1));
-            info.IconIdRecords.Add(new IconIdRecord(10, (ushort)0xFFFF, iVPType));
+            ushort iconEndId = (ushort)(iconBeginId + (imageDatas.Count - 1));
+            info.IconIdRecords.Add(new IconIdRecord(10, (ushort)0xFFFF, iconEndId));
             ByteArrayHelper.WriteUInt16(ref info.Description, 8, iconId);
-            ByteArrayHelper.WriteUInt16(ref info.Description, 10, iVPType);
+            ByteArrayHelper.WriteUInt16(ref info.Description, 10, iconEndId);
             // The icon file id is written here and also recorded at offset 12, so the description
             // and the record must keep the same offset.
             ByteArrayHelper.WriteByte(ref info.Description, 12, (byte)iconFileId);
@@ -438,8 +438,7 @@ namespace GalroBex.Widgets
 
                 // 4. 转为 Jpeg444
                 int quality = GlobalParameters.GetIntParam(GlobalParamType.JpegQuality, 75);
-                byte[] bmpData = JpegHelper.ConvertToJpeg444(rtb, quality);
-                images.Add(bmpData);
+                images.Add(JpegHelper.ConvertToJpeg444(rtb, quality));
             }
 
             return images;

@@ -191,8 +191,7 @@ namespace GalroBex.Widgets
             double offsetY = point.Y - YC;
 
             radius = Math.Sqrt(Math.Pow(point.X - XC, 2) + Math.Pow(point.Y - YC, 2));
-            double angleValue = Math.Atan2(offsetY, offsetX);
-            angle = angleValue * 180 / Math.PI;
+            angle = Math.Atan2(offsetY, offsetX) * 180 / Math.PI;
 
             // Atan2 gives -180..180 with 0 pointing right; this folds it into 0..360 and then
             // turns it by 90 so that 0 points straight up, matching the pointer rotation in
@@ -253,7 +252,7 @@ namespace GalroBex.Widgets
         public override void OnAddressValueChanged(DeviceAddressEventArgs eventArgs)
         {
             UInt16 address = (UInt16)eventArgs.Address;
-            if (IsAddressInRange(address, (UInt16)Attr.Extends.VP, CalculateAddrLen()))
+            if (IsAddressInRange(address, Attr.Extends.VP, CalculateAddrLen()))
             {
                 InvalidateVisual();
                 return;
@@ -389,12 +388,12 @@ namespace GalroBex.Widgets
             displayVariable.VP = Attr.Extends.VP;
 
             // 0xFFFF is written as the icon id when there is no pointer image.
-            int fileId = 0xFFFF;
+            int iclIconId = 0xFFFF;
             if (null != PointIcon.ImageData)
             {
-                fileId = buildTools.IconICLBuilder.AddFile(PointIcon.RealUrl);
+                iclIconId = buildTools.IconICLBuilder.AddFile(PointIcon.RealUrl);
             }
-            UInt16 iconId = (UInt16)fileId;
+            UInt16 iconId = (UInt16)iclIconId;
 
             ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 0, iconId);
             displayVariable.IconIdRecords.Add(new IconIdRecord(offset: 0, mask: 0xFFFF, originalId: iconId));
@@ -573,9 +572,9 @@ namespace GalroBex.Widgets
 
             // With a keying code the touch rectangle fields carry key codes instead of
             // coordinates: 0xFF00 combined with KV-1 and KV, and Y values of 0 and 1.
-            touchCommand.Xs = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.X : (ushort)(0xFF00 | ((ushort)Attr.Extends.Keying_KV - 1)));
+            touchCommand.Xs = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.X : (ushort)(0xFF00 | (Attr.Extends.Keying_KV - 1)));
             touchCommand.Ys = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.Y : 0x0000);
-            touchCommand.Xe = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.Right : (ushort)(0xFF00 | ((ushort)Attr.Extends.Keying_KV)));
+            touchCommand.Xe = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.Right : (ushort)(0xFF00 | Attr.Extends.Keying_KV));
             touchCommand.Ye = (int)((Attr.Extends.Use_Keying_KV == 0) ? (ushort)Geometry.Bottom : 0x0001);
 
             touchCommand.NextPage = 0xFF00;
@@ -587,7 +586,7 @@ namespace GalroBex.Widgets
             touchCommand.TPFun = new byte[32];
 
             ByteArrayHelper.WriteByte(ref touchCommand.TPFun, 0, 0xFE);
-            ByteArrayHelper.WriteUInt16(ref touchCommand.TPFun, 1, (UInt16)Attr.Extends.VP);
+            ByteArrayHelper.WriteUInt16(ref touchCommand.TPFun, 1, Attr.Extends.VP);
             ByteArrayHelper.WriteByte(ref touchCommand.TPFun, 3, (byte)Attr.Extends.VP_Mode);
 
             double XC = Geometry.X + Math.Round(Geometry.Width * Attr.Extends.Icon_DialXC);

@@ -96,7 +96,7 @@ namespace GalroBex.Widgets {
       }
 
       // Only the low byte of the first big-endian word is taken as the command type. For icons,
-      // the high byte of that word carries the picture id instead.
+      // the high byte of that word carries the icon library id instead.
       this.GraphicsType = headerData[1];
 
       int screenWidth = GlobalParameters.GetIntParam(GlobalParamType.Screen_Width, 800);
@@ -406,7 +406,7 @@ namespace GalroBex.Widgets {
       // For icons, the first word packs the icon library id in its high byte and the type (7) in
       // its low byte.
       ushort param1param2 = (ushort)((headerData[0] << 8) | headerData[1]);
-      ushort picid = (ushort)(param1param2 >> 8);
+      ushort iclId = (ushort)(param1param2 >> 8);
       if ((ushort)(param1param2 & 0xFF) != 7) return;
 
       ushort count = (ushort)((headerData[2] << 8) | headerData[3]);
@@ -425,7 +425,7 @@ namespace GalroBex.Widgets {
 
       // The library is looked up as "<id>_*.icl" in the project's FENTAVIO_SET folder. Only the first
       // match is used.
-      string pattern = $"{picid}_*.icl";
+      string pattern = $"{iclId}_*.icl";
       var iclFiles = System.IO.Directory.GetFiles(dwinSetPath, pattern);
       if (iclFiles.Length == 0) return;
 
@@ -935,11 +935,10 @@ namespace GalroBex.Widgets {
 
         if (width == 0 || height == 0) continue;
 
-        Color backColorTemp = backColor;
         var dv = new DrawingVisual();
         using (DrawingContext drawingContext = dv.RenderOpen()) {
           // The background fills the whole cell first, and only set bits are painted over it.
-          drawingContext.DrawRectangle(new SolidColorBrush(backColorTemp), null, new Rect(0, 0, width, height));
+          drawingContext.DrawRectangle(new SolidColorBrush(backColor), null, new Rect(0, 0, width, height));
 
           int byteIndex = 0;
           for (int row = 0; row < height; row++) {

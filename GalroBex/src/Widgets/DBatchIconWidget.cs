@@ -258,9 +258,9 @@ namespace GalroBex.Widgets
                 return;
             }
             
-            var screenMode = GlobalParameters.GetIntParam(GlobalParamType.ApplicationMode);
+            var appMode = GlobalParameters.GetIntParam(GlobalParamType.ApplicationMode);
             
-            if(screenMode == (int)GlobalParameters.ApplicationMode.Simulator)
+            if(appMode == (int)GlobalParameters.ApplicationMode.Simulator)
             {
                 
                 var renderWidth = GlobalParameters.GetIntParam(GlobalParamType.RenderWidth);
@@ -598,21 +598,21 @@ namespace GalroBex.Widgets
             }
             else
             {
-                var imageData = new DWidgetIconSource()
+                var icon = new DWidgetIconSource()
                 {
                     Icon = Attr.Extends.Icon_Path,
                     RealUrl = IconLibrary.GetIconUrl(Attr.Extends.Icon_Path, (int)Geometry.Width, (int)Geometry.Height),
                     ImageData = null
                 };
 
-                imageData.ImageData = IconLibrary.GetIcon(imageData.RealUrl);
+                icon.ImageData = IconLibrary.GetIcon(icon.RealUrl);
                 // 65535 is written as the icon ID when the icon cannot be found. The record is
                 // still emitted and the error is only logged.
-                int fileId = 65535;
+                int iclIconId = 65535;
 
-                if(imageData.ImageData != null)
+                if(icon.ImageData != null)
                 {
-                    fileId = buildTools.IconICLBuilder.AddFile(imageData.RealUrl);
+                    iclIconId = buildTools.IconICLBuilder.AddFile(icon.RealUrl);
                 }
                 else
                 {
@@ -624,7 +624,7 @@ namespace GalroBex.Widgets
                 // together with their masks, so the IDs can be patched later.
                 varAttr.FileIdRecords.Add(new FileIdRecord(FileIdType.ICL, 7, 0xFF, buildTools.IconICLBuilder.FileId));
 
-                ushort icon_id = (ushort)fileId;
+                ushort icon_id = (ushort)iclIconId;
                 ByteArrayHelper.WriteUInt16(ref varAttr.Description, 8, icon_id);
                 varAttr.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, icon_id));
             }

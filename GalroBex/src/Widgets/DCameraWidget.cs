@@ -343,10 +343,10 @@ namespace GalroBex.Widgets
                         }
                         else
                         {
-                            var camera = ParseData("a501");
-                            if (camera.Length > 0)
+                            var releaseInstr = ParseData("a501");
+                            if (releaseInstr.Length > 0)
                             {
-                                AddressController.WriteArray(VP3T, ref camera);
+                                AddressController.WriteArray(VP3T, ref releaseInstr);
                             }
                         }
                     }
@@ -1242,10 +1242,9 @@ namespace GalroBex.Widgets
                 // wrap. For example, ID 3 gives 0x83.
                 enableInterfaceNumber |= (byte)(Attr.Extends.CameraDeviceID & 0x1F);
 
-                var interfaceByte = enableInterfaceNumber;
                 var addrHigh = (byte)((Attr.Extends.VP / 2) >> 8);
 
-                return new[] { interfaceByte, addrHigh };
+                return new[] { enableInterfaceNumber, addrHigh };
             }
             else
             {
@@ -1259,7 +1258,7 @@ namespace GalroBex.Widgets
         {
             var display_var = new DisplayVariableInfo();
             display_var.PageId = (ushort)pageId;
-            display_var.Mode = 0x5A;
+            display_var.Mode = (byte)VPMode.RW_REGISTER;
             display_var.Type = 0x08;
             display_var.LenDsc = 7;
 
@@ -1315,7 +1314,7 @@ namespace GalroBex.Widgets
         {
             var display_var = new DisplayVariableInfo();
             display_var.PageId = (ushort)pageId;
-            display_var.Mode = 0x5A;
+            display_var.Mode = (byte)VPMode.RW_REGISTER;
             display_var.Type = 0x30;
             display_var.LenDsc = 13;
             display_var.SP = 0xFFFF;

@@ -61,7 +61,7 @@ namespace GalroBex.Widgets
             // on whole pixels inside the bounds.
             Rect DrawBackRect = new Rect(0.5, 0.5, Geometry.Width-1, Geometry.Height-1);
             SolidColorBrush IdentifyColor = new SolidColorBrush(Color.FromRgb(0x06, 0xf9, 0xc2));
-            Pen points = new Pen(IdentifyColor, 1);
+            Pen outlinePen = new Pen(IdentifyColor, 1);
             SolidColorBrush IdentifyRectBrush = new SolidColorBrush(Color.FromArgb(50, 0x06, 0xf9, 0xc2));
             // The label is the font id and the key value in two-digit hex, for example font 3 and
             // key 10 give "3-0A".
@@ -74,8 +74,8 @@ namespace GalroBex.Widgets
             // widget bounds.
             Point TextPoint = new Point(DrawBackRect.X + 1, DrawBackRect.Y - formattedText.Height + 2);
 
-            dc.DrawLine(points, new Point(DrawBackRect.X, DrawBackRect.Y - formattedText.Height + 6), new Point(DrawBackRect.X, DrawBackRect.Y));
-            dc.DrawRectangle(IdentifyRectBrush, points, DrawBackRect);
+            dc.DrawLine(outlinePen, new Point(DrawBackRect.X, DrawBackRect.Y - formattedText.Height + 6), new Point(DrawBackRect.X, DrawBackRect.Y));
+            dc.DrawRectangle(IdentifyRectBrush, outlinePen, DrawBackRect);
             dc.DrawText(formattedText, TextPoint);
 
         }

@@ -312,15 +312,15 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteUInt16(ref Info.Description, 4, (ushort)Attr.Extends.V_Begain);
             ByteArrayHelper.WriteUInt16(ref Info.Description, 6, (ushort)Attr.Extends.V_End);
 
-            ushort Id = (ushort)StartIconId;
-            ByteArrayHelper.WriteUInt16(ref Info.Description, 8, Id);
-            Info.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, Id));
+            ushort firstIconId = (ushort)StartIconId;
+            ByteArrayHelper.WriteUInt16(ref Info.Description, 8, firstIconId);
+            Info.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, firstIconId));
 
             // The frames occupy consecutive icon ids, so the last id is the start plus the count
             // minus one.
-            ushort Id1 = (ushort)(StartIconId + Icons.Count - 1);
-            ByteArrayHelper.WriteUInt16(ref Info.Description, 10, Id1);
-            Info.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, Id1));
+            ushort lastIconId = (ushort)(StartIconId + Icons.Count - 1);
+            ByteArrayHelper.WriteUInt16(ref Info.Description, 10, lastIconId);
+            Info.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, lastIconId));
 
             ByteArrayHelper.WriteByte(ref Info.Description, 12, (byte)StartFileId);
             Info.FileIdRecords.Add(new FileIdRecord(FileIdType.ICL, 12, 0xFF, StartFileId));

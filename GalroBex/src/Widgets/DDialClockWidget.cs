@@ -189,12 +189,12 @@ namespace GalroBex.Widgets
             // that is 90 + 15 = 105 degrees. Hour is 0-23, so afternoon angles pass 360, which
             // draws the same as angle minus 360.
             var hourAngle = now.Hour * AnglePerHour + now.Minute * AnglePerMinute / 12;
-            // Despite its name, secondAngle is the minute hand's angle: 6 per minute plus 6/60 per
+            // minuteAngle is the minute hand's angle: 6 per minute plus 6/60 per
             // second. At 10:30 that is 60 + 3 = 63 degrees.
-            var secondAngle = now.Minute * AnglePerMinute + now.Second * AnglePerSecond / 60;
-            // Despite its name, msAngle is the second hand's angle. It moves in whole 6-degree
+            var minuteAngle = now.Minute * AnglePerMinute + now.Second * AnglePerSecond / 60;
+            // secondAngle is the second hand's angle. It moves in whole 6-degree
             // steps.
-            var msAngle = now.Second * AnglePerSecond;
+            var secondAngle = now.Second * AnglePerSecond;
 
             if (this.IconDial.ImageData != null)
             {
@@ -221,7 +221,7 @@ namespace GalroBex.Widgets
 
             if (this.IconMinute.ImageData != null)
             {
-                dc.PushTransform(new RotateTransform(secondAngle, xc, yc));
+                dc.PushTransform(new RotateTransform(minuteAngle, xc, yc));
                 Rect r = new Rect( xc - Math.Round(this.IconMinute.ImageData.PixelWidth*this.Attr.Extends.Icon_MinuteXC), yc - Math.Round(this.IconMinute.ImageData.PixelHeight*this.Attr.Extends.Icon_MinuteYC), this.IconMinute.ImageData.PixelWidth, this.IconMinute.ImageData.PixelHeight);
                 dc.DrawImage(IconMinute.ImageData, r);
                 dc.Pop();
@@ -229,7 +229,7 @@ namespace GalroBex.Widgets
 
             if (this.IconSecond.ImageData != null)
             {
-                dc.PushTransform(new RotateTransform(msAngle, xc, yc));
+                dc.PushTransform(new RotateTransform(secondAngle, xc, yc));
                 Rect r = new Rect( xc - Math.Round(this.IconSecond.ImageData.PixelWidth*this.Attr.Extends.Icon_SecondXC), yc - Math.Round(this.IconSecond.ImageData.PixelHeight*this.Attr.Extends.Icon_SecondYC), this.IconSecond.ImageData.PixelWidth, this.IconSecond.ImageData.PixelHeight);
                 dc.DrawImage(IconSecond.ImageData, r);
                 dc.Pop();

@@ -174,24 +174,24 @@ namespace GalroBex.Widgets
 
             if (AddressController is not null)
             {
-                int tmp;
+                int menuIndex;
 
                 var value = AddressController.ReadWORD(Attr.Extends.VP);
                 // A device value outside 0 to Total_Num - 1 is never drawn. The widget falls back
                 // to the Menu_Value captured at initialisation.
                 if (value >= 0 && value < Attr.Extends.Total_Num)
                 {
-                    tmp = value;
+                    menuIndex = value;
                 }
                 else
                 {
-                    tmp = InitValue;
+                    menuIndex = InitValue;
                 }
                 
                 // The style must be set back to MenuItemStyle here, because ShowMenuOverlay and
                 // GetItemsImage switch the shared generator to ListStyle.
                 Generator!.SetDropdownStyle(DropdownStyle.MenuItemStyle);
-                var imgData = Generator.GetMenuItemImage(tmp);
+                var imgData = Generator.GetMenuItemImage(menuIndex);
                 ImageData = imgData.ImageSource;
             }
 
@@ -504,16 +504,16 @@ namespace GalroBex.Widgets
             // 变量范围
             ByteArrayHelper.WriteUInt16(ref resultIcon.Description, 6, (ushort)(offset + (uint)Attr.Extends.Total_Num - 1));
 
-            ushort page = (ushort)startIconId;
-            ByteArrayHelper.WriteUInt16(ref resultIcon.Description, 8, page);
+            ushort firstIconId = (ushort)startIconId;
+            ByteArrayHelper.WriteUInt16(ref resultIcon.Description, 8, firstIconId);
             // Each icon id written into the description is also recorded with its byte offset, so
             // it can be located in the description later.
-            resultIcon.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, page));
+            resultIcon.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, firstIconId));
             // This is the last icon id of the group just added. Start id 7 with four images gives
             // 10.
-            ushort page2 = (ushort)(startIconId + imageBytes.Count - 1);
-            ByteArrayHelper.WriteUInt16(ref resultIcon.Description, 10, page2);
-            resultIcon.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, page2));
+            ushort lastIconId = (ushort)(startIconId + imageBytes.Count - 1);
+            ByteArrayHelper.WriteUInt16(ref resultIcon.Description, 10, lastIconId);
+            resultIcon.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, lastIconId));
             
             ByteArrayHelper.WriteByte(ref resultIcon.Description, 12, (byte)fileId);
             resultIcon.FileIdRecords.Add(new FileIdRecord(FileIdType.FontFileId, 12, 0x00FF, fileId));
@@ -522,12 +522,12 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteByte(ref resultIcon.Description, 15, 0xFF);
             ByteArrayHelper.WriteByte(ref resultIcon.Description, 16, 0xFF);
 
-            int no = 0;
-            if (no > 0x3F)
+            int filterSet = 0;
+            if (filterSet > 0x3F)
             {
-                no = 0x3F;
+                filterSet = 0x3F;
             }
-            ByteArrayHelper.WriteByte(ref resultIcon.Description, 17, (byte)no);
+            ByteArrayHelper.WriteByte(ref resultIcon.Description, 17, (byte)filterSet);
             
             buildTools.DisplayVariableBuilder.Add(resultIcon);
             

@@ -386,8 +386,7 @@ namespace GalroBex.Widgets
 
         public override int CalculateAddrLen()
         {
-            int buffLen = 10;
-            return buffLen;
+            return 10;
         }
 
         public override int CalculateCHANEL()

@@ -449,14 +449,12 @@ namespace GalroBex.Widgets
             double startX = 0;
             if (Attr.Extends.ALN_Mode == 1) // 右对齐
             {
-                // icnt为实际数值超出期望宽度的长度，根据偏移来进行对齐
-                double lostOff = preferLayoutWidth - actualIntWidth;
-                startX = lostOff;
+                // 偏移量为期望宽度与实际数值宽度之差，根据偏移来进行对齐
+                startX = preferLayoutWidth - actualIntWidth;
             }
             else if (Attr.Extends.ALN_Mode == 2) // 中间对齐
             {
-                double lostOff = (preferLayoutWidth - actualIntWidth) / 2;
-                startX = lostOff;
+                startX = (preferLayoutWidth - actualIntWidth) / 2;
             }
 
             // 使用自定义起始点绘制整个文本
@@ -891,48 +889,48 @@ namespace GalroBex.Widgets
             for (int i = 0; i < lineCount; i++)
             {
                 // 计算原始值
-                double moreVal = svValue - step * (i + 1);
-                double lessVal = svValue + step * (i + 1);
+                double smallerVal = svValue - step * (i + 1);
+                double largerVal = svValue + step * (i + 1);
 
                 // 循环模式边界处理
                 if (loopMode)
                 {
                     // 下边界处理
-                    if (moreVal < minVal)
+                    if (smallerVal < minVal)
                     {
-                        // Example: min 0, max 9, step 1, current 0, i = 1 gives moreVal -2.
+                        // Example: min 0, max 9, step 1, current 0, i = 1 gives smallerVal -2.
                         // remainder = (0 + 2 - 1) % 10 = 1, so the row shows 9 - 1 = 8.
-                        double remainder = (minVal - moreVal - step) % betweenValue;
-                        moreVal = maxVal - remainder;
-                        moreVal = Math.Round(moreVal, decimalDigits);
+                        double remainder = (minVal - smallerVal - step) % betweenValue;
+                        smallerVal = maxVal - remainder;
+                        smallerVal = Math.Round(smallerVal, decimalDigits);
                     }
                     // 上边界处理
-                    if (lessVal > maxVal)
+                    if (largerVal > maxVal)
                     {
-                        // Mirror of the lower wrap. With current 9 and i = 0, lessVal is 10,
+                        // Mirror of the lower wrap. With current 9 and i = 0, largerVal is 10,
                         // remainder = (10 - 9 - 1) % 10 = 0, so the row shows 0.
-                        double remainder = (lessVal - maxVal - step) % betweenValue;
-                        lessVal = minVal + remainder;
-                        lessVal = Math.Round(lessVal, decimalDigits);
+                        double remainder = (largerVal - maxVal - step) % betweenValue;
+                        largerVal = minVal + remainder;
+                        largerVal = Math.Round(largerVal, decimalDigits);
                     }
                 }
                 // 限幅模式处理
                 else
                 {
                     // 下边界处理
-                    if (moreVal < minVal)
+                    if (smallerVal < minVal)
                     {
-                        moreVal = minVal;
+                        smallerVal = minVal;
                     }
                     // 上边界处理
-                    if (lessVal > maxVal)
+                    if (largerVal > maxVal)
                     {
-                        lessVal = maxVal;
+                        largerVal = maxVal;
                     }
                 }
                 // 钳位 V_Min,V_Max （最大最小值）值范围
-                lessValue[i] = Math.Round(Math.Clamp(moreVal, minVal, maxVal), decimalDigits);
-                moreValue[i] = Math.Round(Math.Clamp(lessVal, minVal, maxVal), decimalDigits);
+                lessValue[i] = Math.Round(Math.Clamp(smallerVal, minVal, maxVal), decimalDigits);
+                moreValue[i] = Math.Round(Math.Clamp(largerVal, minVal, maxVal), decimalDigits);
             }
             // Row heights are measured once here so the block can be centred. The draw loops below
             // add the same heights, which keeps the rows from overlapping.
@@ -957,7 +955,7 @@ namespace GalroBex.Widgets
 
             // 计算垂直起始位置（居中对齐）
             int currentY = (int)(Geometry.Height - totalDrawHeight) / 2;
-            int mainColor = Utility.Rgb565To888(Attr.Extends.Colour0 & 0xFFFFFF);
+            int sideRowColor = Utility.Rgb565To888(Attr.Extends.Colour0 & 0xFFFFFF);
             // 绘制上方行
             for (int i = lineCount - 1; i >= 0; i--)
             {
@@ -969,16 +967,16 @@ namespace GalroBex.Widgets
                 GetTextSize(moreText, Attr.Extends.Font_Ver0, out moreWidth, out moreHeight);
                 DrawBitmapString(dc,
                     new Point((Geometry.Width - moreWidth) / 2, currentY),
-                    mainColor,
+                    sideRowColor,
                     moreText,
                     (byte)Attr.Extends.Font0_ID, true);
                 currentY += moreTextHeights[i];
             }
-            int inmcolor = Utility.Rgb565To888(Attr.Extends.Colour1 & 0xFFFFFF);
+            int centerRowColor = Utility.Rgb565To888(Attr.Extends.Colour1 & 0xFFFFFF);
             // 绘制中间行
             DrawBitmapString(dc,
                 new Point((Geometry.Width - mainWidth) / 2, currentY),
-                inmcolor,
+                centerRowColor,
                 mainText,
                 (byte)Attr.Extends.Font0_ID);
             currentY += mainHeight;
@@ -994,7 +992,7 @@ namespace GalroBex.Widgets
                 GetTextSize(lessText, Attr.Extends.Font_Ver0, out lessWidth, out lessHeight);
                 DrawBitmapString(dc,
                     new Point((Geometry.Width - lessWidth) / 2, currentY),
-                    mainColor,
+                    sideRowColor,
                     lessText,
                     (byte)Attr.Extends.Font0_ID, true);
 
@@ -1009,13 +1007,13 @@ namespace GalroBex.Widgets
             int color,
             string text,
             byte fontId,
-            bool Set = false)
+            bool useSecondaryFont = false)
         {
             if (string.IsNullOrEmpty(text))
                 return;
             ushort fontWidth = Attr.Extends.Font_Hor;
             ushort fontHeight = Attr.Extends.Font_Ver;
-            if (Set)
+            if (useSecondaryFont)
             {
                 fontWidth = Attr.Extends.Font_Hor0;
                 fontHeight = Attr.Extends.Font_Ver0;
@@ -1291,8 +1289,8 @@ namespace GalroBex.Widgets
             DisplayVariableInfo dv = new DisplayVariableInfo();
 
             dv.PageId = (ushort)pageId;
-            dv.Mode = 0x5A;
-            dv.Type = (byte)0x10;
+            dv.Mode = (byte)VPMode.RW_REGISTER;
+            dv.Type = (byte)VPType.LiveBasicVariableDisplay;
             dv.SP = Attr.Extends.SP;
             dv.LenDsc = 13;
             dv.VP = Attr.Extends.VP;
@@ -1370,7 +1368,7 @@ namespace GalroBex.Widgets
             DisplayVariableInfo dv = new DisplayVariableInfo();
 
             dv.PageId = (ushort)pageId;
-            dv.Mode = 0x5A;
+            dv.Mode = (byte)VPMode.RW_REGISTER;
             dv.Type = (byte)0x12;
             dv.SP = Attr.Extends.SP;
             dv.LenDsc = 13;
@@ -1421,7 +1419,7 @@ namespace GalroBex.Widgets
             DisplayVariableInfo dv = new DisplayVariableInfo();
 
             dv.PageId = (ushort)pageId;
-            dv.Mode = 0x5A;
+            dv.Mode = (byte)VPMode.RW_REGISTER;
             dv.Type = (byte)19;
             dv.SP = Attr.Extends.SP;
             dv.LenDsc = 13;
@@ -1499,7 +1497,7 @@ namespace GalroBex.Widgets
             // 写入艺术字控件
             DisplayVariableInfo dv = new DisplayVariableInfo();
             dv.PageId = (ushort)pageId;
-            dv.Mode = 0x5A;
+            dv.Mode = (byte)VPMode.RW_REGISTER;
             dv.Type = (byte)0x03;
             dv.SP = Attr.Extends.SP;
             dv.LenDsc = 9;
@@ -1577,7 +1575,7 @@ namespace GalroBex.Widgets
         {
             DisplayVariableInfo dv = new DisplayVariableInfo();
             dv.PageId = (ushort)pageId;
-            dv.Mode = 0x5A;
+            dv.Mode = (byte)VPMode.RW_REGISTER;
             dv.Type = (byte)21;
             dv.SP = Attr.Extends.SP;
             dv.LenDsc = 13;
@@ -1602,10 +1600,10 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteUInt16(ref dv.Description, 12, (ushort)0x0001); // 固定为中心显示位置
             ByteArrayHelper.WriteByte(ref dv.Description, 14, (byte)Attr.Extends.Font_Hor0);
             ByteArrayHelper.WriteByte(ref dv.Description, 15, (byte)Attr.Extends.Font_Ver0);
-            ByteArrayHelper.WriteUInt16(ref dv.Description, 16, (ushort)(Attr.Extends.Colour0));
+            ByteArrayHelper.WriteUInt16(ref dv.Description, 16, Attr.Extends.Colour0);
             ByteArrayHelper.WriteByte(ref dv.Description, 18, (byte)Attr.Extends.Font_Hor);
             ByteArrayHelper.WriteByte(ref dv.Description, 19, (byte)Attr.Extends.Font_Ver);
-            ByteArrayHelper.WriteUInt16(ref dv.Description, 20, (ushort)(Attr.Extends.Colour1));
+            ByteArrayHelper.WriteUInt16(ref dv.Description, 20, Attr.Extends.Colour1);
             ByteArrayHelper.WriteByte(ref dv.Description, 22, (byte)Attr.Extends.Font0_ID);
             dv.FileIdRecords.Add(new VeldeZa.Tools.FileIdRecord(FileIdType.FontLib, 22, 0xFF, Attr.Extends.Font0_ID));
             ByteArrayHelper.WriteByte(ref dv.Description, 23, (byte)0);

@@ -1256,7 +1256,7 @@ namespace GalroBex.Widgets
             DisplayVariableInfo displayVariableInfo = new DisplayVariableInfo
             {
                 PageId = (UInt16)pageId,
-                Mode = 90, // 新的标识是90
+                Mode = (byte)VPMode.RW_REGISTER,
                 Type = 0x07,
                 SP = 0xFFFF,
                 LenDsc = 0x09,

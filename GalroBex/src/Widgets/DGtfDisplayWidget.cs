@@ -24,15 +24,14 @@ namespace GalroBex.Widgets
 
         public static DWidget Create(string type, JObject jsonObject)
         {
-            var temp = new DGtfDisplayWidget(type, jsonObject);
+            var widget = new DGtfDisplayWidget(type, jsonObject);
             // A widget whose JSON cannot be deserialised is reported as null, not as a half-built
             // object.
-            int retval = temp.Initial();
-            if (retval != 0)
+            if (widget.Initial() != 0)
             {
                 return null;
             }
-            return temp;
+            return widget;
         }
 
         public DGtfDisplayWidget(string type, JObject jsonObj)
@@ -59,10 +58,10 @@ namespace GalroBex.Widgets
 
         public override void OnAddressValueChanged(VeldeZa.Tools.DeviceAddressEventArgs eventArgs)
         {
-            ushort tempAddress = (ushort)eventArgs.Address;
+            ushort address = (ushort)eventArgs.Address;
             // Any write within the 128 addresses starting at VP triggers a redraw, because that is
             // the span ReadCurrentTextData reads.
-            if (IsAddressInRange(tempAddress, Attr.Extends.VP, CalculateAddrLen()))
+            if (IsAddressInRange(address, Attr.Extends.VP, CalculateAddrLen()))
             {
                 this.InvalidateVisual();
                 return;
@@ -358,18 +357,18 @@ namespace GalroBex.Widgets
         {
             DisplayVariableInfo variableInfo = new DisplayVariableInfo();
             variableInfo.PageId = (ushort)pageId;
-            variableInfo.Mode = (byte)DisplayVariableInfo.Mode_Text;
+            variableInfo.Mode = DisplayVariableInfo.Mode_Text;
 
             variableInfo.Type = (byte)Attr.Extends.CspID;
-            variableInfo.SP = (ushort)Attr.Extends.SP;
+            variableInfo.SP = Attr.Extends.SP;
             // The description block is filled up to offset 18, which is more than eleven bytes;
             // LenDsc is written as 11 as it stands.
             variableInfo.LenDsc = 11;
-            variableInfo.VP = (ushort)Attr.Extends.VP;
+            variableInfo.VP = Attr.Extends.VP;
 
             // 字符库id
-            ByteArrayHelper.WriteUInt16(ref variableInfo.Description, 0, (ushort)Attr.Extends.Icon_Lib);
-            ByteArrayHelper.WriteUInt16(ref variableInfo.Description, 2, (ushort)Attr.Extends.Font_ID);
+            ByteArrayHelper.WriteUInt16(ref variableInfo.Description, 0, Attr.Extends.Icon_Lib);
+            ByteArrayHelper.WriteUInt16(ref variableInfo.Description, 2, Attr.Extends.Font_ID);
 
             // x y
 

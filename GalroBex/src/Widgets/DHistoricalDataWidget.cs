@@ -266,7 +266,7 @@ namespace GalroBex.Widgets
             _currentData = new string[totalRows, totalColumns];
 
             // 如果处于运行模式，尝试从地址读取数据
-            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == 1)
+            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == (int)RunMode.RUN)
             {
                 // 运行模式下，尝试从地址读取数据
                 UpdateDataFromAddress();
@@ -483,7 +483,7 @@ namespace GalroBex.Widgets
             int totalRows = CalculateTotalRows();
 
             // 只有在运行模式且有地址控制器时才读取
-            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == 1 && AddressController != null)
+            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == (int)RunMode.RUN && AddressController != null)
             {
                 ushort pageInfoAddress = CalculatePageInfoStartAddress();
                 if (pageInfoAddress > 0)
@@ -639,7 +639,7 @@ namespace GalroBex.Widgets
             string rightPageText = "10"; // 右侧页码
 
             // 从地址读取页码信息
-            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == 1 && AddressController != null)
+            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == (int)RunMode.RUN && AddressController != null)
             {
                 ushort pageInfoStartAddress = CalculatePageInfoStartAddress();
                 if (pageInfoStartAddress > 0)
@@ -672,17 +672,17 @@ namespace GalroBex.Widgets
             // 页码显示控件的宽高及右侧位置
             double width = adjustedFontSize * 5;       // Width为5倍字号
             double height = adjustedFontSize;  // Height为字号大小
-            double leftPageX = Geometry.Width - adjustedFontSize * 5;
-            double leftPageY = -adjustedFontSize - 10;
+            double rightPageX = Geometry.Width - adjustedFontSize * 5;
+            double rightPageY = -adjustedFontSize - 10;
 
             // 根据是否有字库来决定使用哪种绘制方式
-            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == 1 && !string.IsNullOrEmpty(fontPath) && System.IO.File.Exists(fontPath))
+            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == (int)RunMode.RUN && !string.IsNullOrEmpty(fontPath) && System.IO.File.Exists(fontPath))
             {
                 // 绘制左侧页码显示控件（左对齐）
                 DrawPageInfoControlWithFont(dc, leftPageText, slashX, slashY, width, height, 0, fontPath);
 
                 // 绘制右侧页码显示控件（右对齐）
-                DrawPageInfoControlWithFont(dc, rightPageText, leftPageX, leftPageY,
+                DrawPageInfoControlWithFont(dc, rightPageText, rightPageX, rightPageY,
                     width, height, 1, fontPath);
             }
             else
@@ -691,7 +691,7 @@ namespace GalroBex.Widgets
                 DrawPageInfoControlFallback(dc, leftPageText, slashX, slashY, width, height, 0);
 
                 // 绘制右侧页码显示控件（右对齐）
-                DrawPageInfoControlFallback(dc, rightPageText, leftPageX, leftPageY,
+                DrawPageInfoControlFallback(dc, rightPageText, rightPageX, rightPageY,
                     width, height, 1);
             }
         }
@@ -920,7 +920,7 @@ namespace GalroBex.Widgets
             double rowHeight = CalculateRowHeight(totalRows);
 
             // 根据全局参数决定使用哪种绘制方式
-            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == 1)
+            if (GlobalParameters.GetIntParam(GlobalParamType.BELVATIX_MODE, 0) == (int)RunMode.RUN)
             {
                 // 运行模式下，使用字库绘制方式
                 DrawAllCellTextsWithFont(dc, totalRows, totalColumns, columnWidths, rowHeight);
@@ -1032,8 +1032,7 @@ namespace GalroBex.Widgets
             int hAlign = (int)TextAlignment.Center;
             if (colAlign.Length > col)
             {
-                int colorAlign = colAlign[col];
-                hAlign = colorAlign & 0x03;
+                hAlign = colAlign[col] & 0x03;
             }
 
             // 计算总文本宽度用于对齐
@@ -1549,10 +1548,8 @@ namespace GalroBex.Widgets
                     {
                         lineXPosition = cellX + (cellWidth - lineFormattedText.Width) / 2;
                     }
-                    // 垂直位置
-                    double lineYPosition = currentY;
                     // 绘制当前行
-                    dc.DrawText(lineFormattedText, new System.Windows.Point(lineXPosition, lineYPosition));
+                    dc.DrawText(lineFormattedText, new System.Windows.Point(lineXPosition, currentY));
 
                     // 计算行高
                     double actualLineHeight = lineFormattedText.Height;
@@ -1974,8 +1971,8 @@ namespace GalroBex.Widgets
 
                     case 2:
                     case 3:
-                        byte bcdValue = Convert.ToByte(value);
-                        return FormatIntegerValue(bcdValue, integerDigits);
+                        byte byteValue = Convert.ToByte(value);
+                        return FormatIntegerValue(byteValue, integerDigits);
 
                     case 7:
                     case 8:
@@ -2572,7 +2569,7 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteUInt16(ref displayVariableInfo.Description, 14, (ushort)(GetStaticCellLength(row, col) * 2));
             // 字段6
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 16, (byte)0);
-            displayVariableInfo.FileIdRecords.Add(new FileIdRecord(FileIdType.INSTANT_FONT_, 16, 0xFF, (int)0));
+            displayVariableInfo.FileIdRecords.Add(new FileIdRecord(FileIdType.INSTANT_FONT_, 16, 0xFF, 0));
 
             // 字体文件ID
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 17, (byte)Attr.Extends.Font_ID);

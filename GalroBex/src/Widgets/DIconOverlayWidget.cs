@@ -1464,7 +1464,7 @@ namespace GalroBex.Widgets
             varinfo.PageId = (ushort)pageId;
             // The fixed 0x5A mode, type 0x08 and 7-word description length form the header of the
             // display-variable record.
-            varinfo.Mode = 0x5A;
+            varinfo.Mode = (byte)VPMode.RW_REGISTER;
             varinfo.Type = 0x08;
             varinfo.SP = Attr.Extends.SP;
             varinfo.LenDsc = 7;

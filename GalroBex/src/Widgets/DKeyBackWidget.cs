@@ -168,14 +168,14 @@ namespace GalroBex.Widgets
             // P_Time, bytes 7-15 zero.
             ByteArrayHelper.WriteByte(ref tccmd.TPFun, 0, 0xFE);
             ByteArrayHelper.WriteUInt16(ref tccmd.TPFun, 1, Attr.Extends.VP);
-            byte tmp = (byte)Attr.Extends.VP_Mode;
-            if (tmp > 2)
+            byte mode = (byte)Attr.Extends.VP_Mode;
+            if (mode > 2)
             {
                 // Bit modes store 0x10 plus the bit index in the low nibble, e.g. WriteBit 5 gives
                 // 0x15.
-                tmp = (byte)(0x10 | (Attr.Extends.WriteBit & 0x0F));
+                mode = (byte)(0x10 | (Attr.Extends.WriteBit & 0x0F));
             }
-            ByteArrayHelper.WriteByte(ref tccmd.TPFun, 3, tmp);
+            ByteArrayHelper.WriteByte(ref tccmd.TPFun, 3, mode);
             ByteArrayHelper.WriteUInt16(ref tccmd.TPFun, 4, Attr.Extends.KV);
             ByteArrayHelper.WriteByte(ref tccmd.TPFun, 6, (byte)Attr.Extends.P_Time);
             for (int i = 7; i < tccmd.TPFun.Length; ++i)

@@ -319,14 +319,14 @@ namespace GalroBex.Widgets
 			// ASCII uses one byte per character, and every other encoding uses two. For example,
 			// Len_Text 10 reads 20 bytes when the encoding is GBK.
 			int bytesPerChar = (this.encodeMode == 0) ? 1 : 2;
-			int entryNumOn = maxLen * bytesPerChar;
+			int fieldByteCount = maxLen * bytesPerChar;
 
 			// 读取 VP 原始字节
-			byte[] dataOn = this.AddressController!.ReadArray(vp, entryNumOn);
-			if (dataOn == null) return "";
+			byte[] rawBytes = this.AddressController!.ReadArray(vp, fieldByteCount);
+			if (rawBytes == null) return "";
 
 			// 解码文本
-			return DecodeText(dataOn, this.encodeMode);
+			return DecodeText(rawBytes, this.encodeMode);
 		}
 
 		/// <summary>
@@ -514,10 +514,10 @@ namespace GalroBex.Widgets
 			}
 
 			int bytesPerChar = (encodeMode == 0) ? 1 : 2;
-			int entryNumOn = maxLen * bytesPerChar;
+			int fieldByteCount = maxLen * bytesPerChar;
 			// Pads with zero bytes or cuts to the exact field size. The zero padding serves as the
 			// terminator that DecodeText looks for.
-			Array.Resize(ref bytes, entryNumOn);
+			Array.Resize(ref bytes, fieldByteCount);
 
 			return bytes;
 		}
@@ -613,9 +613,7 @@ namespace GalroBex.Widgets
 		{
 			if (this.Attr.Extends.Input_Type == 0)  // 数据输入
 			{
-				int n_point_int_len = 0; 
-				n_point_int_len = (this.Attr.Extends.NUM_I + this.Attr.Extends.NUM_F + 1);
-				return n_point_int_len;
+				return this.Attr.Extends.NUM_I + this.Attr.Extends.NUM_F + 1;
 			}
 			else  // 文本输入
 			{

@@ -73,21 +73,21 @@ namespace GalroBex.Widgets
                     if (Path.GetExtension(item.Icon).Equals(".zip", StringComparison.OrdinalIgnoreCase))
                     {
                         ///ZIP文件，解压后得到图片路径
-                        var ioIconPaths = IconLibrary.GetZipIconPaths(item.Icon);
-                        if (ioIconPaths != null && ioIconPaths.Count > 0)
+                        var zipIconPaths = IconLibrary.GetZipIconPaths(item.Icon);
+                        if (zipIconPaths != null && zipIconPaths.Count > 0)
                         {
                             // Images in a zip get consecutive values from the entry's Value; with
                             // Value 5 and three images, they map to 5, 6 and 7. Index only
                             // advances for images that loaded, so a failed image shifts the later
                             // ones down.
                             var index = 0;
-                            foreach (var item1 in ioIconPaths)
+                            foreach (var zipIconPath in zipIconPaths)
                             {
                                 ///获取BitmapSource
-                                var bitmap = IconLibrary.GetZipIcon(item.Icon, item1)!;
+                                var bitmap = IconLibrary.GetZipIcon(item.Icon, zipIconPath)!;
                                 if (bitmap == null)
                                 {
-                                    Logger.Error($"Get Zip icon fail. path: {item1}.");
+                                    Logger.Error($"Get Zip icon fail. path: {zipIconPath}.");
                                     continue;
                                 }
                                 DWidgetIconSourceEx iconsInfo = new Widgets.DWidgetIconSourceEx()
@@ -272,7 +272,7 @@ namespace GalroBex.Widgets
                 int groupId;
                 // The icon file id is read before adding the group; it goes into byte 12 and is
                 // tracked by a FileIdRecord with mask 0xFF.
-                int fontIconId = buildTools.IconICLBuilder.FileId;
+                int iconFileId = buildTools.IconICLBuilder.FileId;
                 buildTools.IconICLBuilder.AddGroupFile(jpegGroup, out groupId);
 
                 int begin = item.Value;
@@ -280,8 +280,8 @@ namespace GalroBex.Widgets
 
                 DisplayVariableInfo eleVariable = new DisplayVariableInfo();
                 eleVariable.PageId = (ushort)pageId;
-                eleVariable.Mode = 0x5A;
-                eleVariable.Type = 0x00;
+                eleVariable.Mode = (byte)DGUSDisplayVariableOption.Mode.Overlay;
+                eleVariable.Type = (byte)DGUSDisplayVariableOption.Type.Icon;
                 eleVariable.SP = Attr.Extends.SP;
                 eleVariable.LenDsc = 0x0A;
                 eleVariable.VP = Attr.Extends.VP;
@@ -291,18 +291,18 @@ namespace GalroBex.Widgets
                 ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 4, (ushort)begin);
                 ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 6, (ushort)end);
 
-                ushort addr = (ushort)groupId;
-                ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 8, addr);
+                ushort iconId = (ushort)groupId;
+                ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 8, iconId);
                 // Records the offset of each icon id in Description with a 0xFFFF mask, so those
                 // ids can be remapped later.
-                eleVariable.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, addr));
+                eleVariable.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, iconId));
 
-                addr = (ushort)(groupId + jpegGroup.Count - 1);
-                ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 10, addr);
-                eleVariable.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, addr));
+                iconId = (ushort)(groupId + jpegGroup.Count - 1);
+                ByteArrayHelper.WriteUInt16(ref eleVariable.Description, 10, iconId);
+                eleVariable.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, iconId));
 
-                ByteArrayHelper.WriteByte(ref eleVariable.Description, 12, (byte)fontIconId);
-                eleVariable.FileIdRecords.Add(new FileIdRecord(VeldeZa.Tools.FileIdType.IconFileId, 12, 0xFF, fontIconId));
+                ByteArrayHelper.WriteByte(ref eleVariable.Description, 12, (byte)iconFileId);
+                eleVariable.FileIdRecords.Add(new FileIdRecord(VeldeZa.Tools.FileIdType.IconFileId, 12, 0xFF, iconFileId));
 
                 // A filter threshold of 0 sets this flag to 1; any other threshold sets it to 0.
                 ByteArrayHelper.WriteByte(ref eleVariable.Description, 13, (byte)(Attr.Extends.Filter_Set == 0 ? 1 : 0));

@@ -506,7 +506,7 @@ namespace GalroBex.Widgets
             // 只请求进度条进度值对应地址
             var dispVarIf = new DisplayVariableInfo();
             dispVarIf.PageId = (ushort)pageId;
-            dispVarIf.Mode = 0x5A;
+            dispVarIf.Mode = (byte)DGUSDisplayVariableOption.Mode.Overlay;
             dispVarIf.Type = 0x23;
             dispVarIf.SP = Attr.Extends.SP;
             dispVarIf.LenDsc = 13;
@@ -655,14 +655,14 @@ namespace GalroBex.Widgets
             // The text box is sized as intDigits + 1 + unit characters at Font_Hor each, and its
             // height is twice Font_Hor. Keep this consistent with the preview in DrawProgressText.
             int totalLen = (intDigits+1+unitStr.Length) * Attr.Extends.Font_Hor;
-            int Height = Attr.Extends.Font_Hor * 2;
+            int boxHeight = Attr.Extends.Font_Hor * 2;
             ushort px, py;
             int align = Attr.Extends.Data_Position;
             if (Attr.Extends.Disp_Dir == 0 || Attr.Extends.Disp_Dir == 1)
             {
                 // Placement mirrors DrawProgressText but in panel coordinates, offset by
                 // Geometry.X/Y.
-                py = (ushort)(Math.Max(0, Geometry.Y + (Geometry.Height - Height) / 2));
+                py = (ushort)(Math.Max(0, Geometry.Y + (Geometry.Height - boxHeight) / 2));
                 if (align == 0) px = (ushort)(Math.Max(0, Geometry.X - totalLen)); // 左
                 else if (align == 2) px = (ushort)(Geometry.Right); // 右
                 else px = (ushort)(Geometry.X + (Geometry.Width - totalLen) / 2); // 中
@@ -670,29 +670,27 @@ namespace GalroBex.Widgets
             else
             {
                 px = (ushort)(Math.Max(0, Geometry.X + (Geometry.Width - totalLen) / 2));
-                if (align == 0) py = (ushort)(Math.Max(0, Geometry.Y - Height)); // 上
+                if (align == 0) py = (ushort)(Math.Max(0, Geometry.Y - boxHeight)); // 上
                 else if (align == 2) py = (ushort)(Geometry.Bottom); // 下
-                else py = (ushort)(Geometry.Y + (Geometry.Height - Height) / 2); // 中
+                else py = (ushort)(Geometry.Y + (Geometry.Height - boxHeight) / 2); // 中
             }
-            px = Math.Max((ushort)(0), (ushort)px);
-            py = Math.Max((ushort)(0), (ushort)py);
+            px = Math.Max((ushort)(0), px);
+            py = Math.Max((ushort)(0), py);
             var dvInfo = new DisplayVariableInfo();
             dvInfo.PageId = (ushort)pageId;
-            dvInfo.Mode = 0x5A;
-            dvInfo.Type = 0x10;
+            dvInfo.Mode = (byte)DGUSDisplayVariableOption.Mode.Overlay;
+            dvInfo.Type = (byte)VPType.LiveBasicVariableDisplay;
             dvInfo.SP = Attr.Extends.SP;
             dvInfo.LenDsc = 13;
             dvInfo.VP = Attr.Extends.VP;
-            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 0, (ushort)px);
-            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 2, (ushort)py);
-            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 4, (ushort)Attr.Extends.Colour1);
+            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 0, px);
+            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 2, py);
+            ByteArrayHelper.WriteUInt16(ref dvInfo.Description, 4, Attr.Extends.Colour1);
             ByteArrayHelper.WriteByte(ref dvInfo.Description, 6, (byte)Attr.Extends.Font0_ID);
             dvInfo.FileIdRecords.Add(new FileIdRecord(FileIdType.Font, 6, 0xFF, Attr.Extends.Font0_ID));
             ByteArrayHelper.WriteByte(ref dvInfo.Description, 7, (byte)Attr.Extends.Font_Hor);
-            byte hvEv = 0;
             // Only the low nibble of ALN_Mode is stored as the alignment.
-            hvEv = (byte)((Attr.Extends.ALN_Mode & 0x0F) << 0); // 对齐
-            ByteArrayHelper.WriteByte(ref dvInfo.Description, 8, hvEv);
+            ByteArrayHelper.WriteByte(ref dvInfo.Description, 8, (byte)(Attr.Extends.ALN_Mode & 0x0F)); // 对齐
             // The field holds intDigits integer digits and zero decimals.
             ByteArrayHelper.WriteByte(ref dvInfo.Description, 9, (byte)intDigits);
             ByteArrayHelper.WriteByte(ref dvInfo.Description, 10, (byte)0);

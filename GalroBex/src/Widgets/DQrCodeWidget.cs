@@ -181,7 +181,7 @@ namespace GalroBex.Widgets
         {
             DisplayVariableInfo disInfo = new DisplayVariableInfo();
             disInfo.PageId    = (ushort)pageId;
-            disInfo.Mode      = 0x5A;
+            disInfo.Mode      = (byte)DGUSDisplayVariableOption.Mode.Overlay;
             disInfo.Type      = 0x25;
             disInfo.SP        = Attr.Extends.SP;
             disInfo.LenDsc    = 8;

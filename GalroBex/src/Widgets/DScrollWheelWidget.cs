@@ -621,16 +621,14 @@ namespace GalroBex.Widgets
                         AddressController.WriteWORD(VP.Value, (ushort)newValue);
                         break;
                     case 1:
-                        ushort highByte = AddressController.ReadWORD(VP.Value);
+                        ushort oldWordH = AddressController.ReadWORD(VP.Value);
                         // Mode 1 replaces the high byte and keeps the low byte; mode 2 replaces
                         // the low byte and keeps the high byte.
-                        ushort bhigh = (ushort)((newValue) << 8 | (highByte & 0xFF));
-                        AddressController.WriteWORD(VP.Value, bhigh);
+                        AddressController.WriteWORD(VP.Value, (ushort)((newValue) << 8 | (oldWordH & 0xFF)));
                         break;
                     case 2:
-                        ushort lowByte = AddressController.ReadWORD(VP.Value);
-                        ushort blow = (ushort)((lowByte & 0xFF00) | (newValue & 0xFF));
-                        AddressController.WriteWORD(VP.Value, blow);
+                        ushort oldWordL = AddressController.ReadWORD(VP.Value);
+                        AddressController.WriteWORD(VP.Value, (ushort)((oldWordL & 0xFF00) | (newValue & 0xFF)));
                         break;
                     default:
                         AddressController.WriteWORD(VP.Value, (ushort)newValue);
@@ -776,7 +774,7 @@ namespace GalroBex.Widgets
             variableInfo.PageId = (ushort)pageId;
             // 0x5A, type 0x17 and LenDsc 13 form the record header; the description bytes below
             // follow a fixed layout.
-            variableInfo.Mode = 0x5A;
+            variableInfo.Mode = (byte)VPMode.RW_REGISTER;
             variableInfo.Type = 0x17;
             variableInfo.SP = Attr.Extends.SP;
             variableInfo.LenDsc = 13;
@@ -798,20 +796,20 @@ namespace GalroBex.Widgets
             byte modeValue = (byte)(mode << 4 | (Attr.Extends.Adj_ModeL - 1) / 2);
             ByteArrayHelper.WriteByte(ref variableInfo.Description, 0, modeValue);
 
-            byte adjacentItem = 0;
+            byte digitsOrLength = 0;
 
             if (mode == 15)
             {
                 // Text mode stores the text length and the text address in place of the digit
                 // counts and the step.
-                adjacentItem = (byte)Attr.Extends.Len_Text;
+                digitsOrLength = (byte)Attr.Extends.Len_Text;
             }
             else
             {
-                adjacentItem = (byte)(Attr.Extends.NUM_I << 4 | Attr.Extends.NUM_F);
+                digitsOrLength = (byte)(Attr.Extends.NUM_I << 4 | Attr.Extends.NUM_F);
             }
 
-            ByteArrayHelper.WriteByte(ref variableInfo.Description, 1, adjacentItem);
+            ByteArrayHelper.WriteByte(ref variableInfo.Description, 1, digitsOrLength);
 
             ushort addressOrStep = 0;
             if (mode == 15)

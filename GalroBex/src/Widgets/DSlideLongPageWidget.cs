@@ -444,7 +444,7 @@ namespace GalroBex.Widgets
                 _isDragging = false;
                 ReleaseMouseCapture();
 
-                bool shouldBlockMouseUpEvent = true; // 是否将鼠标弹起事件交给基类处理
+                bool passMouseUpToBase = true; // 是否将鼠标弹起事件交给基类处理
 
                 // A tap goes to the first hit child only, and the parent's own mouse-up handling
                 // is skipped.
@@ -456,26 +456,24 @@ namespace GalroBex.Widgets
                     // 清理点击状态
                     _pressedChildren.Clear();
                     _pressedChild = null;
-                    shouldBlockMouseUpEvent = false;
+                    passMouseUpToBase = false;
                 }
                 else
                 {
                     // 拖动惯性
                     if (Attr.Extends.Mode_Move == 0)
                     {
-                        double dx = _lastMoveDeltaX;
                         // Velocity is half the last move step recorded on the final move, so it
                         // reflects only the final motion; for example a last step of 10 px left
                         // gives +5 px per tick.
-                        _inertiaVelocityX = -dx * 0.5;
+                        _inertiaVelocityX = -_lastMoveDeltaX * 0.5;
                         // Releases slower than 2 px per tick end without a flick.
                         if (Math.Abs(_inertiaVelocityX) > 2)
                             StartInertiaScroll();
                     }
                     else
                     {
-                        double dy = _lastMoveDeltaY;
-                        _inertiaVelocityY = -dy * 0.5;
+                        _inertiaVelocityY = -_lastMoveDeltaY * 0.5;
                         if (Math.Abs(_inertiaVelocityY) > 2)
                             StartInertiaScroll();
                     }
@@ -485,7 +483,7 @@ namespace GalroBex.Widgets
                     SendReleaseSignalToPressedChildren(e);
                 }
 
-                if (shouldBlockMouseUpEvent)
+                if (passMouseUpToBase)
                 {
                     base.OnMouseUp(e);
                 }
@@ -856,7 +854,7 @@ namespace GalroBex.Widgets
             // 4-5, speed at 6, and zero padding at 7-15.
             touchCommand.TPFun = new byte[16];
             ByteArrayHelper.WriteByte(ref touchCommand.TPFun, 0, 0xFE);
-            ByteArrayHelper.WriteUInt16(ref touchCommand.TPFun, 1, (UInt16)Attr.Extends.VP);
+            ByteArrayHelper.WriteUInt16(ref touchCommand.TPFun, 1, Attr.Extends.VP);
             ByteArrayHelper.WriteByte(ref touchCommand.TPFun, 3, (byte)Attr.Extends.Mode_Move);
             ByteArrayHelper.WriteInt16(ref touchCommand.TPFun, 4, (Int16)widgetID);
             ByteArrayHelper.WriteByte(ref touchCommand.TPFun, 6, (byte)Attr.Extends.Speed_Slide);
@@ -869,13 +867,13 @@ namespace GalroBex.Widgets
 
             var writeVariableCmd = new DisplayVariableInfo();
             writeVariableCmd.PageId = (UInt16)pageId;
-            writeVariableCmd.Mode = 0x5a;
+            writeVariableCmd.Mode = (byte)DGUSDisplayVariableOption.Mode.Overlay;
             writeVariableCmd.Type = 0x07;
             writeVariableCmd.SP = 0xFFFF;
             // The nine-word description matches the 14 bytes filled here plus the zero padding
             // through byte 22.
             writeVariableCmd.LenDsc = 9;
-            writeVariableCmd.VP = (UInt16)Attr.Extends.VP;
+            writeVariableCmd.VP = Attr.Extends.VP;
             ByteArrayHelper.WriteByte(ref writeVariableCmd.Description, 0, 0x00);
             ByteArrayHelper.WriteByte(ref writeVariableCmd.Description, 1, 0x01); //  1页面
             ByteArrayHelper.WriteByte(ref writeVariableCmd.Description, 2, 0x01);  //  1控件

@@ -473,7 +473,7 @@ namespace GalroBex.Widgets
                 if (changePage && targetPage >= 0)
                 {
                     // 直接改变页面
-                    NotifyHandler(1, $"{targetPage}");
+                    NotifyHandler((int)DWidgetCommand.SwitchPage, $"{targetPage}");
                 }
                 CleanupSlidePreview();
                 _slideTimer.Stop();
@@ -512,7 +512,7 @@ namespace GalroBex.Widgets
                 // 处理页面切换
                 if (_targetPage >= 0)
                 {
-                    NotifyHandler(1, $"{_targetPage}");
+                    NotifyHandler((int)DWidgetCommand.SwitchPage, $"{_targetPage}");
                 }
 
                 // 清理预览资源
@@ -603,7 +603,7 @@ namespace GalroBex.Widgets
         {
             var command = new TouchCommand
             {
-                PageId = (ushort)(Attr.Extends.Use_Voice_ID == 0 ?
+                PageId = (Attr.Extends.Use_Voice_ID == 0 ?
                     (ushort)(pageId) :
                     (ushort)((Attr.Extends.Voice_ID << 10) | pageId)),
                 Xs = Attr.Extends.Use_Keying_KV == 0 ?

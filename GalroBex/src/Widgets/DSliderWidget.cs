@@ -729,8 +729,7 @@ namespace GalroBex.Widgets
                 {
                     percent = (double)(Value - Minimum) / (Maximum - Minimum);
                     percent = Math.Max(0, Math.Min(1, percent));
-                    double wid = Geometry.Width - r.Width;
-                    r.X = percent * (wid);
+                    r.X = percent * (Geometry.Width - r.Width);
                     // X_Adj shifts the handle back along the slide axis in both orientations,
                     // matching the offset written into the descriptor.
                     r.X -=Attr.Extends.X_Adj;
@@ -751,8 +750,7 @@ namespace GalroBex.Widgets
                 {
                     percent = (double)(Value - Minimum) / (Maximum - Minimum);
                     percent = Math.Max(0, Math.Min(1, percent));
-                    double hei = Geometry.Height - r.Height;
-                    r.Y = percent * (hei);
+                    r.Y = percent * (Geometry.Height - r.Height);
                     r.Y-=Attr.Extends.X_Adj;
                     r.X = (Geometry.Width - r.Width) / 2;
                     if (r.X < 0)

@@ -133,7 +133,7 @@ namespace GalroBex.Widgets
             }
 
             // 颜色转换
-            int colorVal = Utility.Rgb565To888(Attr.Extends.Color & (int)0x00FFFFFF);
+            int colorVal = Utility.Rgb565To888(Attr.Extends.Color & 0x00FFFFFF);
 
             // 绘制文本
             DrawSystemText(dc, new System.Windows.Point(x, y), colorVal, currentText, Attr.Extends.Font_ID, Attr.Extends.Font_Hor, Attr.Extends.Italic,Attr.Extends.Bold,Attr.Extends.Underline);
@@ -238,7 +238,7 @@ namespace GalroBex.Widgets
                 }
 
                 // 颜色转换
-                int colorVal = Utility.Rgb565To888(Attr.Extends.Color & (int)0x00FFFFFF);
+                int colorVal = Utility.Rgb565To888(Attr.Extends.Color & 0x00FFFFFF);
 
                 // 绘制文本
                 DrawSystemText(dc, new System.Windows.Point(x, y), colorVal, currentText, Attr.Extends.Font_ID, Attr.Extends.Font_Hor,Attr.Extends.Italic, Attr.Extends.Bold, Attr.Extends.Underline);
@@ -383,50 +383,50 @@ namespace GalroBex.Widgets
             }
 
             // 保留原有的DisplayVariable生成，确保多语言模式正常工作
-            DisplayVariableInfo item2 = new DisplayVariableInfo();
-            item2.PageId = (ushort)pageId;
-            // Mode 90, an SP of 65535 and a description length of 11 are fixed for this widget's
+            DisplayVariableInfo displayVariable = new DisplayVariableInfo();
+            displayVariable.PageId = (ushort)pageId;
+            // Mode 0x5A, an SP of 65535 and a description length of 11 are fixed for this widget's
             // display variable.
-            item2.Mode = (byte)90;
-            item2.Type = (byte)0;
-            item2.SP = (ushort)65535;
-            item2.LenDsc = (ushort)11;
-            item2.VP = Attr.Extends.VP;
+            displayVariable.Mode = (byte)DGUSDisplayVariableOption.Mode.Overlay;
+            displayVariable.Type = (byte)DGUSDisplayVariableOption.Type.Icon;
+            displayVariable.SP = (ushort)65535;
+            displayVariable.LenDsc = (ushort)11;
+            displayVariable.VP = Attr.Extends.VP;
 
-            ByteArrayHelper.WriteUInt16(ref item2.Description, 0, (ushort)Geometry.X);
-            ByteArrayHelper.WriteUInt16(ref item2.Description, 2, (ushort)Geometry.Y);
-            ByteArrayHelper.WriteUInt16(ref item2.Description, 4, (ushort)0);
+            ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 0, (ushort)Geometry.X);
+            ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 2, (ushort)Geometry.Y);
+            ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 4, (ushort)0);
             // With one state, 0xFFFF goes into this slot. Otherwise it holds the highest state
             // value, so 4 states write 3.
             if (stateCount <= 1)
             {
-                ByteArrayHelper.WriteUInt16(ref item2.Description, 6, 0xFFFF);
+                ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 6, 0xFFFF);
             }
             else
             {
-                ByteArrayHelper.WriteUInt16(ref item2.Description, 6, (ushort)(stateCount - 1));
+                ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 6, (ushort)(stateCount - 1));
             }
-            ByteArrayHelper.WriteUInt16(ref item2.Description, 8, (ushort)frameStart);
+            ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 8, (ushort)frameStart);
             // This is the last frame of one state run. For example, frameStart 10 and 4 states
             // give frames 10 to 13.
-            ByteArrayHelper.WriteUInt16(ref item2.Description, 10, (ushort)(frameStart + stateCount - 1));
+            ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 10, (ushort)(frameStart + stateCount - 1));
             // Non-multilingual frames sit in the icon ICL, so their ids are recorded for the merged
             // ICL. Multilingual ids are recorded later by ResetMultiLangIconId.
             if (Attr.Extends.IsMultilingual != 1)
             {
-                item2.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, (ushort)frameStart));
-                item2.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, (ushort)(frameStart + stateCount - 1)));
+                displayVariable.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, (ushort)frameStart));
+                displayVariable.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, (ushort)(frameStart + stateCount - 1)));
             }
-            ByteArrayHelper.WriteByte(ref item2.Description, 12, (byte)fileId);
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 12, (byte)fileId);
             // This records that byte 12 holds the icon file id, so that byte can be rewritten when
             // file ids are assigned.
-            item2.FileIdRecords.Add(new FileIdRecord(FileIdType.FileId, 12, 0xFF, fileId));
+            displayVariable.FileIdRecords.Add(new FileIdRecord(FileIdType.FileId, 12, 0xFF, fileId));
             
-            ByteArrayHelper.WriteByte(ref item2.Description, 13, (byte)1);
-            ByteArrayHelper.WriteByte(ref item2.Description, 14, (byte)0);
-            ByteArrayHelper.WriteByte(ref item2.Description, 15, (byte)0);
-            ByteArrayHelper.WriteByte(ref item2.Description, 16, (byte)0);
-            ByteArrayHelper.WriteByte(ref item2.Description, 17, (byte)0); // 初始不限位
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 13, (byte)1);
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 14, (byte)0);
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 15, (byte)0);
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 16, (byte)0);
+            ByteArrayHelper.WriteByte(ref displayVariable.Description, 17, (byte)0); // 初始不限位
             
             // 根据是否多语言控件配置语言切换指针
             if (Attr.Extends.IsMultilingual == 1)
@@ -434,11 +434,11 @@ namespace GalroBex.Widgets
                 // The language pointer is written only for multilingual widgets, so bytes 18 to 20
                 // stay untouched otherwise. Its address is the same fixed 0x7FFC that the preview
                 // watches.
-                ByteArrayHelper.WriteByte(ref item2.Description, 18, (byte)0xA5);
-                ByteArrayHelper.WriteUInt16(ref item2.Description, 19, (ushort)0x7FFC);
+                ByteArrayHelper.WriteByte(ref displayVariable.Description, 18, (byte)0xA5);
+                ByteArrayHelper.WriteUInt16(ref displayVariable.Description, 19, (ushort)0x7FFC);
             }
 
-            buildTools.DisplayVariableBuilder.Add(item2);
+            buildTools.DisplayVariableBuilder.Add(displayVariable);
 
             // 初始状态为0（显示第一个状态和第一种语言）
             // 添加变量地址初始化
@@ -532,8 +532,8 @@ namespace GalroBex.Widgets
                     rtb.Render(visual);
 
                     // JPEG quality comes from the global parameters and falls back to 75.
-                    int Q = GlobalParameters.GetIntParam(GlobalParamType.JpgQuality, 75);
-                    var jpegData = JpegHelper.ConvertToJpeg444(rtb, Q);
+                    int jpegQuality = GlobalParameters.GetIntParam(GlobalParamType.JpgQuality, 75);
+                    var jpegData = JpegHelper.ConvertToJpeg444(rtb, jpegQuality);
                     frames.Add(jpegData);
                 }
             }

@@ -439,7 +439,7 @@ namespace GalroBex.Widgets
         protected override void OnRender(DrawingContext dc)
         {
             // 仅在组件首次显示时初始化滚动效果（实时预览模式）
-            if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == 1)
+            if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == (int)RunMode.RUN)
             {
                 if (Attr.Extends.Text_Type == 0 && Attr.Extends.Scroll_EN != 0 && !_isScrollInitialized)
                 {
@@ -554,7 +554,7 @@ namespace GalroBex.Widgets
             if (Attr.Extends.Text_Type == 0 && Attr.Extends.Scroll_EN == 0)
             {
                 // 不滚动的静态文本 (Type 17)
-                if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == 1) 
+                if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == (int)RunMode.RUN) 
                     DrawBasicText(dc);
                 else
                     DrawBasicText0(dc);
@@ -564,7 +564,7 @@ namespace GalroBex.Widgets
             {
                 DrawScrollText(dc);
             }
-            else if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == 1)
+            else if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == (int)RunMode.RUN)
             {
                 // 字符取模显示 (Type 22)
                 DrawGrayscaleText(dc);
@@ -729,7 +729,7 @@ namespace GalroBex.Widgets
         private void DrawScrollText(DrawingContext dc)
         {
             // 根据是否启用实时预览选择合适的绘制方式
-            if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == 1)
+            if (GlobalParameters.GetIntParam(GlobalParamType.PreviewInRealtime) == (int)RunMode.RUN)
             {
                 // 启用实时预览时，使用完整的滚动绘制逻辑
                 DrawScrollingText(dc);
@@ -768,10 +768,10 @@ namespace GalroBex.Widgets
         {
             if (string.IsNullOrEmpty(this._currentText))
                 return;
-            string _currentText = this._currentText;
-            if (_currentText.Length > Attr.Extends.Len_Text)
+            string text = this._currentText;
+            if (text.Length > Attr.Extends.Len_Text)
             {
-                _currentText = _currentText.Substring(0, Attr.Extends.Len_Text);
+                text = text.Substring(0, Attr.Extends.Len_Text);
             }
 
             // 确保字体文件存在
@@ -780,7 +780,7 @@ namespace GalroBex.Widgets
                 return;
 
             // 获取字符渲染图像源，传递字体大小参数
-            var baseBitmaps = FontLibraryReader.GetCharacterBitmaps(_currentText, fontFilePath, 
+            var baseBitmaps = FontLibraryReader.GetCharacterBitmaps(text, fontFilePath, 
                 Attr.Extends.Font_Hor, Attr.Extends.Font_Ver);
             if (baseBitmaps == null || baseBitmaps.Count == 0)
                 return;
@@ -798,7 +798,7 @@ namespace GalroBex.Widgets
             int fontHeight = Attr.Extends.Font_Ver;
 
             // 将文本按换行符分割成行
-            string[] lines = _currentText.Split('\n');
+            string[] lines = text.Split('\n');
             double totalHeight = 0;
             int totalLines = 0;
 
@@ -1109,10 +1109,10 @@ namespace GalroBex.Widgets
         {
             if (string.IsNullOrEmpty(this._currentText))
                 return;
-            string _currentText = this._currentText;
-            if (_currentText.Length > Attr.Extends.Len_Text)
+            string text = this._currentText;
+            if (text.Length > Attr.Extends.Len_Text)
             {
-                _currentText = _currentText.Substring(0, Attr.Extends.Len_Text);
+                text = text.Substring(0, Attr.Extends.Len_Text);
             }
 
             // 确保字体文件存在
@@ -1129,7 +1129,7 @@ namespace GalroBex.Widgets
             int fontHeight = Attr.Extends.Font_Ver;
 
             // 获取字符渲染图像源 - 传递字体大小参数
-            var characterBitmaps = FontLibraryReader.GetCharacterBitmaps(_currentText, fontFilePath,
+            var characterBitmaps = FontLibraryReader.GetCharacterBitmaps(text, fontFilePath,
                 (ushort)fontWidth, (ushort)fontHeight);
 
             if (characterBitmaps == null || characterBitmaps.Count == 0)
@@ -1155,7 +1155,7 @@ namespace GalroBex.Widgets
             double lineHeight = baseLineHeight * scaleFactor;
 
             // 将文本按换行符分割成行
-            string[] lines = _currentText.Split('\n');
+            string[] lines = text.Split('\n');
 
             // 计算总高度
             double totalHeight = 0;
@@ -1182,10 +1182,7 @@ namespace GalroBex.Widgets
                     // 计算当前行可以放多少个字符
                     for (int i = currentCharIndex; i < line.Length; i++)
                     {
-                        // 计算缩放后的实际字符宽度
-                        double actualCharWidth = charWidth;
-
-                        double nextCharWidth = actualCharWidth + (i > currentCharIndex ? Attr.Extends.HOR_Dis : 0);
+                        double nextCharWidth = charWidth + (i > currentCharIndex ? Attr.Extends.HOR_Dis : 0);
                         if (currentLineWidth + nextCharWidth > Geometry.Width && charsInCurrentLine > 0)
                         {
                             break;
@@ -1255,10 +1252,7 @@ namespace GalroBex.Widgets
 
                     for (int i = currentCharIndex; i < line.Length; i++)
                     {
-                        // 计算缩放后的实际字符宽度
-                        double actualCharWidth = charWidth;
-
-                        double nextCharWidth = actualCharWidth + (i > currentCharIndex ? Attr.Extends.HOR_Dis : 0);
+                        double nextCharWidth = charWidth + (i > currentCharIndex ? Attr.Extends.HOR_Dis : 0);
                         if (currentLineWidth + nextCharWidth > Geometry.Width && charsInCurrentLine > 0)
                         {
                             break;
@@ -1293,10 +1287,7 @@ namespace GalroBex.Widgets
                     double currentVisualLineWidth = 0;
                     foreach (char c in currentLine)
                     {
-                        // 计算缩放后的实际字符宽度
-                        double actualCharWidth = charWidth;
-
-                        currentVisualLineWidth += actualCharWidth + Attr.Extends.HOR_Dis;
+                        currentVisualLineWidth += charWidth + Attr.Extends.HOR_Dis;
                     }
 
                     // 计算水平对齐起始位置
@@ -1369,7 +1360,7 @@ namespace GalroBex.Widgets
             int fontSize = Attr.Extends.Font_Hor;
             // 确保字体大小合理
             if (fontSize < 4) fontSize = 4;
-            System.Windows.FlowDirection directto = FlowDirection.LeftToRight;
+            System.Windows.FlowDirection flowDirection = FlowDirection.LeftToRight;
 
             // 计算实际字符高度
             int baseCharHeight = 0;
@@ -1542,7 +1533,7 @@ namespace GalroBex.Widgets
                     {
                         string singleChar = currentLine.Substring(i, 1);
                         GetTextSize(singleChar, fontSize, out int charWidth, out int singleCharHeight);
-                        DrawText(dc, new Point(x, y), color888, singleChar, fontSize, directto, Attr.Extends.Font1_ID);
+                        DrawText(dc, new Point(x, y), color888, singleChar, fontSize, flowDirection, Attr.Extends.Font1_ID);
 
                         x += charWidth + Attr.Extends.HOR_Dis;
                     }
@@ -1905,8 +1896,8 @@ namespace GalroBex.Widgets
             display.PageId = (ushort)pageId;
             // Mode 90 is used for all three text descriptors. Type then selects 0x11, 0x14 or
             // 0x16.
-            display.Mode = 90; // 文本显示
-            display.Type = 0x11; /* 普通显示文本, 文本VP值最大可支持255**/
+            display.Mode = DisplayVariableInfo.Mode_Text; // 文本显示
+            display.Type = (byte)VPType.StringDisplay; /* 普通显示文本, 文本VP值最大可支持255**/
             display.SP = Attr.Extends.SP;
             display.LenDsc = (ushort)13; // 描述项长度
             display.VP = Attr.Extends.VP;
@@ -1958,7 +1949,7 @@ namespace GalroBex.Widgets
             baseMethod |= (byte)((Attr.Extends.ALN2_Mode & 0x01) << 4); // 设置垂直对齐模式
             baseMethod |= (byte)(Attr.Extends.Encode_Mode & 0x0F); // 设置显示编码模式
             ByteArrayHelper.WriteByte(ref display.Description, 20,
-                (byte)baseMethod); // 基本方式描述:bit7=文字间距启用,bit6-5=水平对齐,bit4=垂直对齐,bit3-0=显示编码模式
+                baseMethod); // 基本方式描述:bit7=文字间距启用,bit6-5=水平对齐,bit4=垂直对齐,bit3-0=显示编码模式
             // Bits 7, 6-5, 4 and 3-0 of this byte come from the fields above. For example, HOR_Dis
             // 2, ALN1_Mode 2, ALN2_Mode 1 and Encode_Mode 2 give 0x80 | 0x40 | 0x10 | 0x02 = 0xD2.
             // ALN1_Mode is masked to two bits, ALN2_Mode to one and Encode_Mode to four, so larger
@@ -1982,7 +1973,7 @@ namespace GalroBex.Widgets
         {
             DisplayVariableInfo display = new DisplayVariableInfo();
             display.PageId = (ushort)pageId;
-            display.Mode = 90; // 文本显示
+            display.Mode = DisplayVariableInfo.Mode_Text; // 文本显示
             display.Type = 0x14; // 滚动静态文本 Type 20
             display.SP = Attr.Extends.SP; 
             display.LenDsc = (ushort)12; // 描述项长度12字节
@@ -2084,7 +2075,7 @@ namespace GalroBex.Widgets
         {
             DisplayVariableInfo display = new DisplayVariableInfo();
             display.PageId = (ushort)pageId;
-            display.Mode = 90; // 文本显示
+            display.Mode = DisplayVariableInfo.Mode_Text; // 文本显示
             display.Type = 0x16; /* 字符取模显示 Type 22 */
             display.SP = Attr.Extends.SP; 
             display.LenDsc = (ushort)13; // 描述项长度13字节
@@ -2100,7 +2091,7 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteUInt16(ref display.Description, 12, (ushort)(Geometry.X + Geometry.Width)); // 背景Xend坐标
             ByteArrayHelper.WriteUInt16(ref display.Description, 14, (ushort)(Geometry.Y + Geometry.Height)); // 背景Yend坐标
             ByteArrayHelper.WriteUInt16(ref display.Description, 16, Attr.Extends.Len_Text); // 文本长度  
-            ByteArrayHelper.WriteUInt16(ref display.Description, 18, (ushort)Attr.Extends.Font1_ID);
+            ByteArrayHelper.WriteUInt16(ref display.Description, 18, Attr.Extends.Font1_ID);
             // Font1_ID is written here as a 16-bit value at offset 18, so its record uses mask
             // 0xFFFF. The type 17 and type 20 descriptors write it as a single byte with mask
             // 0xFF.

@@ -497,10 +497,10 @@ namespace GalroBex.Widgets
             // the background, because here the rectangle isn't clamped.
             var BackgroundImage = new CroppedBitmap(buildTools.BackgroundImage, new Int32Rect((int)Geometry.X, (int)Geometry.Y, (int)Geometry.Width, (int)Geometry.Height));
             var drawingVisual = new DrawingVisual();
-            using (var dv = drawingVisual.RenderOpen())
+            using (var dc = drawingVisual.RenderOpen())
             {
-                dv.DrawImage(BackgroundImage, new Rect(0, 0, (int)Geometry.Width, (int)Geometry.Height));
-                dv.DrawImage(iconSource, new Rect(0, 0, iconSource.PixelWidth, iconSource.PixelHeight));
+                dc.DrawImage(BackgroundImage, new Rect(0, 0, (int)Geometry.Width, (int)Geometry.Height));
+                dc.DrawImage(iconSource, new Rect(0, 0, iconSource.PixelWidth, iconSource.PixelHeight));
             }
             // The result is sized to the widget, so any part of the icon beyond the widget's
             // bounds is cut off.
@@ -508,9 +508,9 @@ namespace GalroBex.Widgets
             finalBitmap.Render(drawingVisual);
             int quality = GlobalParameters.GetIntParam(GlobalParamType.JPEG_QUALITY, 75);
             // Quality falls back to 75 when JPEG_QUALITY isn't set.
-            var digestData = JpegHelper.ConvertToJpeg444(finalBitmap, quality);
+            var jpegData = JpegHelper.ConvertToJpeg444(finalBitmap, quality);
             List<byte[]> encodedData = new List<byte[]>();
-            encodedData.Add(digestData);
+            encodedData.Add(jpegData);
             // A single blended image is added as a one-item group, and the index assigned to it is
             // returned.
             buildTools.IconICLBuilder.AddGroupFile(encodedData, out int iconLibIndex);
@@ -564,10 +564,10 @@ namespace GalroBex.Widgets
                     }
                     var BackgroundImage = new CroppedBitmap(buildTools.BackgroundImage, new Int32Rect((int)Geometry.X, (int)Geometry.Y, _width, _height));
                     var drawingVisual = new DrawingVisual();
-                    using (var dv = drawingVisual.RenderOpen())
+                    using (var dc = drawingVisual.RenderOpen())
                     {
-                        dv.DrawImage(BackgroundImage, new Rect(0, 0, _width, _height));
-                        dv.DrawImage(iconSource, new Rect(0, 0, iconSource.PixelWidth, iconSource.PixelHeight));
+                        dc.DrawImage(BackgroundImage, new Rect(0, 0, _width, _height));
+                        dc.DrawImage(iconSource, new Rect(0, 0, iconSource.PixelWidth, iconSource.PixelHeight));
                     }
                     // The output uses the icon's pixel size, so the stored icon keeps its own
                     // dimensions rather than the widget's.
@@ -576,8 +576,8 @@ namespace GalroBex.Widgets
                     iconSource = finalBitmap;
                 }
                 int quality = GlobalParameters.GetIntParam(GlobalParamType.JPEG_QUALITY, 75);
-                var digestData = JpegHelper.ConvertToJpeg444(iconSource, quality);
-                imageBytes.Add(digestData);
+                var jpegData = JpegHelper.ConvertToJpeg444(iconSource, quality);
+                imageBytes.Add(jpegData);
             }
             // Both branches make the same call; hasTransparence does not change the result.
             if (!hasTransparence)

@@ -722,8 +722,8 @@ namespace GalroBex.Widgets
             // 创建变量显示数据
             DisplayVariableInfo displayVariableInfo = new DisplayVariableInfo();
             displayVariableInfo.PageId = (ushort)pageId;
-            displayVariableInfo.Mode = 0x5A;
-            displayVariableInfo.Type = 0x00;
+            displayVariableInfo.Mode = (byte)VPMode.RW_REGISTER;
+            displayVariableInfo.Type = (byte)VPType.VariableIconDisplay;
             displayVariableInfo.SP = Attr.Extends.SP;
             displayVariableInfo.LenDsc = 10;
             displayVariableInfo.VP = Attr.Extends.VP;
@@ -756,11 +756,11 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 14, (byte)Attr.Extends.Layer_Mode);
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 15, (byte)Attr.Extends.ICON_Gamma);
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 16, (byte)Attr.Extends.PIC_Gamma);
-            int adjust = Attr.Extends.Filter_Set;
+            int filterSet = Attr.Extends.Filter_Set;
             // The filter level is clamped to 63 before it is stored in one byte.
-            if (adjust > 63) 
-                adjust = 63;
-            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 17, (byte)adjust);
+            if (filterSet > 63) 
+                filterSet = 63;
+            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 17, (byte)filterSet);
 
             // 将显示数据添加到文件生成工具中
             buildTools.DisplayVariableBuilder.Add(displayVariableInfo);
@@ -819,7 +819,7 @@ namespace GalroBex.Widgets
             // 创建变量显示数据
             DisplayVariableInfo displayVariableInfo = new DisplayVariableInfo();
             displayVariableInfo.PageId = (ushort)pageId;
-            displayVariableInfo.Mode = 0x5A;
+            displayVariableInfo.Mode = (byte)VPMode.RW_REGISTER;
             displayVariableInfo.Type = 0x06;
             displayVariableInfo.SP = Attr.Extends.SP;
             displayVariableInfo.LenDsc = 13;
@@ -866,10 +866,10 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteUInt16(ref displayVariableInfo.Description, 16, (UInt16)this.Geometry.X);
             ByteArrayHelper.WriteUInt16(ref displayVariableInfo.Description, 18, (UInt16)this.Geometry.Y);
             ByteArrayHelper.WriteUInt16(ref displayVariableInfo.Description, 20, Attr.Extends.DIS_MOV);
-            int adjust = Attr.Extends.Filter_Set;
-            if (adjust > 63) 
-                adjust = 63;
-            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 22, (byte)adjust);
+            int filterSet = Attr.Extends.Filter_Set;
+            if (filterSet > 63) 
+                filterSet = 63;
+            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 22, (byte)filterSet);
 
             // 将显示数据添加到文件生成工具中
             buildTools.DisplayVariableBuilder.Add(displayVariableInfo);
@@ -914,7 +914,7 @@ namespace GalroBex.Widgets
             // 创建变量显示数据
             DisplayVariableInfo displayVariableInfo = new DisplayVariableInfo();
             displayVariableInfo.PageId = (ushort)pageId;
-            displayVariableInfo.Mode = 0x5A;
+            displayVariableInfo.Mode = (byte)VPMode.RW_REGISTER;
             displayVariableInfo.Type = 0x01;
             displayVariableInfo.SP = Attr.Extends.SP;
             displayVariableInfo.LenDsc = 13;
@@ -954,10 +954,10 @@ namespace GalroBex.Widgets
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 21, (byte)Attr.Extends.Time);
             // Anim_Mode 1, looping, is stored as 0. Every other mode is stored as 1.
             ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 22, (byte)(Attr.Extends.Anim_Mode == 1 ? 0 : 1));
-            int adjust = Attr.Extends.Filter_Set;
-            if (adjust > 63) 
-                adjust = 63;
-            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 23, (byte)adjust);
+            int filterSet = Attr.Extends.Filter_Set;
+            if (filterSet > 63) 
+                filterSet = 63;
+            ByteArrayHelper.WriteByte(ref displayVariableInfo.Description, 23, (byte)filterSet);
 
             // 将显示数据添加到文件生成工具中
             buildTools.DisplayVariableBuilder.Add(displayVariableInfo);

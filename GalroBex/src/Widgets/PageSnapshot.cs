@@ -137,7 +137,7 @@ namespace GalroBex.Widgets
         /// </summary>
         public static Dictionary<string, BitmapSource> CaptureWheelIconsOnly(int pageId)
         {
-            var iconCache = new Dictionary<string, BitmapSource>();
+            var emptyResult = new Dictionary<string, BitmapSource>();
 
             // Boot Page 逻辑：GuiData_Wheel 接口通报的是卡片源 ID (1000+)，但底图在 2000+
             pageId += 2000; 
@@ -146,10 +146,10 @@ namespace GalroBex.Widgets
             string projectDir = DWidgetFactory.ProjectDir;
             // Every failure path returns an empty dictionary, never null, so callers can enumerate
             // the result directly.
-            if (string.IsNullOrEmpty(projectDir)) return iconCache;
+            if (string.IsNullOrEmpty(projectDir)) return emptyResult;
 
             string jsonPath = Path.Combine(projectDir, "Pages", pageIdStr + ".json");
-            if (!File.Exists(jsonPath)) return iconCache;
+            if (!File.Exists(jsonPath)) return emptyResult;
 
             try
             {
@@ -167,7 +167,7 @@ namespace GalroBex.Widgets
                 
                 // Without an icon background there is nothing to cut from, so colour-only or empty
                 // backgrounds give no icons.
-                if (fullBgBitmap == null) return iconCache;
+                if (fullBgBitmap == null) return emptyResult;
 
                 // 将全屏底图冻结保存（方便后续切片获取纯背景）
                 RenderTargetBitmap fullRTB = new RenderTargetBitmap(
@@ -226,7 +226,7 @@ namespace GalroBex.Widgets
 
                 return croppedIcons;
             }
-            catch (Exception) { return iconCache; }
+            catch (Exception) { return emptyResult; }
         }
         
         /// <summary>
