@@ -142,9 +142,9 @@ public partial class ED4Downloader : UserControl
     {
         try
         {
-            ReloadFunc();
-            // Guards against ReloadFunc having returned early. currentPackIndex must be within
-            // 1..Count before the pack is indexed.
+            LoadCurrentFilePacks();
+            // Guards against LoadCurrentFilePacks having returned early. currentPackIndex must be
+            // within 1..Count before the pack is indexed.
             if (listOf32kPacks.Count == 0 || currentPackIndex <= 0 || currentPackIndex > listOf32kPacks.Count)
             {
                 string text = TryFindResource("L_FailedToProcessFiles_ConnotCreateDataPackage") as string ?? "文件处理错误，无法创建数据包";
@@ -157,30 +157,30 @@ public partial class ED4Downloader : UserControl
             AddLog("-", arg);
             // The transfer starts with the last pack, at staging address 0x8000 (bytes 6 and 7 =
             // 0x80 0x00).
-            byte[] array = listOf32kPacks[currentPackIndex - 1];
+            byte[] pack = listOf32kPacks[currentPackIndex - 1];
             // A 64K category 22 pack is cut to its first 32768 bytes here. addr8000pt records how
             // much was sent, so HandleWriteSuccess sends the rest.
-            if (array.Length > 32768)
+            if (pack.Length > 32768)
             {
-                byte[] array2 = new byte[32768];
-                Array.Copy(array, 0, array2, 0, 32768);
-                array = array2;
+                byte[] firstHalf = new byte[32768];
+                Array.Copy(pack, 0, firstHalf, 0, 32768);
+                pack = firstHalf;
             }
-            byte[] array3 = new byte[array.Length + 8];
-            array3[0] = 90;
-            array3[1] = 165;
-            array3[2] = 0;
+            byte[] frame = new byte[pack.Length + 8];
+            frame[0] = 90;
+            frame[1] = 165;
+            frame[2] = 0;
             // The byte count covers the command byte, the 2 address bytes and the data. Example:
             // 32768 data bytes give 32771 = 0x8003, so byte 3 is 0x80 and byte 4 is 0x03.
-            array3[3] = (byte)(((array.Length + 3) >> 8)& 255);
-            array3[4] = (byte)((array.Length + 3)& 255);
-            array3[5] = 130;
-            array3[6] = 128;
-            array3[7] = 0;
-            Array.Copy(array, 0, array3, 8, array.Length);
-            SendData(array3);
-            addr8000pt += array.Length / 2;
-            currentDldSize += (uint)array.Length;
+            frame[3] = (byte)(((pack.Length + 3) >> 8)& 255);
+            frame[4] = (byte)((pack.Length + 3)& 255);
+            frame[5] = 130;
+            frame[6] = 128;
+            frame[7] = 0;
+            Array.Copy(pack, 0, frame, 8, pack.Length);
+            SendData(frame);
+            addr8000pt += pack.Length / 2;
+            currentDldSize += (uint)pack.Length;
             UpdateProgress();
             // Stays in data-frame mode until the last frame of this pack is acknowledged.
             isWriting = -1;
@@ -201,16 +201,16 @@ public partial class ED4Downloader : UserControl
     /// </summary>
     private int GetFileNumber(string filename)
     {
-        int num = 0;
-        while (num < filename.Length && char.IsDigit(filename[num]))
+        int digitCount = 0;
+        while (digitCount < filename.Length && char.IsDigit(filename[digitCount]))
         {
-            num++;
+            digitCount++;
         }
-        if (num > 5)
+        if (digitCount > 5)
         {
-            num = 5;
+            digitCount = 5;
         }
-        if (!int.TryParse(filename.Substring(0, num), out var result) || result < 0 || result > 65535)
+        if (!int.TryParse(filename.Substring(0, digitCount), out var result) || result < 0 || result > 65535)
         {
             return -1;
         }
@@ -219,7 +219,7 @@ public partial class ED4Downloader : UserControl
     /// <summary>
     /// Reads the file and splits it into 32K packages
     /// </summary>
-    private void ReloadFunc()
+    private void LoadCurrentFilePacks()
     {
         try
         {
@@ -242,8 +242,8 @@ public partial class ED4Downloader : UserControl
                 MessageBoxWidget.Show(Application.Current.MainWindow, text3, text4, MessageBoxButton.OK);
                 return;
             }
-            byte[] array = System.IO.File.ReadAllBytes(filePath);
-            if (array.Length == 0)
+            byte[] fileData = System.IO.File.ReadAllBytes(filePath);
+            if (fileData.Length == 0)
             {
                 string text5 = TryFindResource("L_FileIsEmpty") as string ?? "文件为空";
                 string text6 = TryFindResource("L_Error") as string ?? "错误";
@@ -262,61 +262,61 @@ public partial class ED4Downloader : UserControl
             // Pads the file with zeros to a multiple of 4 bytes. An odd length gains 1 byte first,
             // then 2 more if it is still not aligned. Examples: 5 becomes 8, 7 becomes 8, 6
             // becomes 8, and 8 stays 8.
-            if (array.Length % 2 != 0)
+            if (fileData.Length % 2 != 0)
             {
-                Array.Resize(ref array, array.Length + 1);
-                array[array.Length - 1] = 0;
+                Array.Resize(ref fileData, fileData.Length + 1);
+                fileData[fileData.Length - 1] = 0;
             }
-            if (array.Length % 4 != 0)
+            if (fileData.Length % 4 != 0)
             {
-                Array.Resize(ref array, array.Length + 2);
-                array[array.Length - 2] = 0;
-                array[array.Length - 1] = 0;
+                Array.Resize(ref fileData, fileData.Length + 2);
+                fileData[fileData.Length - 2] = 0;
+                fileData[fileData.Length - 1] = 0;
             }
             // Category 2 images drop their first 4096 bytes before packing. currentFileSize and
             // progress use the shortened length.
-            if (fileItems[downloadedCount].FileCategory == 2 && array.Length > 4096)
+            if (fileItems[downloadedCount].FileCategory == 2 && fileData.Length > 4096)
             {
-                byte[] array2 = new byte[array.Length - 4096];
-                Array.Copy(array, 4096, array2, 0, array2.Length);
-                array = array2;
+                byte[] trimmed = new byte[fileData.Length - 4096];
+                Array.Copy(fileData, 4096, trimmed, 0, trimmed.Length);
+                fileData = trimmed;
             }
-            currentFileSize = (uint)array.Length;
+            currentFileSize = (uint)fileData.Length;
             currentDldSize = 0u;
             listOf32kPacks.Clear();
             // Split file into packets
             if (fileItems[downloadedCount].FileCategory == 22)
             {
-                int num;
+                int offset;
                 // Category 22 uses 64K packs. A frame carries at most 32768 bytes, so each full
                 // pack goes out as two frames, at 0x8000 and 0xC000, before it is committed.
-                for (num = 0; num + 65536 <= array.Length; num += 65536)
+                for (offset = 0; offset + 65536 <= fileData.Length; offset += 65536)
                 {
-                    byte[] array3 = new byte[65536];
-                    Array.Copy(array, num, array3, 0, 65536);
-                    listOf32kPacks.Add(array3);
+                    byte[] pack = new byte[65536];
+                    Array.Copy(fileData, offset, pack, 0, 65536);
+                    listOf32kPacks.Add(pack);
                 }
-                if (num < array.Length)
+                if (offset < fileData.Length)
                 {
-                    byte[] array4 = new byte[array.Length - num];
-                    Array.Copy(array, num, array4, 0, array.Length - num);
-                    listOf32kPacks.Add(array4);
+                    byte[] lastPack = new byte[fileData.Length - offset];
+                    Array.Copy(fileData, offset, lastPack, 0, fileData.Length - offset);
+                    listOf32kPacks.Add(lastPack);
                 }
             }
             else
             {
-                int num2;
-                for (num2 = 0; num2 + 32768 <= array.Length; num2 += 32768)
+                int offset;
+                for (offset = 0; offset + 32768 <= fileData.Length; offset += 32768)
                 {
-                    byte[] array5 = new byte[32768];
-                    Array.Copy(array, num2, array5, 0, 32768);
-                    listOf32kPacks.Add(array5);
+                    byte[] pack = new byte[32768];
+                    Array.Copy(fileData, offset, pack, 0, 32768);
+                    listOf32kPacks.Add(pack);
                 }
-                if (num2 < array.Length)
+                if (offset < fileData.Length)
                 {
-                    byte[] array6 = new byte[array.Length - num2];
-                    Array.Copy(array, num2, array6, 0, array.Length - num2);
-                    listOf32kPacks.Add(array6);
+                    byte[] lastPack = new byte[fileData.Length - offset];
+                    Array.Copy(fileData, offset, lastPack, 0, fileData.Length - offset);
+                    listOf32kPacks.Add(lastPack);
                 }
             }
             if (listOf32kPacks.Count == 0)
@@ -393,8 +393,7 @@ public partial class ED4Downloader : UserControl
         {
             // Close the serial port
             CloseSerialPort();
-            var text2 = TryFindResource("L_OpenSerialPort") as string ?? "打开串口";
-            OpenSerialBtn.Content = text2;
+            OpenSerialBtn.Content = TryFindResource("L_OpenSerialPort") as string ?? "打开串口";
             isSerialPortOpen = false;
         }
         else
@@ -402,8 +401,7 @@ public partial class ED4Downloader : UserControl
             // Open the serial port
             if (OpenSerialPort())
             {
-                var text = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
-                OpenSerialBtn.Content = text;
+                OpenSerialBtn.Content = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
                 isSerialPortOpen = true;
             }
         }
@@ -951,19 +949,19 @@ public partial class ED4Downloader : UserControl
                 // After the last frame of a pack, a commit command is written whose form depends
                 // on the category. isWriting records which address to poll for completion: 0 polls
                 // 0x00AA, 2 polls 0x0006, 3 polls 0x0008.
-                int filecate = fileItems[downloadedCount].FileCategory;
-                switch (filecate)
+                int fileCategory = fileItems[downloadedCount].FileCategory;
+                switch (fileCategory)
                 {
                     case 0:
                         {
                             // Block index is 8 slots per file number plus the pack offset.
                             // Example: file 13, pack 3 gives 13 * 8 + 2 = 106 (0x006A). Bytes 10
                             // and 11 carry the high and low byte of that index.
-                            uint num = (uint)((fileNameNum * 8) + currentPackIndex - 1);
+                            uint blockIndex = (uint)((fileNameNum * 8) + currentPackIndex - 1);
                             byte[] request = new byte[20]
                             {
                                     90, 165, 0, 0, 15, 130, 0, 170, 90, 2,
-                                    (byte)(num >> 8), (byte)(num & 255), 128, 0, 23, 112, 0, 0, 0, 0
+                                    (byte)(blockIndex >> 8), (byte)(blockIndex & 255), 128, 0, 23, 112, 0, 0, 0, 0
                             };
                             SendData(request);
                             addr8000pt = 32768;
@@ -976,13 +974,13 @@ public partial class ED4Downloader : UserControl
                             // Byte offset is 8388608 per file number above 192 plus 32768 per
                             // pack. Example: file 193, pack 2 gives 8388608 + 32768 = 0x00808000,
                             // sent as 4 big-endian bytes.
-                            int num2 = (fileNameNum - 192) * 8388608;
-                            uint num3 = (uint)((currentPackIndex - 1) * 32768);
-                            uint num4 = (uint)num2 + num3;
+                            int fileByteOffset = (fileNameNum - 192) * 8388608;
+                            uint packByteOffset = (uint)((currentPackIndex - 1) * 32768);
+                            uint byteOffset = (uint)fileByteOffset + packByteOffset;
                             byte[] request = new byte[20]
                             {
                                     90, 165, 0, 0, 15, 130, 0, 170, 90, 4,
-                                    (byte)(num4 >> 24), (byte)(num4 >> 16), (byte)(num4 >> 8), (byte)(num4 & 255), 128, 0,
+                                    (byte)(byteOffset >> 24), (byte)(byteOffset >> 16), (byte)(byteOffset >> 8), (byte)(byteOffset & 255), 128, 0,
                                     8, 0, 0, 0
                             };
                             SendData(request);
@@ -1012,16 +1010,16 @@ public partial class ED4Downloader : UserControl
                     case 3:
                         {
                             // Word offset is 2048 words per file number plus 16384 words per pack.
-                            // Example: file 2, pack 3 gives 4096 + 32768 = 36864. num8 is the pack
-                            // length in words, so a full 32768-byte pack gives 16384.
-                            int num5 = fileNameNum * 2048;
-                            uint num6 = (uint)((currentPackIndex - 1) * 32768 / 2);
-                            uint num7 = (uint)num5 + num6;
-                            uint num8 = (uint)(listOf32kPacks[currentPackIndex - 1].Length / 2);
+                            // Example: file 2, pack 3 gives 4096 + 32768 = 36864. packWordCount is
+                            // the pack length in words, so a full 32768-byte pack gives 16384.
+                            int fileWordOffset = fileNameNum * 2048;
+                            uint packWordOffset = (uint)((currentPackIndex - 1) * 32768 / 2);
+                            uint wordOffset = (uint)fileWordOffset + packWordOffset;
+                            uint packWordCount = (uint)(listOf32kPacks[currentPackIndex - 1].Length / 2);
                             byte[] request = new byte[16]
                             {
-                                    90, 165, 0, 0, 11, 130, 0, 8, 165, (byte)(num7 >> 16),
-                                    (byte)(num7 >> 8), (byte)(num7 & 255), 128, 0, (byte)(num8 >> 8), (byte)(num8 & 255)
+                                    90, 165, 0, 0, 11, 130, 0, 8, 165, (byte)(wordOffset >> 16),
+                                    (byte)(wordOffset >> 8), (byte)(wordOffset & 255), 128, 0, (byte)(packWordCount >> 8), (byte)(packWordCount & 255)
                             };
                             SendData(request);
                             addr8000pt = 32768;
@@ -1079,15 +1077,15 @@ public partial class ED4Downloader : UserControl
             {
                 text = TryFindResource("L_OneFileDownload_StartTheNextOne") as string ?? "单个文件下载完成，开始下一个";
                 AddLog("-", text);
-                // ReloadFunc resets addr8000pt to 32768 and currentPackIndex to the new file's
-                // pack count. This send relies on both values.
-                ReloadFunc();
+                // LoadCurrentFilePacks resets addr8000pt to 32768 and currentPackIndex to the new
+                // file's pack count. This send relies on both values.
+                LoadCurrentFilePacks();
                 byte[] pak = listOf32kPacks[currentPackIndex - 1];
                 if (pak.Length > 32768)
                 {
-                    byte[] bytes = new byte[32768];
-                    Array.Copy(pak, 0, bytes, 0, 32768);
-                    pak = bytes;
+                    byte[] firstHalf = new byte[32768];
+                    Array.Copy(pak, 0, firstHalf, 0, 32768);
+                    pak = firstHalf;
                 }
                 byte[] request = new byte[pak.Length + 8];
                 request[0] = 0x5A;
@@ -1278,8 +1276,7 @@ public partial class ED4Downloader : UserControl
                         text = TryFindResource("L_FailedToReopenSerialPort:") as string ?? "重新打开串口失败：";
                         AddLog("-", text + ex.Message);
                         isSerialPortOpen = false;
-                        var text4 = TryFindResource("L_OpenSerialPort") as string ?? "打开串口";
-                        OpenSerialBtn.Content = text4;
+                        OpenSerialBtn.Content = TryFindResource("L_OpenSerialPort") as string ?? "打开串口";
 
                         UILock(enabled: true);
                         return; // Stop resetting

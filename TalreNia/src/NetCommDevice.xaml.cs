@@ -481,109 +481,105 @@ namespace TalreNia.Controls
             WriteArray(addr, ref bytePtr);
         }
 
-        /// <summary>
-        /// The local Data below shadows the byte-array field. All Write* calls still target the
-        /// field.
-        /// </summary>
         private void ProcessData()
         {
             //从画面取得各参数
-            NetCommDeviceData Data = GetDeviceData();
+            NetCommDeviceData formData = GetDeviceData();
 
             // An unticked switch writes nothing. The word keeps whatever the buffer held: zero on
             // the first Save, or the old enable code after an earlier one.
-            if (Data.NetworkSwitch)
+            if (formData.NetworkSwitch)
                 WriteWORD((int)CHNR_SettingsScreen.NetworkSwitch,
                     EnableCode0);
 
-            if (Data.DataUpload)
+            if (formData.DataUpload)
                 WriteWORD((int)CHNR_SettingsScreen.DataUpload,
                     EnableCode0);
 
             WriteWORD((int)CHNR_SettingsScreen.RMASpaceWordAddress,
-                Data.RMASpaceWordAddress);
+                formData.RMASpaceWordAddress);
             WriteWORD((int)CHNR_SettingsScreen.RMASpaceWordLength,
-                Data.RMASpaceWordLength);
+                formData.RMASpaceWordLength);
 
-            byte[] Value = new byte[] { (byte)(Data.DeviceEffective ? EnableCode1 : 0x0), (byte)((Data.EncodingMethodIndex == 0 ? 1 : 0) | Data.TextLength) };
-            WriteArray((int)CHNR_SettingsScreen.ThisDeviceData, ref Value);
+            byte[] thisDeviceData = new byte[] { (byte)(formData.DeviceEffective ? EnableCode1 : 0x0), (byte)((formData.EncodingMethodIndex == 0 ? 1 : 0) | formData.TextLength) };
+            WriteArray((int)CHNR_SettingsScreen.ThisDeviceData, ref thisDeviceData);
 
             // "1-1-0" parses to {1, 1, 0}. The first two values keep their low 16 bits and the
             // third keeps all 32, giving 00 00 00 01 00 01 00 00 00 00 (10 bytes, 5 words).
-            uint[] MACValues = ParseStringToUInt32Array(Data.ProductModel);
-            byte[] ProductModel = new byte[] { 0x00, 0x00, (byte)((MACValues[0] >> 8) & 0xFF), (byte)MACValues[0], (byte)((MACValues[1] >> 8) & 0xFF), (byte)MACValues[1], (byte)((MACValues[2] >> 24) & 0xFF), (byte)((MACValues[2] >> 16) & 0xFF), (byte)((MACValues[2] >> 8) & 0xFF), (byte)MACValues[2] };
+            uint[] productModelValues = ParseStringToUInt32Array(formData.ProductModel);
+            byte[] ProductModel = new byte[] { 0x00, 0x00, (byte)((productModelValues[0] >> 8) & 0xFF), (byte)productModelValues[0], (byte)((productModelValues[1] >> 8) & 0xFF), (byte)productModelValues[1], (byte)((productModelValues[2] >> 24) & 0xFF), (byte)((productModelValues[2] >> 16) & 0xFF), (byte)((productModelValues[2] >> 8) & 0xFF), (byte)productModelValues[2] };
             WriteArray((int)CHNR_SettingsScreen.ProductModel, ref ProductModel);
 
             // Encoding.ASCII turns non-ASCII characters into '?'. No length byte or terminator is
             // added, so a shorter text leaves earlier bytes after it.
-            byte[] DescriptionText = Encoding.ASCII.GetBytes(Data.DescriptionText);
+            byte[] DescriptionText = Encoding.ASCII.GetBytes(formData.DescriptionText);
             WriteArray((int)CHNR_SettingsScreen.DescriptionText, ref DescriptionText);
 
             WriteUInt16((int)CHNR_SettingsScreen.TimeInterval,
-                (ushort)Data.TimeInterval);
+                formData.TimeInterval);
             WriteWORD((int)CHNR_SettingsScreen.ReadSpaceStartAddress,
-                Data.ReadSpaceStartAddress);
+                formData.ReadSpaceStartAddress);
             WriteWORD((int)CHNR_SettingsScreen.ReadSpaceSize,
-                Data.ReadSpaceSize);
+                formData.ReadSpaceSize);
             WriteWORD((int)CHNR_SettingsScreen.WriteSpaceStartAddress,
-                Data.WriteSpaceStartAddress);
+                formData.WriteSpaceStartAddress);
             WriteWORD((int)CHNR_SettingsScreen.WriteSpaceSize,
-                Data.WriteSpaceSize);
+                formData.WriteSpaceSize);
 
-            if (Data.RemoteUpdateInterface)
+            if (formData.RemoteUpdateInterface)
                 WriteWORD((int)CHNR_SettingsScreen.RemoteUpdateInterface,
                     EnableCode0);
             WriteWORD((int)CHNR_SettingsScreen.TimeoutTimer,
-                Data.TimeoutTimer);
+                formData.TimeoutTimer);
 
             // Eight bytes make four words: the enable byte, the 4-byte start address, and only the
             // low 3 bytes of the size. For example, a size of 240 becomes 00 00 F0, and bits above
             // 24 are dropped.
             byte[] UpdateDevice1 = new byte[]
-                { Data.UpdateDevice1 ? EnableCode1 : (byte)0,
-                (byte)(Data.Device1StartAddress >> 24),
-                (byte)(Data.Device1StartAddress >> 16),
-                (byte)(Data.Device1StartAddress >> 8),
-                (byte)(Data.Device1StartAddress),
-                (byte)(Data.Device1SpaceSize >> 16),
-                (byte)(Data.Device1SpaceSize >> 8),
-                (byte)(Data.Device1SpaceSize)};
+                { formData.UpdateDevice1 ? EnableCode1 : (byte)0,
+                (byte)(formData.Device1StartAddress >> 24),
+                (byte)(formData.Device1StartAddress >> 16),
+                (byte)(formData.Device1StartAddress >> 8),
+                (byte)(formData.Device1StartAddress),
+                (byte)(formData.Device1SpaceSize >> 16),
+                (byte)(formData.Device1SpaceSize >> 8),
+                (byte)(formData.Device1SpaceSize)};
             WriteArray((int)CHNR_SettingsScreen.RemoteUpdateDevice1Parameter, ref UpdateDevice1);
 
             byte[] UpdateDevice2 = new byte[]
-                { Data.UpdateDevice2 ? EnableCode1 : (byte)0,
-                (byte)(Data.Device2StartAddress >> 24),
-                (byte)(Data.Device2StartAddress >> 16),
-                (byte)(Data.Device2StartAddress >> 8),
-                (byte)(Data.Device2StartAddress),
-                (byte)(Data.Device2SpaceSize >> 16),
-                (byte)(Data.Device2SpaceSize >> 8),
-                (byte)(Data.Device2SpaceSize)};
+                { formData.UpdateDevice2 ? EnableCode1 : (byte)0,
+                (byte)(formData.Device2StartAddress >> 24),
+                (byte)(formData.Device2StartAddress >> 16),
+                (byte)(formData.Device2StartAddress >> 8),
+                (byte)(formData.Device2StartAddress),
+                (byte)(formData.Device2SpaceSize >> 16),
+                (byte)(formData.Device2SpaceSize >> 8),
+                (byte)(formData.Device2SpaceSize)};
             WriteArray((int)CHNR_SettingsScreen.RemoteUpdateDevice2Parameter, ref UpdateDevice2);
 
             // Only the low byte of BufferNumber and the high byte of Buffer0Address are stored.
             // For example, 8 and 0xB000 give 08 B0.
             byte[] RemoteUpdate = new byte[]
-                { Data.RemoteUpdate ? EnableCode1 : (byte)0,
-                (byte)0, (byte)Data.BufferNumber,
-                (byte)(Data.Buffer0Address >> 8)};
+                { formData.RemoteUpdate ? EnableCode1 : (byte)0,
+                (byte)0, (byte)formData.BufferNumber,
+                (byte)(formData.Buffer0Address >> 8)};
             WriteArray((int)CHNR_SettingsScreen.RemoteUpdateControl, ref RemoteUpdate);
 
             byte[] CommunicationDevice = new byte[]
-                { Data.CommunicationDeviceEffective ? EnableCode1 : (byte)0,
-                (byte)((Data.CommunicationEncodingMethodIndex == 0 ? 1 : 0) | Data.CommunicationTextLength),
-                (byte)(Data.DeviceCategoryIndex == 0 ? 1 : 0),
-                (byte)((Data.WorkingStatus ? 1 : 0) | Data.SignalQualityIndex)};
+                { formData.CommunicationDeviceEffective ? EnableCode1 : (byte)0,
+                (byte)((formData.CommunicationEncodingMethodIndex == 0 ? 1 : 0) | formData.CommunicationTextLength),
+                (byte)(formData.DeviceCategoryIndex == 0 ? 1 : 0),
+                (byte)((formData.WorkingStatus ? 1 : 0) | formData.SignalQualityIndex)};
             WriteArray((int)CHNR_SettingsScreen.CommunicationDeviceData, ref CommunicationDevice);
 
             // Each dash-separated piece is read as decimal, and only its low byte is kept. Six
             // bytes are followed by two zero bytes to fill four words.
-            uint[] MACs = ParseStringToUInt32Array(Data.CommunicationDeviceMACAddress);
+            uint[] MACs = ParseStringToUInt32Array(formData.CommunicationDeviceMACAddress);
             byte[] CommunicationDeviceMACAddress = new byte[]
                 { (byte)MACs[0], (byte)MACs[1], (byte)MACs[2], (byte)MACs[3], (byte)MACs[4], (byte)MACs[5], 0, 0};
             WriteArray((int)CHNR_SettingsScreen.CommunicationDeviceMACAddress, ref CommunicationDeviceMACAddress);
 
-            byte[] CommunicationDescriptionText = Encoding.ASCII.GetBytes(Data.CommunicationDescriptionText);
+            byte[] CommunicationDescriptionText = Encoding.ASCII.GetBytes(formData.CommunicationDescriptionText);
             WriteArray((int)CHNR_SettingsScreen.CommunicationDescriptionText, ref CommunicationDescriptionText);
 
             // These parameter words are fixed values that do not come from the form.

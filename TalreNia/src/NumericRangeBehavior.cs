@@ -172,8 +172,7 @@ namespace TalreNia.Controls
         /// <param name="e"></param>
         private static void OnPaste(object sender, DataObjectPastingEventArgs e)
         {
-            var dependencyObject = sender;
-            if (dependencyObject is TextBox textBox)
+            if (sender is TextBox textBox)
             {
                 if (e.DataObject.GetDataPresent(DataFormats.Text))
                 {

@@ -8,7 +8,7 @@ namespace TalreNia.Controls {
 
 		public static readonly DependencyProperty IsCyclicProperty = DependencyProperty.Register(nameof(IsCyclic), typeof(Boolean), typeof(SpinnerBox2), new PropertyMetadata(false));    // 是否在MinValue和MaxValue之间循环。值不是步幅的整数倍时，先对齐到相邻的步幅倍数。
 
-		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register(nameof(MinValue), typeof(UInt32), typeof(SpinnerBox2), new PropertyMetadata((UInt32)UInt32.MinValue));    // 当Spinner Box的值属性通过递减按钮向“边界”最小值减小时，将限制的边界值。
+		public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register(nameof(MinValue), typeof(UInt32), typeof(SpinnerBox2), new PropertyMetadata(UInt32.MinValue));    // 当Spinner Box的值属性通过递减按钮向“边界”最小值减小时，将限制的边界值。
 
 		public static readonly DependencyProperty MaxValueProperty = DependencyProperty.Register(nameof(MaxValue), typeof(UInt32), typeof(SpinnerBox2), new PropertyMetadata((UInt32)Byte.MaxValue));    // 当Spinner Box的Value Property通过“增加”按钮增加到“边界”最大值时，将限制的边界值。
 

@@ -449,9 +449,10 @@ namespace TalreNia.Controls
                             {
                                 byte[] packet = _listOf32KPacks[_currentPackIndex - 1];
                                 int offset = (_addr8000Pt - 32768) * 2;
-                                // Each write carries at most 240 data bytes. Because ReloadFunc
-                                // pads every file to a multiple of 4, the last batch of a block is
-                                // always even and the word address stays exact.
+                                // Each write carries at most 240 data bytes. Because
+                                // LoadCurrentFilePacks pads every file to a multiple of 4, the
+                                // last batch of a block is always even and the word address stays
+                                // exact.
                                 int currentBatchSize = Math.Min(240, packet.Length - offset);
 
                                 byte[] sendData = new byte[6 + currentBatchSize];
@@ -503,15 +504,15 @@ namespace TalreNia.Controls
                                         break;
 
                                     case FileCategory.Library:
-                                        // For file number 3, the first block gives d0 = 3 * 2 *
-                                        // 1024 = 6144. d1 is the current block size in words, and
-                                        // only its low 16 bits are sent.
-                                        uint d0 = (uint)(file.FileNumber * 2 * 1024 + (_currentPackIndex - 1) * 16 * 1024);
-                                        uint d1 = (uint)_listOf32KPacks[_currentPackIndex - 1].Length / 2;
+                                        // For file number 3, the first block gives wordOffset =
+                                        // 3 * 2 * 1024 = 6144. blockWordCount is the current block
+                                        // size in words, and only its low 16 bits are sent.
+                                        uint wordOffset = (uint)(file.FileNumber * 2 * 1024 + (_currentPackIndex - 1) * 16 * 1024);
+                                        uint blockWordCount = (uint)_listOf32KPacks[_currentPackIndex - 1].Length / 2;
                                         SendCommand(new byte[] {
                                             0x5A, 0xA5, 0x0B, 0x82, 0x00, 0x08, 0xA5,
-                                            (byte)(d0 >> 16), (byte)(d0 >> 8), (byte)d0,
-                                            0x80, 0x00, (byte)(d1 >> 8), (byte)d1
+                                            (byte)(wordOffset >> 16), (byte)(wordOffset >> 8), (byte)wordOffset,
+                                            0x80, 0x00, (byte)(blockWordCount >> 8), (byte)blockWordCount
                                         });
 
                                         _isWriting = 3;
@@ -544,8 +545,9 @@ namespace TalreNia.Controls
                                     _fileItems[_downloadedCount].Status = TryFindResource("L_Downloaded") as string ?? "已下载";
                                     FileListView.Items.Refresh();
 
-                                    // _downloadedCount must be incremented before ReloadFunc is
-                                    // called, because ReloadFunc loads the item at that index.
+                                    // _downloadedCount must be incremented before
+                                    // LoadCurrentFilePacks is called, because LoadCurrentFilePacks
+                                    // loads the item at that index.
                                     _downloadedCount++;
                                     ProgressTextBlock.Text = _downloadedCount.ToString();
 
@@ -558,7 +560,7 @@ namespace TalreNia.Controls
                                     else
                                     {
                                         // 加载下一个文件并开始下载
-                                        ReloadFunc();
+                                        LoadCurrentFilePacks();
 
                                         byte[] packet = _listOf32KPacks[_currentPackIndex - 1];
                                         int batchSize = Math.Min(240, packet.Length);
@@ -706,9 +708,9 @@ namespace TalreNia.Controls
             DisableCheckBoxEvents();
             _fileItems.Clear();
 
-            int offlenCount = 0;
+            int rejectedNumberCount = 0;
             int invalidCount = 0;
-            List<int> fileNames = new List<int>();
+            List<int> fileNumbers = new List<int>();
             string info = "";
 
             foreach (var filePath in filePaths)
@@ -741,13 +743,13 @@ namespace TalreNia.Controls
                     // Numbered files must have a unique leading number. Names with no number and
                     // duplicates are counted and skipped, and the first file with a given number
                     // wins.
-                    if (number < 0 || fileNames.Contains(number))
+                    if (number < 0 || fileNumbers.Contains(number))
                     {
-                        offlenCount++;
+                        rejectedNumberCount++;
                         continue;
                     }
 
-                    fileNames.Add(number);
+                    fileNumbers.Add(number);
 
                     if (extension == ".lib") category = (int)FileCategory.Library;
                     else category = (int)FileCategory.Resource;
@@ -764,9 +766,9 @@ namespace TalreNia.Controls
                 });
             }
 
-            if (offlenCount > 0)
+            if (rejectedNumberCount > 0)
             {
-                info += $"{offlenCount} {TryFindResource("L_FileConnotAddError0")}";
+                info += $"{rejectedNumberCount} {TryFindResource("L_FileConnotAddError0")}";
             }
             if (invalidCount > 0)
             {
@@ -818,12 +820,12 @@ namespace TalreNia.Controls
                 _downloadedCount = 0;
                 ProgressTextBlock.Text = "0";
                 TotalFilesTextBlock.Text = _fileItems.Count.ToString();
-                // _downloadedCount is reset before ReloadFunc, which always loads the item at that
-                // index.
+                // _downloadedCount is reset before LoadCurrentFilePacks, which always loads the
+                // item at that index.
                 CurrentFileTextBox.Text = _fileItems[_downloadedCount].FileName;
 
                 // 加载文件数据
-                ReloadFunc();
+                LoadCurrentFilePacks();
 
                 // 检查是否有数据需要发送
                 if (_listOf32KPacks.Count == 0 || _currentPackIndex <= 0 || _currentPackIndex > _listOf32KPacks.Count)
@@ -1059,7 +1061,7 @@ namespace TalreNia.Controls
             }
         }
 
-        private void ReloadFunc()
+        private void LoadCurrentFilePacks()
         {
             try
             {
@@ -1178,9 +1180,9 @@ namespace TalreNia.Controls
             }
             catch (Exception ex)
             {
-                string okStr = TryFindResource("L_ErrorOccurredProcessingTheFile") as string ?? "处理文件时发生错误";
+                string info = TryFindResource("L_ErrorOccurredProcessingTheFile") as string ?? "处理文件时发生错误";
                 string title = TryFindResource("L_Error") as string ?? "错误";
-                MessageBoxWidget.Show(Application.Current.MainWindow, okStr, title, MessageBoxButton.OK, ex.Message);
+                MessageBoxWidget.Show(Application.Current.MainWindow, info, title, MessageBoxButton.OK, ex.Message);
             }
         }
     }

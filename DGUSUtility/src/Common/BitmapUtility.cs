@@ -41,17 +41,17 @@ namespace DGUSUtility.Common
             WriteableBitmap result = new WriteableBitmap(source.PixelWidth, source.PixelHeight, 96, 96, PixelFormats.Bgra32, null);
 
             //预计算需要过滤的颜色
-            Color x = Color.FromArgb(pixelDatas[3], pixelDatas[2], pixelDatas[1], pixelDatas[0]);
+            Color keyColor = Color.FromArgb(pixelDatas[3], pixelDatas[2], pixelDatas[1], pixelDatas[0]);
             Color transparent = Colors.Transparent;
 
             byte[] tranColor = new byte[] { transparent.B, transparent.G, transparent.R, transparent.A, };
             // The key colour is the first, top-left pixel.
-            byte[] tranFilter = new byte[] { x.B, x.G, x.R, x.A, };
+            byte[] tranFilter = new byte[] { keyColor.B, keyColor.G, keyColor.R, keyColor.A, };
             for (int row = 0; row < height; row++)
             {
                 for (int col = 0; col < width; col++)
                 {
-                    //循环所有像素，xRGB每个值跟BGRA进行比值
+                    //循环所有像素，keyColor RGB每个值跟BGRA进行比值
                     int start = row * stride + col * 4;
 
                     int diff_B = Math.Abs(pixelDatas[start] - tranFilter[0]);

@@ -101,7 +101,7 @@ namespace DGUSUtility.Common
             DateTime dt = DateTime.Now;
             // The month, day and time parts are padded to two digits, giving for example
             // "[2024-03-07 09:05:01] text".
-            string t = string.Format("[{0}-{1}-{2} {3}:{4}:{5}] {6}",
+            string stampedText = string.Format("[{0}-{1}-{2} {3}:{4}:{5}] {6}",
                 dt.Year, dt.Month.ToString("D2"), dt.Day.ToString("D2"),
                 dt.Hour.ToString("D2"), dt.Minute.ToString("D2"), dt.Second.ToString("D2"),
                 text);
@@ -110,7 +110,7 @@ namespace DGUSUtility.Common
             {
                 // Handlers run on the caller's thread, so a UI listener may have to marshal back
                 // to the dispatcher.
-                LogHandlers(this, new LogEventArgs(level, t));
+                LogHandlers(this, new LogEventArgs(level, stampedText));
             }
         }
     }

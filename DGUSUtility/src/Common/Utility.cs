@@ -129,9 +129,8 @@ namespace DGUSUtility.Common
 
             foreach(DirectoryInfo di in dirs)
             {
-                // Despite the name, this is the destination path for the subfolder.
-                string srcSubDir = Path.Combine(tarDir, di.Name);
-                int subRet = CopyDirectory(di.FullName, srcSubDir);
+                string tarSubDir = Path.Combine(tarDir, di.Name);
+                int subRet = CopyDirectory(di.FullName, tarSubDir);
                 if (subRet != (int)Errors.OK)
                 {
                     return subRet;
@@ -194,8 +193,7 @@ namespace DGUSUtility.Common
         public static string GetErrorString(FrameworkElement element, int err)
         {
             string key = "L_Error_" + err;
-            string errorString = element.TryFindResource(key) as string;
-            return errorString;
+            return element.TryFindResource(key) as string;
         }
 
         /// <summary>
