@@ -399,16 +399,13 @@ public partial class ED4Downloader : UserControl
         else
         {
             // Open the serial port
-            if (OpenSerialPort())
-            {
-                OpenSerialBtn.Content = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
-                isSerialPortOpen = true;
-            }
+            OpenSerialPort();
         }
     }
 
     /// <summary>
-    /// Open the serial port
+    /// Open the serial port; on success it is marked open and the button offers to close it,
+    /// whether the button or a download opened it.
     /// </summary>
     private bool OpenSerialPort()
     {
@@ -442,6 +439,8 @@ public partial class ED4Downloader : UserControl
             serialPort = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
             serialPort.DataReceived += SerialPort_DataReceived;
             serialPort.Open();
+            isSerialPortOpen = true;
+            OpenSerialBtn.Content = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
             string text3 = TryFindResource("L_SerialPortOpened") as string ?? "串口已打开";
             AddLog("-", text3);
             return true;
@@ -1483,8 +1482,6 @@ public partial class ED4Downloader : UserControl
         }
         if (serialPort != null && serialPort.IsOpen)
         {
-            isSerialPortOpen = true;
-            OpenSerialBtn.Content = TryFindResource("L_CloseSerialPort") as string ?? "关闭串口";
             // Reset status variables to prepare for new downloads
             ResetDownloadState();
 
