@@ -269,7 +269,11 @@ namespace TalreNia.Controls
             return crc;
         }
 
-        private void SendData(byte[] data)
+        /// <summary>
+        /// The frame as it goes out: with the CRC check on, the CRC of everything after the
+        /// 3-byte header is appended low byte first and the length byte counts it.
+        /// </summary>
+        private byte[] WithCrc(byte[] data)
         {
             byte[] dataToSend = data;
             if (L_CRCCheck.IsChecked == true)
@@ -296,7 +300,12 @@ namespace TalreNia.Controls
                     dataToSend = data;
                 }
             }
+            return dataToSend;
+        }
 
+        private void SendData(byte[] data)
+        {
+            byte[] dataToSend = WithCrc(data);
             if (_serialPort != null && _serialPort.IsOpen)
             {
                 try
@@ -1042,16 +1051,7 @@ namespace TalreNia.Controls
         {
             try
             {
-                byte[] toSend = command;
-                if (L_CRCCheck.IsChecked == true)
-                {
-                    ushort crc = CalculateCrcQt(command, 3, command.Length - 3);
-                    toSend = new byte[command.Length + 2];
-                    Array.Copy(command, toSend, command.Length);
-                    toSend[command.Length] = (byte)(crc & 0xFF);
-                    toSend[command.Length + 1] = (byte)(crc >> 8);
-                    toSend[2] = (byte)(toSend[2] + 2);
-                }
+                byte[] toSend = WithCrc(command);
                 _serialPort.Write(toSend, 0, toSend.Length);
             }
             catch (Exception ex)
