@@ -56,8 +56,7 @@ namespace VeldeZa.Tools
 
                 var quality = new ImageEncodingParam(ImwriteFlags.JpegQuality, accuracy);
                 int frameId = 0;
-                // Icon ids are 16-bit and the .icl is written for ids 0 to its largest id, a loop
-                // that never ends at 65535; so ids stop at 65534 and later frames are dropped.
+                // Icon ids are 16-bit; ids stop at 65534 and later frames are dropped.
                 while (frameId < ushort.MaxValue && capture.Read(frame) && !frame.Empty())
                 {
                     Mat picture = frame;
@@ -89,7 +88,7 @@ namespace VeldeZa.Tools
         {
             TimeSpan duration = GetDuration(srcPath);
             long frames = Math.Max(1L, (long)Math.Ceiling(duration.TotalSeconds * fps));
-            // Ids stop at 65534, as in ProcessVideoFile: the .icl loop never ends at 65535.
+            // Ids stop at 65534, as in ProcessVideoFile.
             frames = Math.Min(frames, (long)ushort.MaxValue);
 
             int quality = GlobalParameters.GetIntParam(GlobalParamType.ICON_JPEG_QUALITY, 75);
