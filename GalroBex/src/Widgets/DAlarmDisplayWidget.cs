@@ -1445,7 +1445,6 @@ namespace GalroBex.Widgets
 
         /// <summary>
         /// Draws the visible rows with WPF text. Title cells use Title_Color when the title is on.
-        /// Rows are placed at row × rowHeight rather than through CalculateCellY.
         /// </summary>
         private void DrawAllCellTextsFallback(DrawingContext dc, int totalRows, int totalColumns,
             double[] columnWidths, double rowHeight)
@@ -1460,14 +1459,14 @@ namespace GalroBex.Widgets
                     if (IsStaticCell(row, col))
                     {
                         DrawTextInCellFallback(dc, _currentData[row, col], CalculateCellX(col, columnWidths),
-                            row * rowHeight, columnWidths[col], rowHeight,
+                            CalculateCellY(row, CalculateTotalRows()), columnWidths[col], rowHeight,
                             (row == 0 && Attr.Extends.Set_Title == 1) ? Attr.Extends.Title_Color : Attr.Extends.Text_Color,
                             (ushort)GetStaticCellLength(row, col), GetColumnHorizontalAlign(col));
                     }
                     else
                     {
                         DrawBasicVariableCellFallback(dc, _currentData[row, col], row, col, CalculateCellX(col, columnWidths),
-                             row * rowHeight, columnWidths[col], rowHeight, Attr.Extends.Text_Color);
+                             CalculateCellY(row, CalculateTotalRows()), columnWidths[col], rowHeight, Attr.Extends.Text_Color);
                     }
                 }
             }
