@@ -665,14 +665,14 @@ namespace GalroBex.Widgets
                 py = (ushort)(Math.Max(0, Geometry.Y + (Geometry.Height - boxHeight) / 2));
                 if (align == 0) px = (ushort)(Math.Max(0, Geometry.X - totalLen)); // 左
                 else if (align == 2) px = (ushort)(Geometry.Right); // 右
-                else px = (ushort)(Geometry.X + (Geometry.Width - totalLen) / 2); // 中
+                else px = (ushort)(Math.Max(0, Geometry.X + (Geometry.Width - totalLen) / 2)); // 中
             }
             else
             {
                 px = (ushort)(Math.Max(0, Geometry.X + (Geometry.Width - totalLen) / 2));
                 if (align == 0) py = (ushort)(Math.Max(0, Geometry.Y - boxHeight)); // 上
                 else if (align == 2) py = (ushort)(Geometry.Bottom); // 下
-                else py = (ushort)(Geometry.Y + (Geometry.Height - boxHeight) / 2); // 中
+                else py = (ushort)(Math.Max(0, Geometry.Y + (Geometry.Height - boxHeight) / 2)); // 中
             }
             px = Math.Max((ushort)(0), px);
             py = Math.Max((ushort)(0), py);
