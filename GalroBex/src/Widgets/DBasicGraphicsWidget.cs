@@ -715,14 +715,14 @@ namespace GalroBex.Widgets {
         ushort y = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
         ushort height = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
 
-        x = (ushort)(x - Geometry.X);
-        y = (ushort)(y - Geometry.Y);
+        double drawX = x - Geometry.X;
+        double drawY = y - Geometry.Y;
         // The fourth field is shifted by the widget's Y like a coordinate, so the bar runs from y
         // down to that end row.
-        height = (ushort)(height - Geometry.Y);
+        double endY = height - Geometry.Y;
 
         var linePen = new Pen(new SolidColorBrush(drawingColor), 1);
-        dc.DrawLine(linePen, new Point(x, y), new Point(x, height));
+        dc.DrawLine(linePen, new Point(drawX, drawY), new Point(drawX, endY));
       }
     }
 
@@ -750,13 +750,9 @@ namespace GalroBex.Widgets {
         ushort endX = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
         ushort endY = (ushort)(fullData[offset++] << 8 | fullData[offset++]);
 
-        startX = (ushort)(startX - Geometry.X);
-        startY = (ushort)(startY - Geometry.Y);
-        endX = (ushort)(endX - Geometry.X);
-        endY = (ushort)(endY - Geometry.Y);
-
         var linePen = new Pen(new SolidColorBrush(drawingColor), 1);
-        dc.DrawLine(linePen, new Point(startX, startY), new Point(endX, endY));
+        dc.DrawLine(linePen, new Point(startX - Geometry.X, startY - Geometry.Y),
+            new Point(endX - Geometry.X, endY - Geometry.Y));
       }
     }
 
