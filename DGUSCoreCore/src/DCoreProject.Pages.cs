@@ -69,8 +69,7 @@ namespace DGUSCore.Core
                     Logger.Error(string.Format("Parse failed. page id: {0}.", pageInfo.Id.ToString("D3")));
                     return -1;
                 }
-                // A bad widget array is logged and stops drawing. Whatever was drawn so far is
-                // still rendered and saved as the page background.
+                // A bad widget array is logged and fails the page, like a failed page draw.
                 try
                 {
                     JArray ja = (JArray)jsonHelper.Root["Widgets"];
@@ -93,7 +92,8 @@ namespace DGUSCore.Core
                 }
                 catch (Exception e)
                 {
-                    Logger.Debug(string.Format("Exception: {0}", e.Message));
+                    Logger.Error(string.Format("Draw page{0} failed. Exception: {1}", pageInfo.Id.ToString("D3"), e.Message));
+                    return -1;
                 }
             }
 
