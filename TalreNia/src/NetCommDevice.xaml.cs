@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -360,9 +361,10 @@ namespace TalreNia.Controls
         /// 将形如 "xxx-xxx-xxx" 或 "xxx-xxx-xxx-xxx" 的字符串转换为 uint 数组。
         /// </summary>
         /// <param name="input">输入字符串</param>
+        /// <param name="hex">各段按十六进制解析（MAC 地址）</param>
         /// <returns>转换后的 uint 数组</returns>
         /// <exception cref="FormatException">当输入字符串格式不正确时</exception>
-        public uint[] ParseStringToUInt32Array(string input)
+        public uint[] ParseStringToUInt32Array(string input, bool hex = false)
         {
             // Null, empty or blank input gives an empty array rather than an error.
             if (string.IsNullOrWhiteSpace(input))
@@ -380,9 +382,8 @@ namespace TalreNia.Controls
                 return tokens.Select(token =>
                 {
                     token = token.Trim();
-                    // uint.TryParse with no style reads decimal only. "00" is accepted, but hex
-                    // digits such as "AB" throw.
-                    if (uint.TryParse(token, out uint result))
+                    // Pieces are decimal, or hexadecimal when hex is set: "AB" is accepted only then.
+                    if (uint.TryParse(token, hex ? NumberStyles.HexNumber : NumberStyles.Integer, NumberFormatInfo.CurrentInfo, out uint result))
                     {
                         return result;
                     }
@@ -572,9 +573,9 @@ namespace TalreNia.Controls
                 (byte)((formData.WorkingStatus ? 1 : 0) | formData.SignalQualityIndex)};
             WriteArray((int)CHNR_SettingsScreen.CommunicationDeviceData, ref CommunicationDevice);
 
-            // Each dash-separated piece is read as decimal, and only its low byte is kept. Six
+            // Each dash-separated piece is read as hexadecimal, and only its low byte is kept. Six
             // bytes are followed by two zero bytes to fill four words.
-            uint[] MACs = ParseStringToUInt32Array(formData.CommunicationDeviceMACAddress);
+            uint[] MACs = ParseStringToUInt32Array(formData.CommunicationDeviceMACAddress, hex: true);
             byte[] CommunicationDeviceMACAddress = new byte[]
                 { (byte)MACs[0], (byte)MACs[1], (byte)MACs[2], (byte)MACs[3], (byte)MACs[4], (byte)MACs[5], 0, 0};
             WriteArray((int)CHNR_SettingsScreen.CommunicationDeviceMACAddress, ref CommunicationDeviceMACAddress);

@@ -61,17 +61,12 @@ public sealed class AddressAllocator
             if (addr + length > SP_MAX)
                 return 0; // 超出SP范围
 
-            // 记录SP分配
-            if (length > 10000)
-            {
-                // The address is stored in the lookup only when length exceeds 10000, so smaller
-                // SP requests are never found again by control or bound ID.
-                _regularAllocations[controlId] = addr;
-                if (boundId != 0)
-                    _regularAllocations[boundId] = addr;
-            }
-            // Advancing the SP pointer is the only record of SP use. Example: addr 0x8000 with
-            // length 4 moves the pointer to 0x8004.
+            // 记录SP分配: controls with the same bound ID find this address again.
+            _regularAllocations[controlId] = addr;
+            if (boundId != 0)
+                _regularAllocations[boundId] = addr;
+            // No range is recorded: advancing the SP pointer marks the SP space in use. Example:
+            // addr 0x8000 with length 4 moves the pointer to 0x8004.
             _currentSp = (ushort)(addr + length);
             return addr;
         }

@@ -23,6 +23,9 @@ namespace DGUS.Tests.VeldeZaTools
 
             Assert.Equal(0x8000, allocator.Allocate(0, 5, 3, 0, isSp: true));
             Assert.Equal(0x8003, allocator.Allocate(0, 6, 1, 0, isSp: true));
+            // A control bound to an SP variable shares its address.
+            Assert.Equal(0x8004, allocator.Allocate(9, 10, 2, 0, isSp: true));
+            Assert.Equal(0x8004, allocator.Allocate(9, 11, 2, 0));
         }
 
         [Fact]

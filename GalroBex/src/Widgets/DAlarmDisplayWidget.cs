@@ -3097,13 +3097,14 @@ namespace GalroBex.Widgets
 
                 // 图标显示参数
                 ByteArrayHelper.WriteUInt16(ref iconDesc.Description, 4, 0);          // SIP（起始图标ID）
-                // Start and end icon are the same id, so the variable only picks among images by
-                // the icon library's rules; the id is recorded for remapping.
-                ByteArrayHelper.WriteUInt16(ref iconDesc.Description, 8, (ushort)startIconId);  // SP=EP（固定ID）
-                ByteArrayHelper.WriteUInt16(ref iconDesc.Description, 10, (ushort)startIconId);
+                // Start and end icon are the same id; odd and even rows take the two row images in
+                // turn. The id is recorded for remapping.
+                ushort iconId = (ushort)(startIconId + ((row + 1) % 2));
+                ByteArrayHelper.WriteUInt16(ref iconDesc.Description, 8, iconId);  // SP=EP（固定ID）
+                ByteArrayHelper.WriteUInt16(ref iconDesc.Description, 10, iconId);
 
-                iconDesc.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, (ushort)startIconId));
-                iconDesc.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, (ushort)startIconId));
+                iconDesc.IconIdRecords.Add(new IconIdRecord(8, 0xFFFF, iconId));
+                iconDesc.IconIdRecords.Add(new IconIdRecord(10, 0xFFFF, iconId));
 
                 // 绑定图标库
                 ByteArrayHelper.WriteByte(ref iconDesc.Description, 12, (byte)buildTools.IconICLBuilder.FileId);

@@ -265,7 +265,8 @@ namespace GalroBex.Widgets
                 _effectBmp = null;  
             }
 
-            _showingEffect = true;
+            // A release that arrived during the capture has already ended the press.
+            _showingEffect = Capture;
             InvalidateVisual();
 
             // With no address controller the press is only shown visually, and no action runs.
@@ -279,14 +280,14 @@ namespace GalroBex.Widgets
                     _menuBmp = await CaptureMenuAsync();
                     break;
                 case 1:
-                    isIncrementPressed = true;
+                    isIncrementPressed = Capture;
                     incrementPressStartTime = DateTime.Now;
 
                     // 1. 立即执行第一次单次调整（无论什么模式，按下瞬间都要加一次）
                     OnIncrementalAdjustmentAction();
 
                     // 2. 如果模式是“长按连续加”(Key_Mode == 0)
-                    if (Attr.Extends.Key_Mode == 0)
+                    if (Attr.Extends.Key_Mode == 0 && isIncrementPressed)
                     {
                         // 设置初始间隔
                         incrementTimer!.Interval = TimeSpan.FromMilliseconds(200);
@@ -383,7 +384,7 @@ namespace GalroBex.Widgets
                     int gh = (int)Math.Round(bh);
 
                     snap = PageSnapshot.CaptureRegion(picSnap, new Int32Rect(gx, gy, gw, gh));
-                    snap.Freeze();
+                    snap?.Freeze();
 
                     var ghost = new Image { Source = snap };
                     Canvas.SetLeft(ghost, _menuAbsRect.X + (x0 - refX));
@@ -472,7 +473,7 @@ namespace GalroBex.Widgets
 
             _menuShown = true;
             
-            // 4. 只在按中菜单项后的一次松手里结束
+            // 4. 松手即结束菜单；按中菜单项时先写入其KV
             _overlay.MouseLeftButtonUp += (s, e) => {
 
                 if (_pressedBtn is var (ghost, val))
@@ -486,6 +487,11 @@ namespace GalroBex.Widgets
                     // 3) 结束菜单
                     EndMenuInput();
                     _pressedBtn = null;
+                }
+                else
+                {
+                    // 点到空白，松手收起菜单
+                    EndMenuInput();
                 }
             };
         }
@@ -785,7 +791,7 @@ namespace GalroBex.Widgets
                 AddressController.WriteBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos, 1);
             }
             // 按下取反,松手取反
-            else if (Attr.Extends.Adj_Mode == 2 && state == MouseButtonState.Released)
+            else if (Attr.Extends.Adj_Mode == 2)
             {
                 Byte bitValue = AddressController.ReadBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos);
                 AddressController.WriteBit(Attr.Extends.VP, (Byte)Attr.Extends.Bit_Pos, (Byte)(bitValue == 0 ? 1 : 0));

@@ -524,9 +524,8 @@ namespace GalroBex.Widgets
         {
             int appMode = GlobalParameters.GetIntParam(GlobalParamType.AppMode, 0);
 
-            // Dragging is active in every AppMode except 0, although the wheel contents are drawn
-            // only in mode 1.
-            if (appMode != 0)
+            // Dragging is active only in AppMode 1, where the wheel is drawn and initialised.
+            if (appMode == 1)
             {
                 _isDragging = true;
                 _lastPoint = e.GetPosition(this);
