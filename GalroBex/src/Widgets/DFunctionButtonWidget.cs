@@ -483,16 +483,11 @@ namespace GalroBex.Widgets
 
                     // 2) 写 KV → 系统立刻贴“真实下一页”图片
                     AddressController?.WriteWORD((int)Attr.Extends.VP, (ushort)val);
-
-                    // 3) 结束菜单
-                    EndMenuInput();
                     _pressedBtn = null;
                 }
-                else
-                {
-                    // 点到空白，松手收起菜单
-                    EndMenuInput();
-                }
+
+                // 3) 结束菜单（点到空白也在松手时收起）
+                EndMenuInput();
             };
         }
 
